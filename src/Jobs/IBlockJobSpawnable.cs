@@ -1,0 +1,17 @@
+using BlockEntities;
+using Blocks;
+using ItemTypes;
+using NPC;
+using Recipes;
+
+namespace Jobs
+{
+    public interface IBlockJobSpawnable
+    {
+        /// <summary>
+        /// Create receives the owning colony, while load receives the saved bytes instead.
+        /// </summary>
+        void SetupCreate(IBlockJobSettings Settings, Chunk chunk, Welremex.Vector3Int position, ItemType type, Colony colony);
+        void SetupLoad(IBlockJobSettings Settings, Chunk chunk, Welremex.Vector3Int position, ItemType type, Welremex.ByteReader data);
+    }
+}

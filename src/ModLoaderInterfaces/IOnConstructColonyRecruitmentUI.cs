@@ -1,0 +1,22 @@
+using NetworkUI;
+using Players;
+using System.Collections.Generic;
+
+namespace ModLoaderInterfaces
+{
+
+    /// <summary>
+    /// Implement this interface if you want to construct your own view
+    /// </summary>
+    public interface IOnConstructColonyRecruitmentUI : IModCallbackConsumer
+    {
+
+        /// <summary>
+        /// This is called when the server initializes the constructor for the Recruitment UI.
+        /// </summary>
+        /// <param name="player">The player constructing the UI.</param>
+		/// <param name="menuStorage">The per-UI storage object. Use to store values between open.</param>
+        /// <param name="menuItems">The list onto which to add new UI elements.</param>
+        void OnConstructColonyRecruitmentUI(Player player, Newtonsoft.Json.Linq.JObject menuStorage, List<IItem> menuItems);
+    }
+}

@@ -1,0 +1,16 @@
+using NetworkUI;
+using Players;
+
+namespace ModLoaderInterfaces
+{
+    /// <summary>
+    /// Implement this interface if you want to construct your own view
+    /// </summary>
+    public interface IOnConstructOutpostStartSettingsUI : IModCallbackConsumer
+    {
+        /// <summary>
+        /// This is called when a mod should add components to the UI
+        /// </summary>
+        void OnConstructOutpostStartSettingsUI(Player player, NetworkMenu menu);
+    }
+}
