@@ -1,0 +1,40 @@
+namespace Shared.Networking
+{
+    // Message IDs the server sends to clients. 76 (no name) is the block animation state, see AnimationManager.
+    public enum ClientMessageType : ushort
+    {
+        AudioCollections,
+        AutocrafterMenu,
+        CallbackConfirmOnChangeBlock,
+        CheatState,
+        DisconnectReason,
+        ExportBlueprintReply,
+        FinalizeLoadingData,
+        HandleStatistics,
+        HealthStatus,
+        InventoryContent,
+        ListAvailableBlueprints,
+        LuaScripting,
+        NPCSetName,
+        OtherPlayerSetName,
+        ParticleManager,
+        PlayAudioClip,
+        PlayLoopingAudioClip,
+        PlayerNames,
+        ReceiveExtraStats,
+        RemoteVariableTransmission,
+        ResponseNPCName,
+        SendAreaHighlights,
+        SendChangeBlock,
+        SendCubeParticleEffect,
+        SendForce,
+        SendItemTypesPackageForMapping,
+        ServerTimeFull,
+        ServerTimeTick,
+        SetActiveColony,
+        ShowBluePrint,
+        StopAudioClip,
+        TriggerTopdownMode,
+        UpdatePlayerMovement,
+    }
+}

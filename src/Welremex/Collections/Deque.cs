@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Welremex.Collections
+{
+    /// <summary>
+    /// First-in first-out queue (Enqueue, TryDequeue).
+    /// </summary>
+    public class Deque<T> : Queue<T>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Welremex.Collections.Native
+{
+    public interface IUnsafeComparer<T>
+    {
+        int Compare(ref T a, ref T b);
+    }
+}

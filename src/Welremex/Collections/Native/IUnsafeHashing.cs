@@ -1,0 +1,7 @@
+namespace Welremex.Collections.Native
+{
+    public interface IUnsafeHashing<T>
+    {
+        int GetHashCode(ref T key);
+    }
+}

@@ -1,0 +1,15 @@
+namespace Welremex
+{
+    // Integer 2D pair.
+    public struct Vector2Int
+    {
+        public int x;
+        public int y;
+
+        public Vector2Int(int x, int y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+    }
+}
