@@ -1,7 +1,7 @@
 using AI;
 using BlockEntities;
 using Welremex;
-using BlockEntities.Implementations.BedTracker;
+using static BlockEntities.Implementations.BedTracker;
 using Welremex.Collections;
 using Welremex.Collections.Native;
 using Welremex.Threading;

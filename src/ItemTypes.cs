@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BlockTypes;
 using Chatting.Commands;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;

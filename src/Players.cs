@@ -1,7 +1,7 @@
 using BlockEntities.Implementations;
 using Chatting;
 using Chatting.Commands;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using MeshedObjects;
 using Monsters;

@@ -1,5 +1,6 @@
 using BlockEntities;
-using BlockEntities.Implementations.BannerTracker;
+using static BlockEntities.Implementations.BannerTracker;
+using Jobs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPC;

@@ -143,7 +143,7 @@ public static class ServerTime
 			if (deltaMilliseconds < 1L)
 			{
 				deltaMilliseconds = 1L;
-				simSpeed = 1000f / ServerManager.ServerSettings.Time.ServerTickRate;
+				simSpeed = ServerManager.ServerSettings.Time.ServerTickRate / 1000f;
 			}
 			else
 			{

@@ -12,7 +12,7 @@ using Shared.Networking;
 using System.IO;
 using GrowableBlocks;
 using Lua;
-using Players;
+using static Players;
 using UnityEngine;
 using static ItemTypes;
 using static ModLoader;
@@ -542,7 +542,7 @@ public static class ItemTypesServer
                                 continue;
                             }
                             var name = jresult.Value<string>("name");
-                            jresult.Remove(name);
+                            jresult.Remove("name");
                             ResolveRelativePathsOnTypesJSONOneType(dirName, jresult);
                             var rawType = new ItemTypeRaw(name, jresult);
                             if (types.ContainsKey(name))
@@ -706,7 +706,7 @@ public static class ItemTypesServer
             else
             {
                 // Indices with no registered name are filled in, so the index table has no gaps.
-                Log.WriteWarning("Missing item type table number {0}", name);
+                Log.WriteWarning("Missing item type table number {0}", i);
                 string newName = "_MISSING:" + i + ":" + name;
                 rawByName[newName] = new ItemTypeRaw(
                     newName,
@@ -1491,9 +1491,9 @@ public static class ItemTypesServer
 
         public bool IsSolid => PropertyOrDefault("isSolid", true);
 
-        public EFertileState BlockFertility => (EFertileState)PropertyOrDefault("blockFertility", (int)EFertileState.None);
+        public EFertileState BlockFertility => (EFertileState)PropertyOrDefault("blockFertility", (int)EFertileState.Not);
 
-        public EFertileState RequiredFertilityBelow => (EFertileState)PropertyOrDefault("requiredFertilityBelow", (int)EFertileState.None);
+        public EFertileState RequiredFertilityBelow => (EFertileState)PropertyOrDefault("requiredFertilityBelow", (int)EFertileState.Not);
 
         public bool IsPlaceable => PropertyOrDefault("isPlaceable", true);
 

@@ -2,7 +2,7 @@ using System;
 using Welremex;
 using Welremex.Collections;
 using Unity.Mathematics;
-using static PathFinder;
+using static AI.PathFinder;
 namespace AI;
 
 /// <summary>

@@ -226,6 +226,62 @@ namespace AI
         }
 
         /// <summary>
+        /// Binds this mesh's unbound connections that end in other to new portals, one per run of
+        /// adjacent connections. Returns true when connections changed; with reverse (a back-link
+        /// added for a new neighbour) the connections are resorted here.
+        /// </summary>
+        public bool AddCachedNeighbour(ref NavMesh other, ref NavMeshNeighbourMatrixContext context, ref NeighbourPortalID nextPortalID, bool reverse)
+        {
+            ref var cache = ref context.ConnectionsCache;
+            ref var builder = ref context.ConnectionBuilder;
+            cache.Clear();
+            for (int i = 0; i < Connections.Length; i++)
+            {
+                ref NavMeshConnectionLocal conn = ref Connections.GetRef(i);
+                if (conn.CachedNeighbourIndex >= 0)
+                    continue;
+                int3 end = conn.end.ToWorld(ChunkPosition);
+                if (math.any((end & ~15) != other.ChunkPosition) || !other.ContainsChunkLocal(new Vector3Byte(end & 15)))
+                    continue;
+                cache.Add(new NavMeshNeighbourMatrixContext.ConnectionContext(conn.ToWorld(ChunkPosition), i, true));
+            }
+            if (cache.Count == 0)
+                return false;
+
+            if (!Neighbours.IsAllocated)
+                Neighbours = new UnsafeNativeList<NeighbourPortal, UnsafePersistentAllocator>(4);
+            NavMeshPointer pointer = new NavMeshPointer(ref other);
+            while (cache.Count > 0)
+            {
+                builder.Clear();
+                builder.Add(cache.RemoveLast());
+                bool grown = true;
+                while (grown)
+                {
+                    grown = false;
+                    for (int i = cache.Count - 1; i >= 0; i--)
+                    {
+                        if (context.IsBuilderAdjacentToAny(ref cache.GetRef(i).Connection))
+                        {
+                            builder.Add(cache.GetRef(i));
+                            cache.RemoveSwapBackVoid(i);
+                            grown = true;
+                        }
+                    }
+                }
+                short portalIndex = (short)Neighbours.Count;
+                NavMeshConnectionWorld middle = builder.GetRef(builder.Count / 2).Connection;
+                Neighbours.Add(new NeighbourPortal(pointer, middle.start, middle.end, nextPortalID));
+                nextPortalID.ID++;
+                for (int i = 0; i < builder.Count; i++)
+                    Connections.GetRef(builder.GetRef(i).ConnectionIndex).CachedNeighbourIndex = portalIndex;
+            }
+            if (reverse)
+                ResortConnections();
+            return true;
+        }
+
+        /// <summary>
         /// The cheap bounds test runs first so the sorted-list lookup happens only for positions
         /// inside the box. Both corners are inclusive.
         /// </summary>

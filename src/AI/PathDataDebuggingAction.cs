@@ -4,7 +4,7 @@ using Welremex.Helpers;
 using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;
-using PathFinder;
+using static AI.PathFinder;
 using Vector3Int = Welremex.Vector3Int;
 
 

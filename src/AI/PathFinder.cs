@@ -1293,7 +1293,7 @@ namespace AI
 
             public LandmarkFilter()
             {
-                this.thisPin = GCHandle.Alloc(this, GCHandleType.Pinned);
+                this.thisPin = GCHandle.Alloc(this, GCHandleType.Normal);
                 this.dlg = InternalCallFilter;
                 this.Delegate = new FunctionPointer<InternalLandmarkFilterDelegate>(Marshal.GetFunctionPointerForDelegate(dlg));
             }

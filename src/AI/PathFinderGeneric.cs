@@ -1,5 +1,4 @@
 using Welremex;
-using Welremex.Extensions;
 using Welremex.Collections.Native;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

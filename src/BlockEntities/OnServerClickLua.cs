@@ -1,12 +1,12 @@
 using System.Collections.Generic;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Shared;
 using LuaScripting;
 using Lua;
-using Players;
+using static Players;
 
 namespace BlockEntities
 {
@@ -51,7 +51,7 @@ namespace BlockEntities
         {
             // Only clicks not already taken by another handler reach the script. InvalidBuild
             // clicks also pass.
-            if (click.ConsumedType != PlayerClickedData.EConsumedType.None && click.ConsumedType != PlayerClickedData.EConsumedType.InvalidBuild) return;
+            if (click.ConsumedType != PlayerClickedData.EConsumedType.Not && click.ConsumedType != PlayerClickedData.EConsumedType.InvalidBuild) return;
 
             if (!settings.TryGetValue(click.TypeSelected, out var script))
                 return;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Assets.colonyshared.SmartPlacement;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json.Linq;
 using Welremex;

@@ -4,13 +4,12 @@ using System.Linq;
 using BlockEntities.Implementations;
 using LuaScripting;
 using Lua;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Welremex;
 using Recipes;
-using Server.PlayerManagement;
 using JsonObject = Newtonsoft.Json.Linq.JObject;
 
 namespace BlockEntities

@@ -115,7 +115,7 @@ public class Blueprint
     /// </summary>
     public static bool TryDeserialiseImport(Players.Player player, ColonyID colID, ByteReader reader, out Blueprint bp)
     {
-        _ = reader.ReadVariableInt();
+        _ = reader.ReadS32();
 
         byte b1 = reader.ReadU8();
         byte b2 = reader.ReadU8();
@@ -214,7 +214,7 @@ public class Blueprint
 
         string name = br.ReadStringUTF8C();
 
-        if (!Players.TryGetPlayer(new(br.ReadVariableInt()), out var creator))
+        if (!Players.TryGetPlayer(new Players.PlayerIDShort(br.ReadVariableInt()), out var creator))
             creator = null;
         var colony = new ColonyID(br.ReadVariableInt());
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.IO.Compression;
 using System.Linq;
+using Jobs;
 
 namespace Blueprints
 {
@@ -586,7 +587,7 @@ namespace Blueprints
 
             public void OnLoadWorldMisc(JObject data)
             {
-                ServerManager.BlueprintTracker.NextBlueprintID = Extensions.TryGetAs(data, "nextBlueprintID", out int i) ? i : 1;
+                ServerManager.BlueprintTracker.NextBlueprintID = Welremex.Extensions.TryGetAs(data, "nextBlueprintID", out int i) ? i : 1;
             }
         }
 

@@ -12,6 +12,7 @@ namespace Chatting
         /// <summary>
         /// LogAll equals Default: both set LogUnity and LogInterface.
         /// </summary>
-        LogAll = LogUnity | LogInterface
+        LogAll = LogUnity | LogInterface,
+        ToStatus = 1 << 2
     }
 }

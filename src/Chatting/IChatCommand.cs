@@ -1,4 +1,4 @@
-using Players;
+using static Players;
 using System.Collections.Generic;
 
 

@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Chatting;
-using ModLoader;
-using ModLoader.Exceptions;
+using static ModLoader;
 using NetworkUI;
 using Newtonsoft.Json.Linq;
 using NPC;
@@ -11,12 +10,8 @@ using Welremex;
 using Welremex.JSON;
 using Welremex.Threading;
 using Recipes;
-using Server;
 using Shared;
 using Shared.Networking;
-using Server.AI;
-using Server.LandClaim;
-using Server.TerrainGeneration.ProceduralObjects;
 
 namespace Jobs
 {

@@ -1,6 +1,5 @@
-using Blocks;
 using BlockEntities;
-using ItemTypes;
+using static ItemTypes;
 using NPC;
 
 namespace Jobs 

@@ -1,6 +1,5 @@
 using BlockEntities;
-using Blocks;
-using ItemTypes;
+using static ItemTypes;
 using NPC;
 using Recipes;
 

@@ -1,10 +1,8 @@
 using Welremex;
 using Welremex.Mods.BaseGame.Localization;
-using Localization;
+using static Localization;
 using Newtonsoft.Json.Linq;
 using Welremex.JSON;
-using Jobs.Implementations.Implements;
-using BlockEntities.Implementations.WorldStorage;
 using ModLoaderInterfaces;
 
 namespace Jobs 

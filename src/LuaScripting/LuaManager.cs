@@ -2,8 +2,9 @@ using Lua;
 using Lua.CodeAnalysis.Compilation;
 using Lua.CodeAnalysis.Syntax;
 using Lua.Runtime;
+using LuaChunk = Lua.Runtime.Prototype;
 using Lua.Standard;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 using Newtonsoft.Json.Linq;
 using Welremex;
@@ -20,7 +21,7 @@ using UnityEngine;
 
 namespace LuaScripting
 {
-    public class LuaManager
+    public partial class LuaManager
     {
         public struct Context
         {
@@ -122,11 +123,11 @@ namespace LuaScripting
         }
         public struct Script
         {
-            public Chunk chunk;
+            public LuaChunk chunk;
             public ScriptID id;
             public FileTable.FileID fileID;
 
-            public Script(ScriptID id, FileTable.FileID fileID, Chunk chunk)
+            public Script(ScriptID id, FileTable.FileID fileID, LuaChunk chunk)
             {
                 this.id = id;
                 this.chunk = chunk;
@@ -179,19 +180,19 @@ namespace LuaScripting
                 Manager.ReturnState(this);
             }
 
-            private Dictionary<Chunk, LuaClosure> cachedClosures;
+            private Dictionary<LuaChunk, LuaClosure> cachedClosures;
 
             /// <summary>
             /// Looks only at the chunk's direct nested functions by name. It does not search deeper
             /// levels, and the first match wins.
             /// </summary>
-            private static Chunk? FindFunction(Chunk chunk, string submethod)
+            private static LuaChunk? FindFunction(LuaChunk chunk, string submethod)
             {
-                foreach (var func in chunk.Functions)
+                for (int pc = 0; pc < chunk.Code.Length; pc++)
                 {
-                    if (func.Name == submethod)
+                    if (chunk.Code[pc].OpCode == OpCode.Closure && FunctionName(chunk, pc) == submethod)
                     {
-                        return func;
+                        return chunk.ChildPrototypes[chunk.Code[pc].Bx];
                     }
                 }
                 return null;
@@ -203,7 +204,7 @@ namespace LuaScripting
             /// </summary>
             public ReadOnlyMemory<LuaValue> Run(Script script, string? submethod = null)
             {
-                Chunk? toExecute = script.chunk;
+                LuaChunk? toExecute = script.chunk;
                 if (submethod != null)
                 {
                     toExecute = FindFunction(toExecute, submethod);
@@ -212,35 +213,16 @@ namespace LuaScripting
                         Log.WriteError("Tried executing method " + submethod + " on script " + Manager.GetIDString(script.id) + ", failed to find");
                         return new ReadOnlyMemory<LuaValue>();
                     }
-                    // Swaps the function's first upvalue for an _ENV descriptor with Index -1, and
-                    // restores the saved descriptor once the call returns. The swap changes the
-                    // shared Chunk, so any other run of the same function in between would see the
-                    // patched upvalue.
-                    UpValueInfo? envInfo = null;
-                    if (toExecute.UpValues.Length > 0)
-                    {
-                        envInfo = toExecute.UpValues[0];
-                        toExecute.UpValues[0] = new UpValueInfo()
-                        {
-                            Name = "_ENV".AsMemory(),
-                            Id = 0,
-                            Index = -1,
-                            IsInRegister = false
-                        };
-                    }
                     // Closures are cached per state and per Chunk, so each pooled state builds a
                     // closure for a given chunk or function only once.
                     if (!cachedClosures.TryGetValue(toExecute, out var closure))
                     {
-                        closure = new LuaClosure(State, toExecute);
+                        closure = new LuaClosure(State, BindEnvironment(toExecute), State.Environment);
                         cachedClosures[toExecute] = closure;
                     }
                     // Blocks on .Result, so the script runs to completion on the calling thread. A
                     // script that actually suspends would block this thread here.
-                    var results = closure.InvokeAsync(new LuaFunctionExecutionContext() { State = State, Thread = State.CurrentThread, ArgumentCount = 0, FrameBase = 0, SourcePosition = null, RootChunkName = script.chunk.Name, ChunkName = script.chunk.Name, }, Memory).Result;
-                    // Skipped when the function had no upvalues, since nothing was swapped then.
-                    if (envInfo != null)
-                        toExecute.UpValues[0] = (UpValueInfo)envInfo;
+                    var results = State.ExecuteAsync(closure, Memory).Result;
                     // The returned slice points into this state's Memory buffer. It stays valid
                     // only until the state runs again, which is why results are handed out through
                     // ArrayResult, which keeps the state borrowed.
@@ -250,21 +232,17 @@ namespace LuaScripting
                 {
                     if (!cachedClosures.TryGetValue(toExecute, out var closure))
                     {
-                        closure = new LuaClosure(State, toExecute);
+                        closure = new LuaClosure(State, BindEnvironment(toExecute), State.Environment);
                         cachedClosures[toExecute] = closure;
                     }
-                    var results = closure.InvokeAsync(new LuaFunctionExecutionContext() { State = State, Thread = State.CurrentThread, ArgumentCount = 0, FrameBase = 0, SourcePosition = null, RootChunkName = script.chunk.Name, ChunkName = script.chunk.Name, }, Memory).Result;
+                    var results = State.ExecuteAsync(closure, Memory).Result;
                     return Memory.Slice(0, results);
                 }
             }
 
-            /// <summary>
-            /// Unlike the other Run overload, there is no _ENV upvalue swap on the submethod path
-            /// here.
-            /// </summary>
             public ReadOnlyMemory<LuaValue> Run(Script script, LuaTable arguments, string? submethod = null)
             {
-                Chunk? toExecute = script.chunk;
+                LuaChunk? toExecute = script.chunk;
                 if (submethod != null)
                 {
                     toExecute = FindFunction(toExecute, submethod);
@@ -277,13 +255,13 @@ namespace LuaScripting
 
                 if (!cachedClosures.TryGetValue(toExecute, out var closure))
                 {
-                    closure = new LuaClosure(State, toExecute);
+                    closure = new LuaClosure(State, BindEnvironment(toExecute), State.Environment);
                     cachedClosures[toExecute] = closure;
                 }
                 // Sets "args" on the shared state environment and never clears it, so a later run
                 // on the same pooled state can still read the previous table.
                 State.Environment["args"] = (LuaValue)arguments;
-                var results = closure.InvokeAsync(new LuaFunctionExecutionContext() { State = State, Thread = State.CurrentThread, ArgumentCount = 0, FrameBase = 0, SourcePosition = null, RootChunkName = script.chunk.Name, ChunkName = script.chunk.Name, }, Memory).Result;
+                var results = State.ExecuteAsync(closure, Memory).Result;
                 return Memory.Slice(0, results);
             }
         }
@@ -368,7 +346,7 @@ namespace LuaScripting
                 new LuaFunction("type", BasicLibrary.Instance.Type),
                 new("xpcall", BasicLibrary.Instance.XPCall),
 
-                new LuaFunction("print", (context, buffer, ct) =>
+                new LuaFunction("print", (context, ct) =>
                     {
                         var message = "";
                         for (int i = 0; i < context.ArgumentCount; i++)
@@ -381,7 +359,7 @@ namespace LuaScripting
                     }
                 ),
 
-                new LuaFunction("printwarning", (context, buffer, ct) =>
+                new LuaFunction("printwarning", (context, ct) =>
                     {
                         var message = "";
                         for (int i = 0; i < context.ArgumentCount; i++)
@@ -393,7 +371,7 @@ namespace LuaScripting
                     }
                 ),
 
-                new LuaFunction("printerror", (context, buffer, ct) =>
+                new LuaFunction("printerror", (context, ct) =>
                     {
                         var message = "";
                         for (int i = 0; i < context.ArgumentCount; i++)
@@ -404,7 +382,7 @@ namespace LuaScripting
                         return new ValueTask<int>(0);
                     }
                 ),
-                new LuaFunction("world_tryhasbehaviour", (context, buffer, ct) =>
+                new LuaFunction("world_tryhasbehaviour", (context, ct) =>
                     {
                         var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
                         var behaviourName = context.GetArgument<string>(3);
@@ -414,23 +392,25 @@ namespace LuaScripting
 
                         // Returns two values: whether the read succeeded, then the answer. When
                         // there is no type at the position, the second value is true.
-                        buffer.Span[0] = success;
-                        buffer.Span[1] = success ? type.HasBehaviour(behaviourName) : true;
+                        var buffer = context.GetReturnBuffer(2);
+                        buffer[0] = success;
+                        buffer[1] = success ? type.HasBehaviour(behaviourName) : true;
 
                         return new ValueTask<int>(2);
                     }
                 ),
-                new LuaFunction("world_hassupportsfor", (context, buffer, ct) =>
+                new LuaFunction("world_hassupportsfor", (context, ct) =>
                     {
                         var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
                         var type = ItemTypes.GetType(context.GetArgument<string>(3));
 
                         var hassupports = ServerManager.HasNeededAttachmentsWhenPlaced(position, type);
-                        buffer.Span[0] = hassupports;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = hassupports;
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("world_canplaceat", (context, buffer, ct) =>
+                new LuaFunction("world_canplaceat", (context, ct) =>
                     {
                         var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
                         var type = ItemTypes.GetType(context.GetArgument<string>(3));
@@ -449,53 +429,58 @@ namespace LuaScripting
                         {
                             canplace = "NoPlayerOverlap";
                         }
-                        buffer.Span[0] = canplace;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = canplace;
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("world_tryissolid", (context, buffer, ct) =>
+                new LuaFunction("world_tryissolid", (context, ct) =>
                     {
                         var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
 
                         ItemTypes.ItemType type = null;
                         var success = World.TryGetTypeAt(position, out type);
 
-                        buffer.Span[0] = success;
-                        buffer.Span[1] = success ? type.IsSolid : true;
+                        var buffer = context.GetReturnBuffer(2);
+                        buffer[0] = success;
+                        buffer[1] = success ? type.IsSolid : true;
 
                         return new ValueTask<int>(2);
                     }
                 ),
 
-                new LuaFunction("types_getparent", (context, buffer, ct) =>
+                new LuaFunction("types_getparent", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
 
                         var parent = ItemTypes.GetType(id).ParentType;
 
-                        buffer.Span[0] = parent;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = parent;
 
                         return new ValueTask<int>(1);
                     }
                 ),
 
-                new LuaFunction("types_hasbehaviour", (context, buffer, ct) =>
+                new LuaFunction("types_hasbehaviour", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
                         var behaviourName = context.GetArgument<string>(1);
                         var type = ItemTypes.GetType(id);
 
-                        buffer.Span[0] = type.HasBehaviour(behaviourName);
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = type.HasBehaviour(behaviourName);
 
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("types_getbehaviour", (context, buffer, ct) =>
+                new LuaFunction("types_getbehaviour", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
                         var behaviourName = context.GetArgument<string>(1);
 
                         var type = ItemTypes.GetType(id);
+                        var buffer = context.GetReturnBuffer(1);
 
                         LuaValue val;
                         JObject ob;
@@ -508,42 +493,43 @@ namespace LuaScripting
                                 val = ConvertToLuaValue(ob);
                                 jsonLuaCache[ob] = val;
                             }
-                            buffer.Span[0] = val;
+                            buffer[0] = val;
                         }
                         else
                         {
-                            buffer.Span[0] = LuaValue.Nil;
+                            buffer[0] = LuaValue.Nil;
                         }
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("types_getbehaviourrecursive", (context, buffer, ct) =>
+                new LuaFunction("types_getbehaviourrecursive", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
                         var behaviourName = context.GetArgument<string>(1);
 
                         var type = ItemTypes.GetType(id);
+                        var buffer = context.GetReturnBuffer(1);
 
                         LuaValue val;
                         JObject ob;
-                        if (type.HasBehaviour(behaviourName, out ob))
+                        if (type.HasBehaviourRecursive(behaviourName, out ob))
                         {
                             if (!jsonLuaCache.TryGetValue(ob, out val))
                             {
                                 val = ConvertToLuaValue(ob);
                                 jsonLuaCache[ob] = val;
                             }
-                            buffer.Span[0] = val;
+                            buffer[0] = val;
                         }
                         else
                         {
-                            buffer.Span[0] = LuaValue.Nil;
+                            buffer[0] = LuaValue.Nil;
                         }
                         return new ValueTask<int>(1);
                     }
                 ),
 
-                new LuaFunction("typesmanager_getallwithbehaviour", (context, buffer, ct) =>
+                new LuaFunction("typesmanager_getallwithbehaviour", (context, ct) =>
                     {
                         var behaviourName = context.GetArgument<string>(0);
 
@@ -558,12 +544,13 @@ namespace LuaScripting
                                 table.Insert(insertAt++, type.Name);
                         }
 
-                        buffer.Span[0] = table;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = table;
 
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("typesmanager_getallwithbehaviourrecursive", (context, buffer, ct) =>
+                new LuaFunction("typesmanager_getallwithbehaviourrecursive", (context, ct) =>
                     {
                         var behaviourName = context.GetArgument<string>(0);
 
@@ -576,12 +563,13 @@ namespace LuaScripting
                                 table.Insert(insertAt++, type.Name);
                         }
 
-                        buffer.Span[0] = table;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = table;
 
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("types_applyrotation", (context, buffer, ct) =>
+                new LuaFunction("types_applyrotation", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
                         var axis = context.GetArgument<string>(1);
@@ -599,12 +587,13 @@ namespace LuaScripting
                             _ => id
                         };
 
-                        buffer.Span[0] = s;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = s;
 
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("math_reverse_rotation", (context, buffer, ct) =>
+                new LuaFunction("math_reverse_rotation", (context, ct) =>
                     {
                         var axis = context.GetArgument<string>(0);
                         string s = axis switch
@@ -618,13 +607,14 @@ namespace LuaScripting
                             _ => axis
                         };
 
-                        buffer.Span[0] = s;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = s;
 
                         return new ValueTask<int>(1);
                     }
                 ),
 
-                new LuaFunction("types_pathingimpact", (context, buffer, ct) =>
+                new LuaFunction("types_pathingimpact", (context, ct) =>
                     {
                         var id = context.GetArgument<string>(0);
                         var type = ItemTypes.GetType(id);
@@ -639,27 +629,29 @@ namespace LuaScripting
                         else
                             s = "AsAir";
 
-                        buffer.Span[0] = s;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = s;
 
                         return new ValueTask<int>(1);
                     }
                 ),
                 new LuaFunction("world_trysettypeat", WorldTrySetTypeAt),
-                new LuaFunction("world_trygettypeat", (context, buffer, ct) =>
+                new LuaFunction("world_trygettypeat", (context, ct) =>
                     {
                         var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
 
                         ItemTypes.ItemType type = null;
                         var success = World.TryGetTypeAt(position, out type);
 
-                        buffer.Span[0] = success;
-                        buffer.Span[1] = success ? type.Name : null;
+                        var buffer = context.GetReturnBuffer(2);
+                        buffer[0] = success;
+                        buffer[1] = success ? type.Name : LuaValue.Nil;
 
                         return new ValueTask<int>(2);
                     }
                 ),
 
-                new LuaFunction("showpreview", (context, buffer, ct) =>
+                new LuaFunction("showpreview", (context, ct) =>
                     {
                         return new ValueTask<int>(0);
                     }
@@ -667,16 +659,17 @@ namespace LuaScripting
 
                 //============== Useful functions to assist with stringmanipulation that's more performant than a pure lua implementation ====
 
-                new LuaFunction("string_replace", (context, buffer, ct) =>
+                new LuaFunction("string_replace", (context, ct) =>
                     {
                         var input = context.GetArgument<string>(0);
                         var oldValue = context.GetArgument<string>(1);
                         var newValue = context.GetArgument<string>(2);
-                        buffer.Span[0] = input.Replace(oldValue, newValue);
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = input.Replace(oldValue, newValue);
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("string_replace_at", (context, buffer, ct) =>
+                new LuaFunction("string_replace_at", (context, ct) =>
                     {
                         var input = context.GetArgument<string>(0);
                         var index = context.GetArgument<int>(1);
@@ -684,11 +677,12 @@ namespace LuaScripting
                         var newValue = context.GetArgument<string>(3);
                         // The index here is 0-based, unlike string_contains_at. For example, with
                         // input "abcd", index 1, old "bc" and new "X", the result is "aXd".
-                        buffer.Span[0] = input.Substring(0, index) + newValue + input.Substring(index + oldValue.Length);
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = input.Substring(0, index) + newValue + input.Substring(index + oldValue.Length);
                         return new ValueTask<int>(1);
                     }
                 ),
-                new LuaFunction("string_contains_at", (context, buffer, ct) =>
+                new LuaFunction("string_contains_at", (context, ct) =>
                     {
                         var input = context.GetArgument<string>(0);
                         var value = context.GetArgument<string>(1);
@@ -704,7 +698,8 @@ namespace LuaScripting
                                 ret = false;
                         }
 
-                        buffer.Span[0] = ret;
+                        var buffer = context.GetReturnBuffer(1);
+                        buffer[0] = ret;
                         return new ValueTask<int>(1);
                     }
                 ),
@@ -979,7 +974,7 @@ namespace LuaScripting
         {
             LuaSyntaxTree tree = LuaSyntaxTree.Parse(scriptText, id);
 
-            var chunk = LuaCompiler.Default.Compile(tree, id); // sourceName used for stack traces
+            var chunk = LuaState.Create().Load(scriptText, id, null).Proto; // sourceName used for stack traces
             // The new ID equals the current count, so IDs are assigned in order from 1 with no
             // gaps.
             var scriptID = new ScriptID(scriptsByID.Count);
@@ -1024,7 +1019,7 @@ namespace LuaScripting
             }
         }
 
-        private ValueTask<int> WorldTrySetTypeAt(LuaFunctionExecutionContext context, Memory<LuaValue> buffer, CancellationToken ct)
+        private ValueTask<int> WorldTrySetTypeAt(LuaFunctionExecutionContext context, CancellationToken ct)
         {
             var position = new Welremex.Vector3Int(context.GetArgument<int>(0), context.GetArgument<int>(1), context.GetArgument<int>(2));
             var type = ItemTypes.GetType(context.GetArgument<string>(3));
@@ -1033,7 +1028,8 @@ namespace LuaScripting
             // while scripts call world_trysettypeat.
             var success = ServerManager.TryChangeBlock(position, type, ActiveContext.RequestOrigin, ESetBlockFlags.SendAudio) == EServerChangeBlockResult.Success;
 
-            buffer.Span[0] = success;
+            var buffer = context.GetReturnBuffer(1);
+            buffer[0] = success;
 
             return new ValueTask<int>(1);
         }

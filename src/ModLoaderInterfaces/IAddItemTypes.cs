@@ -1,4 +1,4 @@
-using ItemTypesServer;
+using static ItemTypesServer;
 using System.Collections.Generic;
 
 namespace ModLoaderInterfaces

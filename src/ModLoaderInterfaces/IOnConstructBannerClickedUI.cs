@@ -1,6 +1,6 @@
 using NetworkUI;
-using Players;
-using BlockEntities.Implementations.BannerTracker;
+using static Players;
+using static BlockEntities.Implementations.BannerTracker;
 
 namespace ModLoaderInterfaces
 {

@@ -1,5 +1,5 @@
 using NetworkUI;
-using Players;
+using static Players;
 using Recipes;
 using System;
 

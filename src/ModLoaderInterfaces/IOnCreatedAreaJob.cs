@@ -1,5 +1,5 @@
 using Jobs;
-using Players;
+using static Players;
 
 namespace ModLoaderInterfaces
 {

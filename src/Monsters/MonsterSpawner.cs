@@ -10,8 +10,7 @@ using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;
 using Welremex.JSON;
-using Saving.WorldDB;
-using Server.HashedPositionIDs;
+using static Saving.WorldDB;
 using Unity.Burst;
 using Unity.Mathematics;
 

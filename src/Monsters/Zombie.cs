@@ -1,4 +1,5 @@
-using NetworkWrapper;
+using static NetworkWrapper;
+using Callbacks = ModLoader.Callbacks;
 using System.Collections.Generic;
 using NPC;
 using Welremex;
@@ -6,7 +7,7 @@ using Welremex.Collections;
 using AI;
 using BlockEntities;
 using BlockEntities.Implementations;
-using ModLoader;
+using static ModLoader;
 using Newtonsoft.Json.Linq;
 using Unity.Collections.LowLevel.Unsafe;
 using Unity.Mathematics;
@@ -992,8 +993,8 @@ namespace Monsters
                     var pos = positions[nextIndex];
                     var currentPos = zombie.Position;
                     var validPath = PathingManager.CanMove(ref context, currentPos, pos, out ItemTypes.PathingImpactValue result);
-                    if (validPath == PathingManager.ECanMoveResult.Valid ||
-                        validPath == PathingManager.ECanMoveResult.InexactSourceDestinationOverlap)
+                    if (validPath == PathingManager.ECanMoveResult.Yes ||
+                        validPath == PathingManager.ECanMoveResult.YesTeleport)
                     {
                         this.newPosition = pos;
                         this.newIndex = nextIndex;

@@ -1,15 +1,15 @@
 using AI;
-using AI.PathFinder;
+using static AI.PathFinder;
 using BlockTypes;
 using BlockEntities;
 using Jobs;
 using NPC;
 using Welremex;
 using Welremex.Collections.Native;
-using Welremex.Concurrency;
 using Shared;
 using Unity.Mathematics;
-using BlockEntities.Implementations.BedTracker;
+using static BlockEntities.Implementations.BedTracker;
+using Random = Welremex.Random;
 
 namespace NPC
 {
@@ -157,16 +157,15 @@ namespace NPC
 
             switch (moveResult)
             {
-                case NPCBase.NPCPath.EMoveResult.EndOfPath:
-                case NPCBase.NPCPath.EMoveResult.FailInvalidatedPath:
+                case NPCBase.NPCPath.EMoveResult.AtEnd:
+                case NPCBase.NPCPath.EMoveResult.PathInvalid:
                     OnResetPath(npc);
                     break;
-                case NPCBase.NPCPath.EMoveResult.ObstructedNewTarget:
+                case NPCBase.NPCPath.EMoveResult.NotLoaded:
                 // Obstructed moves just wait for the next update without clearing the path or the
                 // claim.
-                case NPCBase.NPCPath.EMoveResult.ObstructedPath:
                     break;
-                case NPCBase.NPCPath.EMoveResult.SuccessfulMove:
+                case NPCBase.NPCPath.EMoveResult.Success:
                     {
                         Vector3Int directionTowards = newPosition - npc.Position;
                         npc.SetDirection(directionTowards.Vector);

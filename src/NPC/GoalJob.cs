@@ -161,18 +161,17 @@ namespace NPC
                 NPCBase.NPCPath.EMoveResult moveResult = pathToJob.TryMoveOne(out Vector3Int newPosition, out ItemTypes.PathingImpactValue pathImpactValue);
                 switch (moveResult)
                 {
-                    case NPCBase.NPCPath.EMoveResult.EndOfPath:
-                    case NPCBase.NPCPath.EMoveResult.FailInvalidatedPath:
+                    case NPCBase.NPCPath.EMoveResult.AtEnd:
+                    case NPCBase.NPCPath.EMoveResult.PathInvalid:
                         pathToJob.Clear();
                         pathingThreadPathStart = npc.Position;
                         pathingThreadResult = GoalBase.EPathResult.IsQueued;
                         ServerManager.PathingManager.QueueAction(this);
                         npc.state.SetCooldown(0.5, 1.5);
                         break;
-                    case NPCBase.NPCPath.EMoveResult.ObstructedNewTarget:
-                    case NPCBase.NPCPath.EMoveResult.ObstructedPath:
+                    case NPCBase.NPCPath.EMoveResult.NotLoaded:
                         break;
-                    case NPCBase.NPCPath.EMoveResult.SuccessfulMove:
+                    case NPCBase.NPCPath.EMoveResult.Success:
                     {
                         Vector3Int directionTowards = newPosition - npc.Position;
                         npc.SetDirection(directionTowards.Vector);

@@ -1,12 +1,12 @@
 using AI;
-using AI.PathFinder;
+using static AI.PathFinder;
 
 using BlockEntities;
 using BlockEntities.Implementations;
 
 using BlockTypes;
 
-using ItemTypes;
+using static ItemTypes;
 
 using Welremex;
 using Welremex.Collections.Native;
@@ -153,12 +153,11 @@ namespace NPC
 
 			switch (pathToGoal.TryMoveOne(out tryMoveResult, out impact))
 			{
-			case NPCBase.NPCPath.EMoveResult.OnWrongPath:
-			case NPCBase.NPCPath.EMoveResult.NoEdge:
+			case NPCBase.NPCPath.EMoveResult.PathInvalid:
 				//if the current path is somehow messed up, forget about what to do and move on to finding a new goal point
 				this.OnResetPath(npc);
 				return;
-			case NPCBase.NPCPath.EMoveResult.NoPath:
+			case NPCBase.NPCPath.EMoveResult.NotLoaded:
 				return;
 			}
 

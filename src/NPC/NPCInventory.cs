@@ -6,7 +6,7 @@ using Recipes;
 
 using Welremex;
 using Welremex.Collections.Native;
-using ItemTypes;
+using static ItemTypes;
 
 namespace NPC
 {

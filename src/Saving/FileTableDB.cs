@@ -1,4 +1,3 @@
-using BlockTypes.Builtin;
 using Welremex;
 using SQLitePCL;
 using System;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Players;
+using static Players;
 using Shared.Networking;
 using Shared.Stats;
 

@@ -36,7 +36,7 @@ namespace Welremex
             return value != null;
         }
 
-        public static void Add<T>(List<T> list, IEnumerable<T> items)
+        public static void Add<T>(this List<T> list, IEnumerable<T> items)
         {
             list.AddRange(items);
         }

@@ -49,7 +49,7 @@ namespace Welremex
         {
             get
             {
-                return startTimer.ElapsedTicks;
+                return startTimer.Elapsed.Ticks;
             }
         }
 

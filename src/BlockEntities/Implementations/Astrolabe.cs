@@ -6,8 +6,8 @@ using System;
 using Unity.Mathematics;
 using System.Collections.Generic;
 using colonyserver.Assets.UIGeneration;
-using Inventory;
-using Players;
+using static Inventory;
+using static Players;
 using Shared;
 using TerrainGeneration2;
 

@@ -13,8 +13,6 @@ using Welremex.JSON;
 using Recipes;
 using Shared;
 using Shared.Networking;
-using BlockTypes.Builtin;
-using ItemTools;
 
 namespace BlockEntities.Implementations
 {
@@ -1075,7 +1073,7 @@ namespace BlockEntities.Implementations
             {
                 // Only reserved right-clicks in direct view and reserved left-clicks in top-down
                 // view open the menu.
-                if ((click.ClickSource == PlayerClickedData.EClickSource.Direct && (click.ClickType != PlayerClickedData.EClickType.Right || click.ConsumedType != PlayerClickedData.EConsumedType.Reserved)) || (click.ClickSource == PlayerClickedData.EClickSource.TopDown && (click.ClickType != PlayerClickedData.EClickType.Left || click.ConsumedType != PlayerClickedData.EConsumedType.Reserved)))
+                if ((click.ClickSource == PlayerClickedData.EClickSource.FirstPerson && (click.ClickType != PlayerClickedData.EClickType.Right || click.ConsumedType != PlayerClickedData.EConsumedType.Reserved)) || (click.ClickSource == PlayerClickedData.EClickSource.TopDown && (click.ClickType != PlayerClickedData.EClickType.Left || click.ConsumedType != PlayerClickedData.EConsumedType.Reserved)))
                 {
                     return;
                 }

@@ -822,7 +822,7 @@ namespace BlockEntities.Implementations
 					var offsetP = offsetsP[iP];
 					var pP = offsetP.ToWorld(blockPosition);
 
-					if (World.TryGetTypeAt(pP, out var typeP))
+					if (World.TryGetTypeAt(pP, out ushort typeP))
 					{
 						if (typeP == 0 || typeP == BlockTypes.BuiltinBlocks.Indices.water)
 						{
@@ -1015,7 +1015,7 @@ namespace BlockEntities.Implementations
 
 							// Min and max start at zero, so the returned box always includes the
 							// bomb itself.
-							if (World.TryGetTypeAt(posP, out var typeP))
+							if (World.TryGetTypeAt(posP, out ushort typeP))
 							{
                                 {
 									var offsetFromCenterP = posP - blockPosition;
@@ -1148,7 +1148,7 @@ namespace BlockEntities.Implementations
 				bool TestPosition(int depth, int width, int height)
 				{
 					var pos = blockPosition + baseStep * depth + stepSide * width + new Vector3Int(0, height, 0);
-					if (!World.TryGetTypeAt(pos, out var typeP))
+					if (!World.TryGetTypeAt(pos, out ushort typeP))
 					{
 						return false;
 					}

@@ -7,7 +7,6 @@ using NPC;
 using Welremex;
 using Welremex.Collections.Native;
 using Welremex.JSON;
-using ServerModLoader;
 
 namespace BlockEntities.Implementations
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using BlockTypes;
 using Newtonsoft.Json.Linq;
 using Welremex;
-using ServerModLoader;
 using UnityEngine;
 using Vector3Int = Welremex.Vector3Int;
 

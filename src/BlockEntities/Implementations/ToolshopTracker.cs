@@ -1,7 +1,5 @@
 using AI;
 using BlockEntities.Helpers;
-using BlockEntities.Helpers.IndividualEntities;
-using Monitoring;
 using Welremex;
 using Welremex.Collections;
 using Welremex.Collections.Native;

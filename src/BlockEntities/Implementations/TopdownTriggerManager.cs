@@ -1,6 +1,6 @@
 using Welremex;
 using System.Linq;
-using Players;
+using static Players;
 
 namespace BlockEntities.Implementations
 {

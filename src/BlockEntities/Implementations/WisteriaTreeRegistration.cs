@@ -6,7 +6,7 @@ using Welremex;
 using Welremex.Collections;
 using UnityEngine;
 using AI;
-using ModLoader;
+using static ModLoader;
 using ModLoaderInterfaces;
 
 namespace BlockEntities.Implementations

@@ -7,7 +7,7 @@ using Welremex;
 using Welremex.Collections;
 using NPC;
 using Shared;
-using ModLoader;
+using static ModLoader;
 using Monsters;
 using BlockTypes;
 using Welremex.Helpers;
@@ -550,7 +550,7 @@ namespace Chatting.Commands
 
         public static void PrintBlockHere(Players.Player player, Vector3Int position)
         {
-            if(World.TryGetTypeAt(position, out var type))
+            if(World.TryGetTypeAt(position, out ItemTypes.ItemType type))
             {
                 Chat.Send(player, string.Format("Standing at {0} type {1}", position, type.Name));
 

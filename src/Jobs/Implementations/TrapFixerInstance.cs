@@ -1,5 +1,4 @@
 using AI;
-using Simulation;
 using Welremex;
 using Welremex.JSON;
 using Recipes;

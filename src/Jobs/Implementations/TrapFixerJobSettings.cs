@@ -11,7 +11,7 @@ using System.Linq;
 using UnityEngine;
 using Unity.Mathematics;
 using AI;
-using AI.PathFinder;
+using static AI.PathFinder;
 using PathingManager = AI.PathingManager;
 
 namespace Jobs.Implementations

@@ -36,5 +36,22 @@ namespace Shared.Networking
         StopAudioClip,
         TriggerTopdownMode,
         UpdatePlayerMovement,
+        // Messages the first commit sends through classes it does not hold.
+        Chat,
+        NPCUpdates,
+        LocaleData,
+        Teleport,
+        Notifications,
+        NetworkMenu,
+        NetworkTooltip,
+        SignText,
+        WorldMarker,
+        ChunkData,
+        WorldData,
+        TimeOfDay,
+        NPCTypes,
+        FileTable,
+        FileTableContent,
+        Indicator,
     }
 }

@@ -406,7 +406,7 @@ namespace BlockEntities.Implementations.Door
                 var checkPosition = oldPosition;
                 // When the block at oldPosition is no longer this door's type, damage and removal
                 // target newPosition.
-                if(World.TryGetTypeAt(oldPosition, out var type))
+                if(World.TryGetTypeAt(oldPosition, out ItemTypes.ItemType type))
                 {
                     if(type != WorldType)
                     {
@@ -622,7 +622,7 @@ namespace BlockEntities.Implementations.Door
                     var result = ServerManager.TryChangeBlock(blockPosition, WorldType, newType, doorOpenOrigin, ESetBlockFlags.Default);
                     if (result == EServerChangeBlockResult.UnexpectedOldType)
                     {
-                        if (!World.TryGetTypeAt(blockPosition, out var type))
+                        if (!World.TryGetTypeAt(blockPosition, out ItemTypes.ItemType type))
                         {
                             return;
                         }
@@ -687,7 +687,7 @@ namespace BlockEntities.Implementations.Door
                 var result = ServerManager.TryChangeBlock(blockPosition, WorldType, newType, player, ESetBlockFlags.Default);
                 if (result == EServerChangeBlockResult.UnexpectedOldType)
                 {
-                    if (!World.TryGetTypeAt(blockPosition, out var type))
+                    if (!World.TryGetTypeAt(blockPosition, out ItemTypes.ItemType type))
                     {
                         return;
                     }

@@ -579,7 +579,7 @@ namespace BlockEntities.Implementations.Sign
                 {
                     if(player.ActiveColony != null)
                     {
-                        instance = new SignInstance(player.ActiveColony, tracker.SignTypes[hit.TypeHit], "");
+                        instance = new SignInstance(player.ActiveColony, tracker.SignTypes[ItemTypes.GetType(hit.TypeHit)], "");
                         tracker.TryRegisterSign(hit.BlockHit, instance);
                         World.TryGetChunk(hit.BlockHit.ToChunk(), out var chunk);
                         chunk.GetOrAllocateEntities().Add(hit.BlockHit, instance);

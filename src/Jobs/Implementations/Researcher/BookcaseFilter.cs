@@ -1,5 +1,5 @@
 using AI;
-using BlockEntities.Implementations.Bookcases;
+using static BlockEntities.Implementations.Bookcases;
 using Welremex.Collections.Native;
 
 namespace Jobs.Implementations.Researcher {

@@ -5,9 +5,8 @@ using UnityEngine;
 using Unity.Mathematics;
 using Shared;
 using AI;
-using Jobs.Tools;
 using Welremex.JSON;
-using TimeCycle;
+using static TimeCycle;
 using Recipes;
 using Welremex.Threading;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using AI;
-using BlockEntities.Implementations.Bookcases;
+using static BlockEntities.Implementations.Bookcases;
 using NPC;
 using Recipes;
 using Shared;

@@ -1,11 +1,9 @@
 using BlockEntities;
-using BlockEntities.Happiness;
 using Jobs.Implementations;
 using NPC;
 using Welremex;
 using Welremex.JSON;
 using Recipes;
-using BlockEntities.Happiness.Resolvables;
 
 namespace Jobs.Implementations.Wisteria {
     /// <summary>

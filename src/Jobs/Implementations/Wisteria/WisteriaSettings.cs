@@ -5,7 +5,7 @@ using BlockEntities.Implementations;
 using NPC;
 using AI;
 using Welremex;
-using AI.PathFinder;
+using static AI.PathFinder;
 using System.Linq;
 using Shared;
 using PathingManager = AI.PathingManager;
@@ -141,7 +141,7 @@ namespace Jobs.Implementations.Wisteria
             var treePosition = farmerInstance.Target.BlockPosition;
 
             // The chunk is not loaded, so the target is kept and checked again after the cooldown.
-            if (!World.TryGetTypeAt(treePosition, out var type))
+            if (!World.TryGetTypeAt(treePosition, out ItemTypes.ItemType type))
             {
                 state.SetCooldown(8, 12);
                 return;

@@ -1,5 +1,4 @@
-using Blockchange;
-using ModLoader;
+using static ModLoader;
 using NPC;
 using Welremex;
 using Welremex.Collections;

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using NPC;
+using Shared.Networking;
+using Welremex;
+using Welremex.Collections;
+using Banner = BlockEntities.Implementations.BannerTracker.Banner;
+
+/// <summary>
+/// Handle of a colony; 0 is no colony.
+/// </summary>
+public struct ColonyID : IEquatable<ColonyID>
+{
+    public int Value;
+
+    public ColonyID(int value)
+    {
+        Value = value;
+    }
+
+    public bool IsValid => Value > 0;
+    public bool Equals(ColonyID other) => Value == other.Value;
+    public override bool Equals(object obj) => obj is ColonyID other && Equals(other);
+    public override int GetHashCode() => Value;
+    public static bool operator ==(ColonyID a, ColonyID b) => a.Value == b.Value;
+    public static bool operator !=(ColonyID a, ColonyID b) => a.Value != b.Value;
+}
+
+/// <summary>
+/// A colony's threat level, counted by its group (ColonyGroup.EnsureThreatLevels).
+/// </summary>
+public struct ColonyThreatData
+{
+    public float Level;
+    public int Colonists;
+
+    public void AddThreatLevel(float threat, int colonists)
+    {
+        Level += threat;
+        Colonists += colonists;
+    }
+
+    public float GetThreatLevel(ColonyGroup group)
+    {
+        group.EnsureThreatLevels();
+        return Level;
+    }
+}
+
+/// <summary>
+/// The colony's open jobs waiting for laborers.
+/// </summary>
+public class JobFinder
+{
+    readonly Colony owner;
+    readonly List<Jobs.IJob> jobs = new List<Jobs.IJob>();
+
+    public JobFinder(Colony owner)
+    {
+        this.owner = owner;
+    }
+
+    public void RegisterJobLoaded(Jobs.IJob job) => jobs.Add(job);
+
+    public void RegisterJobAdded(Jobs.IJob job) => jobs.Add(job);
+
+    /// <summary>
+    /// Jobs past the number of followers holding one.
+    /// </summary>
+    public int LaborerShortageCount
+    {
+        get
+        {
+            int employed = 0;
+            for (int i = 0; i < owner.Followers.Count; i++)
+            {
+                if (owner.Followers[i].Job != null)
+                    employed++;
+            }
+            return System.Math.Max(0, jobs.Count - employed);
+        }
+    }
+}
+
+/// <summary>
+/// One settlement: its banners, followers, beds, jobs, statistics and monster waves.
+/// </summary>
+public class Colony
+{
+    public ColonyID ColonyID;
+    public ColonyGroup ColonyGroup;
+    public string Name;
+    public StructList<Banner> Banners = new StructList<Banner>(1);
+    public List<NPCBase> Followers = new List<NPCBase>();
+    public JobFinder JobFinder;
+    public ColonyBeds BedTracker;
+    public global::Statistics.ColonyStatsTracker Statistics = global::Statistics.ColonyStatsTracker.New();
+    public ColonyMonsterData MonsterSpawnData;
+    public ColonyThreatData ColonyThreat;
+    public ServerTimeStamp NextSiegeModeCheck;
+    bool inSiegeMode;
+    ServerTimeStamp lastMonsterHit;
+    bool monsterHitTaken;
+
+    public Colony(ColonyID id, ColonyGroup group, string name)
+    {
+        ColonyID = id;
+        ColonyGroup = group;
+        Name = name;
+        JobFinder = new JobFinder(this);
+        BedTracker = new ColonyBeds(this);
+    }
+
+    public string DebugName => $"{Name} ({ColonyID.Value})";
+    public int FollowerCount => Followers.Count;
+    public int GetBedCount() => BedTracker.GetBedCount();
+
+    public void AddNPC(NPCBase npc)
+    {
+        Followers.Add(npc);
+        ColonyGroup.ResetThreatLevelCaches();
+    }
+
+    public void RemoveNPC(NPCBase npc)
+    {
+        Followers.Remove(npc);
+        ColonyGroup.ResetThreatLevelCaches();
+    }
+
+    public Banner GetClosestBanner(Vector3Int position)
+    {
+        Banner closest = null;
+        int best = int.MaxValue;
+        for (int i = 0; i < Banners.Count; i++)
+        {
+            int distance = (Banners[i].Position - position).MaxPartAbs;
+            if (distance < best)
+            {
+                best = distance;
+                closest = Banners[i];
+            }
+        }
+        return closest;
+    }
+
+    public Banner GetRandomBanner() => Banners.Count == 0 ? null : Banners[Welremex.Random.Next(0, Banners.Count)];
+
+    public void SetSiegeMode(bool value)
+    {
+        inSiegeMode = value;
+        NextSiegeModeCheck = ServerTimeStamp.Now.Add(10000);
+    }
+
+    public void ClearSiegeIfNeeded()
+    {
+        if (inSiegeMode)
+            SetSiegeMode(false);
+    }
+
+    /// <summary>
+    /// A monster at a banner kills one follower, at most once per windowMS; true when it did (the monster is spent).
+    /// </summary>
+    public bool TakeMonsterHit(ServerTimeStamp now, long windowMS)
+    {
+        if (monsterHitTaken && lastMonsterHit.TimeSinceThis < windowMS)
+            return false;
+        monsterHitTaken = true;
+        lastMonsterHit = now;
+        if (Followers.Count > 0)
+            Followers[Welremex.Random.Next(0, Followers.Count)].OnDeath();
+        return true;
+    }
+
+    public ushort? OnNPCShopVisit(NPCBase npc)
+    {
+        throw new NotImplementedException("Colony.OnNPCShopVisit: pick an item the colony's shop offers to the visiting NPC, take it from the stockpile and return its type (null if none)");
+    }
+
+    public void GetFullBytes(ByteBuilder b)
+    {
+        b.WriteVariable(ColonyID.Value);
+        b.WriteVariable(ColonyGroup.ColonyGroupID.Value);
+        b.Write(Name ?? "");
+        b.WriteVariable(FollowerCount);
+        b.WriteVariable(Banners.Count);
+        for (int i = 0; i < Banners.Count; i++)
+            b.WriteVariable(Banners[i].Position);
+    }
+
+    public void SendFullOnBecomingActive(Players.Player player)
+    {
+        using (ByteBuilder b = ByteBuilder.Get())
+        {
+            b.Write(ClientMessageType.SetActiveColony);
+            b.WriteVariable(ColonyID.Value);
+            GetFullBytes(b);
+            b.Write(ColonyThreat.GetThreatLevel(ColonyGroup));
+            NetworkWrapper.Send(b, player);
+        }
+    }
+}
+
+/// <summary>
+/// Lookups over a colony's banners.
+/// </summary>
+public static class ColonyBannerExtensions
+{
+    /// <summary>
+    /// The largest axis distance to the closest banner; int.MaxValue without banners.
+    /// </summary>
+    public static int GetClosestDistance(this StructList<Banner> banners, Vector3Int position)
+    {
+        int best = int.MaxValue;
+        for (int i = 0; i < banners.Count; i++)
+            best = System.Math.Min(best, (banners[i].Position - position).MaxPartAbs);
+        return best;
+    }
+
+    public static bool ContainsPosition(this StructList<Banner> banners, Vector3Int position)
+    {
+        for (int i = 0; i < banners.Count; i++)
+        {
+            if (banners[i].Position == position)
+                return true;
+        }
+        return false;
+    }
+}

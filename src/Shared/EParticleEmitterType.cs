@@ -1,0 +1,8 @@
+namespace Shared
+{
+    // Kinds of particle emitter the client can show.
+    public enum EParticleEmitterType
+    {
+        Fuse,
+    }
+}

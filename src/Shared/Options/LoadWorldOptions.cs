@@ -1,0 +1,7 @@
+namespace Shared.Options
+{
+    public class LoadWorldOptions
+    {
+        public string WorldName;
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using Saving;
+using Welremex;
+using Xunit;
+
+/// <summary>
+/// Runs the server program as a user does: `Server <world> [seed]` from a folder holding gamedata/, then SIGTERM.
+/// </summary>
+public class StartTests
+{
+    static string MakeWorkFolder()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Server.sln")))
+            root = Path.GetDirectoryName(root);
+        string work = Path.Combine(Path.GetTempPath(), "servertest-" + Guid.NewGuid().ToString("N"));
+        foreach (string file in Directory.GetFiles(Path.Combine(root, "gamedata"), "*", SearchOption.AllDirectories))
+        {
+            string relative = Path.GetRelativePath(root, file);
+            if (relative.Contains("savegames"))
+                continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(work, relative)));
+            File.Copy(file, Path.Combine(work, relative));
+        }
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        File.WriteAllText(Path.Combine(work, "gamedata/settings/hostingsettings.json"), "{ \"Port\": " + port + " }");
+        return work;
+    }
+
+    static string RunUntilListening(string work, params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Server.dll"));
+        foreach (string arg in args)
+            info.ArgumentList.Add(arg);
+        using (Process server = Process.Start(info))
+        {
+            server.ErrorDataReceived += (s, e) => { };
+            server.BeginErrorReadLine();
+            var log = new System.Text.StringBuilder();
+            string line;
+            while ((line = server.StandardOutput.ReadLine()) != null)
+            {
+                log.AppendLine(line);
+                if (line.Contains("Listening for LocalHost connections"))
+                    break;
+            }
+            Assert.True(line != null, log.ToString());
+            Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+            log.Append(server.StandardOutput.ReadToEnd());
+            Assert.True(server.WaitForExit(60000), log.ToString());
+            Assert.True(server.ExitCode == 0, log.ToString());
+            return log.ToString();
+        }
+    }
+
+    static (JObject world, byte[] spawnChunk) ReadSave(string work, string world)
+    {
+        string folder = Path.Combine(work, "gamedata/savegames", world);
+        JObject settings;
+        using (var db = new WorldDB(Path.Combine(folder, "world.sqlite3")))
+        {
+            Assert.True(db.TryGetWorldKeyValue("world", out JToken token));
+            settings = (JObject)token;
+        }
+        var spawn = settings["spawnPosition"];
+        var chunk = new Vector3Int((int)spawn["x"], (int)spawn["y"], (int)spawn["z"]).ToChunk();
+        using (var chunks = new ChunksDB(Path.Combine(folder, "chunks.sqlite3")))
+        {
+            Assert.True(chunks.TryLoad(chunk, out ByteBuilder bytes, out _));
+            return (settings, bytes.ToArray());
+        }
+    }
+
+    [Fact]
+    public void NewWorldIsSavedAndLoadedOnTheNextStart()
+    {
+        string work = MakeWorkFolder();
+        try
+        {
+            string first = RunUntilListening(work, "testworld", "42");
+            Assert.Contains("Making world named [testworld]", first);
+            var (world, blocks) = ReadSave(work, "testworld");
+            Assert.Equal(42, (int)world["seed"]);
+
+            // another seed: a world that exists is loaded, not made anew
+            string second = RunUntilListening(work, "testworld", "7");
+            Assert.Contains("Trying to load the found world", second);
+            var (worldAgain, blocksAgain) = ReadSave(work, "testworld");
+            Assert.Equal(world["spawnPosition"].ToString(), worldAgain["spawnPosition"].ToString());
+            Assert.Equal(42, (int)worldAgain["seed"]);
+            Assert.Equal(blocks, blocksAgain);
+        }
+        finally
+        {
+            Directory.Delete(work, true);
+        }
+    }
+}
