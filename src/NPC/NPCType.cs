@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using Shared.Networking;
 using Welremex;
 
@@ -48,21 +49,30 @@ namespace NPC
         [ModLoader.ModManager]
         static class Loader
         {
+            static readonly List<JObject> definitions = new List<JObject>();
+
+            [ModLoader.ModCallback(ModLoader.EModCallbackType.OnAssemblyLoaded, "welremex.server.registernpctypehandler")]
+            static void RegisterJSONFileHandler(string file)
+            {
+                ModLoader.RegisterJSONFileHandler("addNPCTypes", (string path, int index, JObject node) => definitions.AddRange(JSONHelper.DeserializeToToken(path).Children<JObject>()));
+            }
+
+            // The types the mods' "addNPCTypes" files define, numbered in file order.
             [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterItemTypesDefined, "welremex.server.loadnpctypes")]
             static void LoadNPCTypes()
             {
                 NPCTypes.Clear();
                 byKeyName.Clear();
-                LaborerType = Register(new NPCTypeStandardSettings("welremex.laborer", 2.5f));
-                Register(new NPCTypeStandardSettings("welremex.networkplayer", 4f));
-                Register(new NPCTypeStandardSettings("welremex.wisteriafarmer", 2.5f));
-                Register(new NPCTypeStandardSettings("welremex.trapfixer", 2.5f));
-                Register(new NPCTypeMonsterSettings("welremex.monster25", 25f, 2f, 10f));
-                Register(new NPCTypeMonsterSettings("welremex.monster100", 100f, 2f, 20f));
-                Register(new NPCTypeMonsterSettings("welremex.monster250", 250f, 1.8f, 30f));
-                Register(new NPCTypeMonsterSettings("welremex.monster1500", 1500f, 1.6f, 50f));
-                Register(new NPCTypeMonsterSettings("welremex.monster5000", 5000f, 1.4f, 75f));
-                Register(new NPCTypeMonsterSettings("welremex.monster25000", 25000f, 1.2f, 100f));
+                foreach (JObject definition in definitions)
+                {
+                    string keyName = definition.GetAsOrDefault("keyName", (string)null);
+                    float movementSpeed = definition.GetAsOrDefault("movementSpeed", 2.5f);
+                    if (definition.GetAsOrDefault("isMonster", false))
+                        Register(new NPCTypeMonsterSettings(keyName, definition.GetAsOrDefault("initialHealth", 100f), movementSpeed, definition.GetAsOrDefault("punchDamage", 10f)));
+                    else
+                        Register(new NPCTypeStandardSettings(keyName, movementSpeed));
+                }
+                LaborerType = GetByKeyNameOrDefault("welremex.laborer");
             }
         }
 

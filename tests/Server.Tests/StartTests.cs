@@ -14,6 +14,8 @@ using Xunit;
 /// </summary>
 public class StartTests
 {
+    static int port;
+
     static string MakeWorkFolder()
     {
         string root = AppContext.BaseDirectory;
@@ -30,13 +32,15 @@ public class StartTests
         }
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         File.WriteAllText(Path.Combine(work, "gamedata/settings/hostingsettings.json"), "{ \"Port\": " + port + " }");
         return work;
     }
 
-    static string RunUntilListening(string work, params string[] args)
+    static string RunUntilListening(string work, params string[] args) => RunWhileListening(work, null, args);
+
+    static string RunWhileListening(string work, Action whileListening, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Server.dll"));
@@ -55,6 +59,7 @@ public class StartTests
                     break;
             }
             Assert.True(line != null, log.ToString());
+            whileListening?.Invoke();
             Process.Start("kill", "-TERM " + server.Id).WaitForExit();
             log.Append(server.StandardOutput.ReadToEnd());
             Assert.True(server.WaitForExit(60000), log.ToString());
@@ -99,6 +104,69 @@ public class StartTests
             Assert.Equal(world["spawnPosition"].ToString(), worldAgain["spawnPosition"].ToString());
             Assert.Equal(42, (int)worldAgain["seed"]);
             Assert.Equal(blocks, blocksAgain);
+        }
+        finally
+        {
+            Directory.Delete(work, true);
+        }
+    }
+
+    static void WriteFrame(Stream stream, ByteBuilder message)
+    {
+        byte[] length = BitConverter.GetBytes(message.Length);
+        stream.Write(length, 0, 4);
+        stream.Write(message.ToArray(), 0, message.Length);
+    }
+
+    static ByteReader ReadFrame(Stream stream)
+    {
+        byte[] length = new byte[4];
+        stream.ReadExactly(length, 0, 4);
+        byte[] data = new byte[BitConverter.ToInt32(length, 0)];
+        stream.ReadExactly(data, 0, data.Length);
+        return ByteReader.Get(data, 0, data.Length);
+    }
+
+    [Fact]
+    public void ClientGetsTheWorldAndItsChat()
+    {
+        string work = MakeWorkFolder();
+        try
+        {
+            string log = RunWhileListening(work, () =>
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.ReadTimeout = 20000;
+                    using (var b = ByteBuilder.Get())
+                    {
+                        b.Write(Shared.Networking.ServerMessageType.SetName);
+                        b.Write("Alice");
+                        WriteFrame(stream, b);
+                    }
+                    using (var b = ByteBuilder.Get())
+                    {
+                        b.Write(Shared.Networking.ServerMessageType.RequestWorld);
+                        WriteFrame(stream, b);
+                    }
+                    using (var b = ByteBuilder.Get())
+                    {
+                        b.Write(Shared.Networking.ServerMessageType.Chat);
+                        b.Write("hello");
+                        WriteFrame(stream, b);
+                    }
+                    var seen = new System.Collections.Generic.List<Shared.Networking.ClientMessageType>();
+                    while (!seen.Contains(Shared.Networking.ClientMessageType.WorldData) || !seen.Contains(Shared.Networking.ClientMessageType.Chat))
+                    {
+                        using (ByteReader r = ReadFrame(stream))
+                            seen.Add(r.ReadClientMessageType());
+                    }
+                }
+                System.Threading.Thread.Sleep(500);
+            }, "networld", "1");
+            Assert.Contains("[Alice]: hello", log);
+            Assert.Contains("Disconnected player", log);
         }
         finally
         {
