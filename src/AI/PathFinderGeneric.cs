@@ -296,6 +296,9 @@ namespace AI {
 									ref debugger
 								);
 								metaContextIndex = metaContexts.InsertReturnIndex(otherNavMesh, newMetaContext);
+								// The insert may have moved the entries, so the current mesh's ref is fetched again.
+								metaContexts.TryFindInternalEntryIndex(metaContextMesh, out int currentIndex);
+								metaContext = ref metaContexts._Entries.GetRef(currentIndex).Value;
 							}
 
 							ref var otherMetaContext = ref metaContexts._Entries.GetRef(metaContextIndex).Value;
