@@ -103,7 +103,10 @@ public class ChunkQueue
                 World.AddChunk(chunk);
         }
         foreach (var (chunk, records) in loaded)
-            chunk.TriggerLoadCallbacks(records);
+        {
+            if (World.GetChunk(chunk.Position) == chunk)
+                chunk.TriggerLoadCallbacks(records);
+        }
     }
 
     public List<Vector3Int> TakeMiscQueue()

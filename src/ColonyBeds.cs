@@ -202,8 +202,8 @@ public class ColonyBeds
 						{
 							var bpos = bedsData.Beds.GetKeyAtIndex(innerIndex);
 							Vector3Int bworldpos = bpos.ToWorld(chunkPosition);
-							// A bed is kept only if some axis difference is within boxradius.
-							if ((bworldpos - position).MinPartAbs <= boxradius)
+							// A bed is kept only if every axis difference is within boxradius.
+							if ((bworldpos - position).MaxPartAbs <= boxradius)
 							{
 								int dist = (bworldpos - position).SumAbs;
 								if (dist < bestDist)

@@ -1937,6 +1937,7 @@ namespace AI
                         {
                             if (!ignoreIDForReversing.HasValue || ignoreIDForReversing.Value != neighbourMesh.GraphID)
                             {
+                                context.IncrementGraphIDUsage(neighbourMesh.GraphID);
                                 UpdateCell(ref context, ref neighbourMesh, null);
                                 //reverse and stop iterating
                                 return;

@@ -260,6 +260,30 @@ namespace BlockEntities
                 [NoAlias] ref NativeData data,
                 [NoAlias] in RegistrationID registrationID)
             {
+                // Drops one reference from the registration's slot; an emptied slot is closed up by
+                // moving the later slots at that position down one, keeping w contiguous and ordered.
+                var (found, registration) = data.Registrations.Remove(registrationID);
+                if (!found)
+                    return;
+                int4 key = math.int4(registration.Position, 0);
+                while (data.Positions.TryFindInternalEntryIndex(key, out int index))
+                {
+                    ref PositionData positionData = ref data.Positions.GetInternalValueRef(index);
+                    if (positionData.DelegateID == registration.DelegateID)
+                    {
+                        if (--positionData.DelegateReferenceCount > 0)
+                            return;
+                        int4 next = key;
+                        for (next.w++; data.Positions.TryGetValue(next, out var moved); next.w++)
+                        {
+                            data.Positions.Insert(key, moved);
+                            key = next;
+                        }
+                        data.Positions.RemoveNoReturn(key);
+                        return;
+                    }
+                    key.w++;
+                }
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

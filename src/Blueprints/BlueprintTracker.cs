@@ -392,7 +392,7 @@ namespace Blueprints
                     PushEdge(aTop, tTop, sideTop);
                 }
 
-                if (typeLocation.y == 0 || !DoesObstructIndex(blueprint.Types.Read(typeLocationIndex - dimensions.z)) || DoesObstructAt(offsetVisible - new Vector3Int(0, 1, 0)))
+                if (typeLocation.y == 0 || !DoesObstructIndex(blueprint.Types.Read(typeLocationIndex - dimensions.z)) || DoesObstructAt(visibleLoc - new Vector3Int(0, 1, 0)))
                 {
                     Vector3Int aBottom = new Vector3Int(typeLocation.x, typeLocation.y, typeLocation.z),
                         tBottom = new Vector3Int(typeLocation.x, typeLocation.y, typeLocation.z);

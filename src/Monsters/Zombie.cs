@@ -1022,7 +1022,7 @@ namespace Monsters
                         // drives the reconsider thresholds.
                         zombie.decision.pathCostLeft -= blockMovementCost;
                         zombie.decision.pathIndex = newIndex;
-                        zombie.SendUpdate(blockMovementSpeed);
+                        if (zombie.IsValid) zombie.SendUpdate(blockMovementSpeed);
                         zombie.SetCooldown(durationToMove);
                         return;
                     }

@@ -80,6 +80,7 @@ namespace NPC
                         switch (npc.Job.OnNPCJobPathingProblem(ENPCJobPathingProblemDescription.PathNotFound))
                         {
                             case ENPCJobPathingProblemResult.QuickRetryNewLocation:
+                                this.jobGoalLocationState = TryGetJobLocation(npc, out this.jobGoalLocation, out this.jobGoalLocationStanding);
                                 npc.state.SetCooldown(0.2, 0.4);
                                 return;
                             case ENPCJobPathingProblemResult.ShowPathError:
@@ -89,7 +90,7 @@ namespace NPC
                         }
                     case GoalBase.EPathResult.WaitUnloaded:
                         npc.state.SetCooldown(3.0, 6.0);
-                        break;
+                        return;
                 }
             }
 

@@ -213,7 +213,7 @@ namespace NPC
         {
             public void OnNPCHit(NPCBase npc, OnHitData hit)
             {
-                if (hit.HitSourceType != OnHitData.EHitSourceType.PlayerClick)
+                if (hit.HitSourceType != OnHitData.EHitSourceType.PlayerClick && hit.HitSourceType != OnHitData.EHitSourceType.Melee)
                 {
                     return;
                 }
@@ -688,9 +688,7 @@ namespace NPC
                     //die if needed
                     if (ticksDiff > SHOP_CRITICAL_TICKS)
                     {
-                        // Starving only raises the notification and stops requeueing with 0; the
-                        // npc is not cleaned up here the way OnDeath does it.
-                        Colony.ColonyGroup.NotificationManager.TriggerNPCDiedNotification(Colony.ColonyID, NPCDeath.EReason.Starving, this.NPCType);
+                        this.OnDeath(NPCDeath.EReason.Starving);
                         nextUpdateRealTime = -1;
                         this.queuedNextUpdateSimTIme = nextUpdateSimTime = 0;
                         return;
@@ -787,15 +785,18 @@ namespace NPC
                 {
                     case OnHitData.EHitSourceType.PlayerProjectile:
                     case OnHitData.EHitSourceType.PlayerClick:
+                    case OnHitData.EHitSourceType.Melee:
                         reason = NPCDeath.EReason.Player;
                         break;
                     case OnHitData.EHitSourceType.NPC:
                         reason = NPCDeath.EReason.NPC;
                         break;
                     case OnHitData.EHitSourceType.Monster:
+                    case OnHitData.EHitSourceType.MonsterHit:
                         reason = NPCDeath.EReason.Monster;
                         break;
                     case OnHitData.EHitSourceType.Trap:
+                    case OnHitData.EHitSourceType.Traps:
                         reason = NPCDeath.EReason.Trap;
                         break;
                     case OnHitData.EHitSourceType.Misc:

@@ -65,7 +65,7 @@ namespace NPC
 
 					if (existingItem.Amount < 1)
 					{
-						inventory.RemoveAt(a);
+						inventory.RemoveAt(a--);
 					}
 					else
 					{

@@ -95,7 +95,7 @@ namespace NPC
 			// With no first names, the surname alone is the name.
 			if (FirstNames.Count == 0)
 			{
-				context.Result = Surnames[Random.Next(Surnames.Count)];
+				context.Result = Surnames.Count == 0 ? "" : Surnames[Random.Next(Surnames.Count)];
 				return;
 			}
 

@@ -108,6 +108,7 @@ namespace BlockEntities.Implementations
             ServerTimeStamp nextUsable = new ServerTimeStamp(reader.ReadVariableLong());
             //100% of cooldown max, so restart cooldown time if longer
             nextUsable.Milliseconds = Welremex.Math.Min(nextUsable.Milliseconds, (long)(1000f * result.CooldownSeconds));
+            nextUsable = ServerTimeStamp.Now.Add(nextUsable.Milliseconds);
             AlarmbellInstance instance = new AlarmbellInstance(result, nextUsable);
             chunk.GetOrAllocateEntities().Add(blockPosition, instance);
         }
@@ -119,7 +120,7 @@ namespace BlockEntities.Implementations
             public float CooldownSeconds;
         }
 
-        public class AlarmbellInstance : IBlockEntityUpdatable
+        public class AlarmbellInstance : IBlockEntityUpdatable, IBlockEntitySerializable
         {
             public AlarmbellType Type;
             /// <summary>

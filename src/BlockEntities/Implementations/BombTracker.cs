@@ -948,7 +948,7 @@ namespace BlockEntities.Implementations
 				}
 
 				// For width 3, halfWidth is 1, so the range runs from 1 below the centre to 1
-				// above it, inclusive. Even sizes come out one block larger on the upper side.
+				// above it, inclusive. Even sizes reach one block further on the lower side.
 				var halfWidthP = widthP / 2;
 				var halfHeightP = heightP / 2;
 
@@ -960,23 +960,23 @@ namespace BlockEntities.Implementations
 					case VoxelSide.xPlus:
 					case VoxelSide.xMin:
 						recwStartP = blockPosition.z - halfWidthP;
-						recwEndP = recwStartP + (widthP - halfWidthP);
+						recwEndP = recwStartP + widthP - 1;
 						scanhStartP = blockPosition.y - halfHeightP;
-						scanhEndP = scanhStartP + (heightP - halfHeightP);
+						scanhEndP = scanhStartP + heightP - 1;
 						break;
 					case VoxelSide.yPlus:
 					case VoxelSide.yMin:
 						recwStartP = blockPosition.x - halfWidthP;
-						recwEndP = recwStartP + (widthP - halfWidthP);
+						recwEndP = recwStartP + widthP - 1;
 						scanhStartP = blockPosition.z - halfHeightP;
-						scanhEndP = scanhStartP + (heightP - halfHeightP);
+						scanhEndP = scanhStartP + heightP - 1;
 						break;
 					case VoxelSide.zPlus:
 					case VoxelSide.zMin:
 						recwStartP = blockPosition.x - halfWidthP;
-						recwEndP = recwStartP + (widthP - halfWidthP);
+						recwEndP = recwStartP + widthP - 1;
 						scanhStartP = blockPosition.y - halfHeightP;
-						scanhEndP = scanhStartP + (heightP - halfHeightP);
+						scanhEndP = scanhStartP + heightP - 1;
 						break;
 					default:
 						Log.WriteWarning($"Unexpected direction in shaped charge explosion type {ItemTypes.GetType(this.ItemIndex).Name}, dir {directionP}");

@@ -92,7 +92,7 @@ namespace BlockEntities.Implementations
             }
             catch (System.Exception e)
             {
-                Log.WriteException("Exception parsing npcblockerair behaviour on type " + (type?.Name ?? "<NULL TYPE?>"), e);
+                Log.WriteException("Exception parsing dependentBlocks behaviour on type " + (type?.Name ?? "<NULL TYPE?>"), e);
                 return false;
             }
         }

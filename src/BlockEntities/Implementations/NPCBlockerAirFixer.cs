@@ -24,16 +24,16 @@ namespace BlockEntities.Implementations
 			for (int y = -1; y <= 1; y++)
 			for (int z = -1; z <= 1; z++){
 				ItemType nearby;
-				if (!World.TryGetTypeAt(player.PositionVoxelCamera.Add(x, y, z), out nearby))
+				if (!World.TryGetTypeAt(player.PositionVoxelStanding.Add(x, y, z), out nearby))
 					return; //unloaded chunk, give up
 				if (nearby.HasBehaviour("npcblockerair")) return;
 				if (nearby.HasBehaviour("dependentBlocks")) return;
 			}
 
 			Log.WriteWarning(string.Format("Found likely orphaned dependentBlock type {0} at {1} as player {2} walked into it; removing it",
-				maybeTheOrphan.Name, player.PositionVoxelCamera, player.Name));
+				maybeTheOrphan.Name, player.PositionVoxelStanding, player.Name));
 
-			ServerManager.TryChangeBlock(player.PositionVoxelCamera, maybeTheOrphan, BlockTypes.BuiltinBlocks.Types.air, new BlockChangeRequestOrigin(BlockChangeRequestOrigin.EType.Misc));
+			ServerManager.TryChangeBlock(player.PositionVoxelStanding, maybeTheOrphan, BlockTypes.BuiltinBlocks.Types.air, new BlockChangeRequestOrigin(BlockChangeRequestOrigin.EType.Misc));
 		}
 	}
 }

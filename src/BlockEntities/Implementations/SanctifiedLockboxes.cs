@@ -280,7 +280,7 @@ namespace BlockEntities.Implementations
             }
         }
 
-        public class SanctifiedLockboxInstance : IBlockEntityKeepLoaded
+        public class SanctifiedLockboxInstance : IBlockEntityKeepLoaded, IBlockEntitySerializable
         {
             public Colony OwnerColony;
 

@@ -72,7 +72,7 @@ namespace BlockEntities.Implementations
             }
         }
 
-        public class StatisticsBoard : IBlockEntityKeepLoaded
+        public class StatisticsBoard : IBlockEntityKeepLoaded, IBlockEntitySerializable
         {
             public Colony Colony { get; }
 

@@ -16,7 +16,7 @@ namespace BlockEntities.Implementations
     [BlockEntityAutoLoader]
     public class ToolshopTracker : ILoadedWithDataByPositionType, IChangedWithType, IMultiBlockEntityMapping
     {
-        public class ToolShop : IBlockEntityKeepLoaded
+        public class ToolShop : IBlockEntityKeepLoaded, IBlockEntitySerializable
         {
             public Colony Colony { get; }
 

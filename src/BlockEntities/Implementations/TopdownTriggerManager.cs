@@ -11,7 +11,7 @@ namespace BlockEntities.Implementations
     [BlockEntityAutoLoader]
     public class TopdownTriggerManager : ILoadedWithDataByPositionType, IChangedWithType, IMultiBlockEntityMapping
     {
-        public class TriggerBlock : IBlockEntityKeepLoaded
+        public class TriggerBlock : IBlockEntityKeepLoaded, IBlockEntitySerializable
         {
             public Colony Colony { get; }
 

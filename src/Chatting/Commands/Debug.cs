@@ -124,7 +124,7 @@ namespace Chatting.Commands
                 case "researchall":
                 {
                     if(!CheckPermission("debug.researchall", true)) { return true; }
-                    player?.ActiveColonyGroup.ScienceData.CompleteAllResearch();
+                    player?.ActiveColonyGroup?.ScienceData.CompleteAllResearch();
                     break;
                 }
                 case "clearcube":

@@ -829,14 +829,14 @@ namespace BlockEntities.Implementations.Door
                     if(player.ActiveColony != null)
                     {
                         doorInstance = new DoorInstance(player.ActiveColony, doorType, ItemTypes.GetType(hit.TypeHit), false);
-                        tracker.Doors[hit.BlockHit] = doorInstance;
+                        tracker.RegisterDoor(hit.BlockHit, doorInstance);
                         World.TryGetChunk(hit.BlockHit.ToChunk(), out var chunk);
                         chunk.GetOrAllocateEntities().Add(hit.BlockHit, doorInstance);
                     }
                     else
                     {
                         doorInstance = new DoorInstance(null, doorType, ItemTypes.GetType(hit.TypeHit), false);
-                        tracker.Doors[hit.BlockHit] = doorInstance;
+                        tracker.RegisterDoor(hit.BlockHit, doorInstance);
                         World.TryGetChunk(hit.BlockHit.ToChunk(), out var chunk);
                         chunk.GetOrAllocateEntities().Add(hit.BlockHit, doorInstance);
                     }

@@ -29,8 +29,7 @@ namespace Jobs.Implementations.Wisteria
 
         public WisteriaSettings()
         {
-            // On failure only a warning is logged, and the next lines still read the registration
-            // from treeRealLandmark.
+            // On failure only a warning is logged; the landmark stays default, so no tree is found.
             if (!ServerManager.PathingManager.LandmarkManager.TryGetLandmarkType<WisteriaTreeRegistration.WisteriaTreeLandmarkSettings>(
                 "wisteriatree",
                 out var treeRealLandmark))
@@ -38,8 +37,8 @@ namespace Jobs.Implementations.Wisteria
                 Log.WriteWarning("WisteriaFarmer couldn't find wisteriatree landmarktype");
             }
 
-            WisteriaLandmark = treeRealLandmark.Registration.TreeLandmarkType;
-            TreeSettings = treeRealLandmark.Registration.TreeSettings;
+            WisteriaLandmark = treeRealLandmark?.Registration.TreeLandmarkType ?? default;
+            TreeSettings = treeRealLandmark?.Registration.TreeSettings;
 
             WisteriaPathingSettings = PathingSettings.DefaultNPC.WithMaxMovementCost(RoughMaxMovementCost);
 

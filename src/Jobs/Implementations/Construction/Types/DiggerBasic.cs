@@ -45,10 +45,11 @@ namespace Jobs.Implementations.Construction.Types
             Vector3Int initialPosition = iterationType.CurrentPosition;
             while (areaJob.IsValid)
             {
+                Vector3Int before = iterationType.CurrentPosition;
                 // try to dig the next block
                 DoJob(iterationType, areaJob, null, ref state);
-                // we are done if the iterator wrapped around and started from the first block again.
-                if (iterationType.CurrentPosition == initialPosition) break;
+                // we are done if the iterator wrapped around, or stopped at an unloaded block.
+                if (iterationType.CurrentPosition == initialPosition || iterationType.CurrentPosition == before) break;
             }
         }
 
@@ -202,10 +203,11 @@ namespace Jobs.Implementations.Construction.Types
             Vector3Int initialPosition = iterationType.CurrentPosition;
             while (areaJob.IsValid)
             {
+                Vector3Int before = iterationType.CurrentPosition;
                 // try to dig the next block
                 DoJob(iterationType, areaJob, null, ref state);
-                // we are done if the iterator wrapped around and started from the first block again.
-                if (iterationType.CurrentPosition == initialPosition) break;
+                // we are done if the iterator wrapped around, or stopped at an unloaded block.
+                if (iterationType.CurrentPosition == initialPosition || iterationType.CurrentPosition == before) break;
             }
         }
 
