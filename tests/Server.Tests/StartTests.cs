@@ -87,7 +87,7 @@ public class StartTests
     }
 
     [Fact]
-    public void NewWorldIsSavedAndLoadedOnTheNextStart()
+    public void NewWorldIsSavedAndLoadedOnTheNextStartAndItsSeedMakesItAgain()
     {
         string work = MakeWorkFolder();
         try
@@ -104,6 +104,12 @@ public class StartTests
             Assert.Equal(world["spawnPosition"].ToString(), worldAgain["spawnPosition"].ToString());
             Assert.Equal(42, (int)worldAgain["seed"]);
             Assert.Equal(blocks, blocksAgain);
+
+            // the same seed makes the same world under another name
+            RunUntilListening(work, "twinworld", "42");
+            var (twin, twinBlocks) = ReadSave(work, "twinworld");
+            Assert.Equal(world["spawnPosition"].ToString(), twin["spawnPosition"].ToString());
+            Assert.Equal(blocks, twinBlocks);
         }
         finally
         {
