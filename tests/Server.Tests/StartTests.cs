@@ -12,11 +12,12 @@ using Xunit;
 /// <summary>
 /// Runs the server program as a user does: `Server <world> [seed]` from a folder holding gamedata/, then SIGTERM.
 /// </summary>
+[Collection("server runs")]
 public class StartTests
 {
-    static int port;
+    internal static string MakeWorkFolder() => MakeWorkFolder(out _);
 
-    static string MakeWorkFolder()
+    internal static string MakeWorkFolder(out int port)
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Server.sln")))
@@ -40,7 +41,12 @@ public class StartTests
 
     static string RunUntilListening(string work, params string[] args) => RunWhileListening(work, null, args);
 
-    static string RunWhileListening(string work, Action whileListening, params string[] args)
+    static string RunWhileListening(string work, Action whileListening, params string[] args) => Run(work, whileListening, true, args);
+
+    /// <summary>
+    /// Starts the server; once it listens runs whileListening, then sends SIGTERM when stop, else waits for it to quit by itself.
+    /// </summary>
+    internal static string Run(string work, Action whileListening, bool stop, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Server.dll"));
@@ -48,7 +54,8 @@ public class StartTests
             info.ArgumentList.Add(arg);
         using (Process server = Process.Start(info))
         {
-            server.ErrorDataReceived += (s, e) => { };
+            var errors = new System.Text.StringBuilder();
+            server.ErrorDataReceived += (s, e) => { lock (errors) errors.AppendLine(e.Data); };
             server.BeginErrorReadLine();
             var log = new System.Text.StringBuilder();
             string line;
@@ -58,12 +65,19 @@ public class StartTests
                 if (line.Contains("Listening for LocalHost connections"))
                     break;
             }
-            Assert.True(line != null, log.ToString());
-            whileListening?.Invoke();
-            Process.Start("kill", "-TERM " + server.Id).WaitForExit();
-            log.Append(server.StandardOutput.ReadToEnd());
-            Assert.True(server.WaitForExit(60000), log.ToString());
-            Assert.True(server.ExitCode == 0, log.ToString());
+            if (line != null)
+            {
+                whileListening?.Invoke();
+                if (stop)
+                    Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+                log.Append(server.StandardOutput.ReadToEnd());
+            }
+            bool exited = server.WaitForExit(60000);
+            if (!exited)
+                server.Kill();
+            server.WaitForExit();
+            lock (errors) log.Append(errors);
+            Assert.True(line != null && exited && server.ExitCode == 0, log.ToString());
             return log.ToString();
         }
     }
@@ -136,7 +150,7 @@ public class StartTests
     [Fact]
     public void ClientGetsTheWorldAndItsChat()
     {
-        string work = MakeWorkFolder();
+        string work = MakeWorkFolder(out int port);
         try
         {
             string log = RunWhileListening(work, () =>
