@@ -67,9 +67,15 @@ public class StartTests
             }
             if (line != null)
             {
-                whileListening?.Invoke();
-                if (stop)
-                    Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+                try
+                {
+                    whileListening?.Invoke();
+                }
+                finally
+                {
+                    if (stop)
+                        Process.Start("kill", "-TERM " + server.Id).WaitForExit();
+                }
                 log.Append(server.StandardOutput.ReadToEnd());
             }
             bool exited = server.WaitForExit(60000);
