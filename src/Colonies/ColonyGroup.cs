@@ -172,6 +172,19 @@ public class ColonyGroup
         ModLoader.Callbacks.OnRecalculateThreatLevel.Invoke(this);
     }
 
+    /// <summary>
+    /// Sends one packet to the owners who are connected and have this group active.
+    /// </summary>
+    public void SendToActiveOwners(ByteBuilder packet)
+    {
+        for (int i = 0; i < Owners.Count; i++)
+        {
+            Players.Player player = Owners[i];
+            if (player.IsConnectionReady && player.ActiveColonyGroup == this)
+                NetworkWrapper.Send(packet, player);
+        }
+    }
+
     public void SendThreatLevelsToActiveOwners()
     {
         for (int i = 0; i < Owners.Count; i++)

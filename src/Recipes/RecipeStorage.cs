@@ -80,18 +80,12 @@ namespace Recipes
         /// </summary>
         public void SendUpdate()
         {
-            for (int i = 0; i < Group.Owners.Count; i++)
+            using (ByteBuilder b = ByteBuilder.Get())
             {
-                Players.Player player = Group.Owners[i];
-                if (!player.IsConnectionReady || player.ActiveColonyGroup != Group)
-                    continue;
-                using (ByteBuilder b = ByteBuilder.Get())
-                {
-                    b.Write(ClientMessageType.RemoteVariableTransmission);
-                    b.WriteVariable(RecipeStorage.VariableRecipeColony);
-                    b.WriteVariable(Group.ColonyGroupID.Value);
-                    NetworkWrapper.Send(b, player);
-                }
+                b.Write(ClientMessageType.RemoteVariableTransmission);
+                b.WriteVariable(RecipeStorage.VariableRecipeColony);
+                b.WriteVariable(Group.ColonyGroupID.Value);
+                Group.SendToActiveOwners(b);
             }
         }
 

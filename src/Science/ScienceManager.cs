@@ -129,21 +129,15 @@ namespace Science
 
         public void SendUpdate()
         {
-            for (int i = 0; i < Group.Owners.Count; i++)
+            using (ByteBuilder b = ByteBuilder.Get())
             {
-                Players.Player player = Group.Owners[i];
-                if (!player.IsConnectionReady || player.ActiveColonyGroup != Group)
-                    continue;
-                using (ByteBuilder b = ByteBuilder.Get())
-                {
-                    b.Write(ClientMessageType.RemoteVariableTransmission);
-                    b.WriteVariable(ScienceManager.VariableScienceState);
-                    b.WriteVariable(Selected);
-                    b.WriteVariable(Completed.Count);
-                    foreach (int index in Completed)
-                        b.WriteVariable(index);
-                    NetworkWrapper.Send(b, player);
-                }
+                b.Write(ClientMessageType.RemoteVariableTransmission);
+                b.WriteVariable(ScienceManager.VariableScienceState);
+                b.WriteVariable(Selected);
+                b.WriteVariable(Completed.Count);
+                foreach (int index in Completed)
+                    b.WriteVariable(index);
+                Group.SendToActiveOwners(b);
             }
         }
 
