@@ -48,7 +48,7 @@ public struct ColonyThreatData
 }
 
 /// <summary>
-/// The colony's open jobs waiting for laborers.
+/// The colony's registered jobs; a job without an NPC goes to the next laborer that asks.
 /// </summary>
 public class JobFinder
 {
@@ -60,24 +60,75 @@ public class JobFinder
         this.owner = owner;
     }
 
-    public void RegisterJobLoaded(Jobs.IJob job) => jobs.Add(job);
+    // A loaded area job names the NPC it had when saved; that NPC takes it back while it is still a laborer.
+    public void RegisterJobLoaded(Jobs.IJob job)
+    {
+        jobs.Add(job);
+        if (job is Jobs.IAreaJob area && area.NPC != null)
+        {
+            NPCBase npc = area.NPC;
+            job.SetNPC(null);
+            if (npc.IsValid && npc.Colony == owner && (npc.Job == null || npc.Job is Jobs.LaborerJob))
+                npc.TakeJob(job);
+        }
+    }
 
     public void RegisterJobAdded(Jobs.IJob job) => jobs.Add(job);
 
+    public void RemoveJob(Jobs.IJob job) => jobs.Remove(job);
+
     /// <summary>
-    /// Jobs past the number of followers holding one.
+    /// Gives the laborer the first valid job that no NPC holds; jobs no longer valid are dropped.
+    /// </summary>
+    public bool TryAssignJob(NPCBase laborer)
+    {
+        for (int i = 0; i < jobs.Count; i++)
+        {
+            Jobs.IJob job = jobs[i];
+            if (!job.IsValid)
+            {
+                jobs.RemoveAt(i--);
+                continue;
+            }
+            if (!IsHeld(job))
+            {
+                laborer.TakeJob(job);
+                return true;
+            }
+        }
+        return false;
+    }
+
+    bool IsHeld(Jobs.IJob job)
+    {
+        for (int i = 0; i < owner.Followers.Count; i++)
+        {
+            if (owner.Followers[i].Job == job)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Jobs without an NPC past the laborers free to take them; negative when laborers are idle.
     /// </summary>
     public int LaborerShortageCount
     {
         get
         {
-            int employed = 0;
+            int open = 0;
+            for (int i = 0; i < jobs.Count; i++)
+            {
+                if (jobs[i].IsValid && !IsHeld(jobs[i]))
+                    open++;
+            }
+            int laborers = 0;
             for (int i = 0; i < owner.Followers.Count; i++)
             {
-                if (owner.Followers[i].Job != null)
-                    employed++;
+                if (owner.Followers[i].Job == null || owner.Followers[i].Job is Jobs.LaborerJob)
+                    laborers++;
             }
-            return System.Math.Max(0, jobs.Count - employed);
+            return open - laborers;
         }
     }
 }

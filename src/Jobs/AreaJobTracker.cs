@@ -658,6 +658,8 @@ namespace Jobs
             else
                 Log.WriteError($"Failed to remove job by index: { job.AreaJobIndex} index, type { job.Definition.Identifier}");
 
+            if (job is IJob ijob && ijob.Owner != null)
+                ijob.Owner.JobFinder.RemoveJob(ijob);
             job.OnRemove();
             SendData(job.Owner);
             if (job is IAreaJob3 job3)

@@ -24,8 +24,11 @@ namespace Jobs
             this.npc = npc;
         }
 
+        // A laborer takes the first job its colony has without an NPC, else idles around the banner.
         public void OnNPCUpdate(NPCBase npc)
         {
+            if (Owner.JobFinder.TryAssignJob(npc))
+                return;
             npc.SetGoal<GoalIdleAroundBanner>();
         }
 
