@@ -1,4 +1,3 @@
-using System;
 using BlockEntities;
 using NPC;
 using Welremex;
@@ -6,7 +5,7 @@ using Welremex;
 namespace Jobs
 {
     // A job tied to a block (desk, trap-fixer bench ...): its block, owner, NPC and settings.
-    public class BlockJobInstance : IJob, IBlockEntitySerializable, IBlockJobSpawnable
+    public class BlockJobInstance : IJob, IBlockEntitySerializable, IBlockEntityOnRemove, IBlockEntityUnloaded, IBlockJobSpawnable
     {
         public IBlockJobSettings Settings { get; private set; }
         public NPCBase NPC { get; private set; }
@@ -47,9 +46,34 @@ namespace Jobs
             NPC = npc;
         }
 
+        // Bed in the sleep hours when Settings.ToSleep; the stockpile when ShouldTakeItems, handing in on arrival; else GoalJob.
         public void OnNPCUpdate(NPCBase npc)
         {
-            throw new NotImplementedException("block job step: send the NPC to bed when Settings.ToSleep and it is night, to the stockpile (Settings.OnNPCAtStockpile) when ShouldTakeItems, else to GoalJob at GetJobLocation");
+            INPCGoal goalOld = npc.ActiveGoal;
+            bool atStockpile = goalOld is GoalStockpile stockpile && stockpile.succeeded;
+            if (atStockpile)
+                Settings.OnNPCAtStockpile(this, ref npc.state);
+            float hour = TimeCycle.TimeOfDayHours;
+            if (Settings.ToSleep && (hour >= TimeCycle.Settings.SleepTimeStart || hour < TimeCycle.Settings.SleepTimeEnd))
+                npc.SetGoal<GoalBed>();
+            else if (ShouldTakeItems && !atStockpile)
+                npc.SetGoal<GoalStockpile>();
+            else
+                npc.SetGoal<GoalJob>();
+            if (npc.ActiveGoal != goalOld)
+                Settings.OnGoalChanged(this, goalOld, npc.ActiveGoal);
+        }
+
+        // The block is gone or its chunk unloaded: the job ends, and its NPC goes back to laborer work.
+        public void OnRemove(Vector3Int blockPosition)
+        {
+            IsValid = false;
+            Owner?.JobFinder.RemoveJob(this);
+        }
+
+        public void OnUnloaded(Vector3Int blockPosition)
+        {
+            OnRemove(blockPosition);
         }
 
         public void OnNPCAtJob(ref NPCBase.NPCState state)

@@ -28,7 +28,11 @@ namespace Jobs
         public void OnNPCUpdate(NPCBase npc)
         {
             if (Owner.JobFinder.TryAssignJob(npc))
+            {
+                // the new job picks the goal this update runs
+                npc.Job.OnNPCUpdate(npc);
                 return;
+            }
             npc.SetGoal<GoalIdleAroundBanner>();
         }
 
