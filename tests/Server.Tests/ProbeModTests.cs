@@ -47,10 +47,10 @@ public static class ProbeMod
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.update")]
     static void Update()
     {
-        if (queued || ++frames < 30)
+        // the assembly is other tests' mod too: only the probe's own run has its script
+        if (queued || ++frames < 30 || !ServerManager.LuaManager.TryGetID("probe.sum", out var script))
             return;
         queued = true;
-        ServerManager.LuaManager.TryGetID("probe.sum", out var script);
         using (var result = ServerManager.LuaManager.ExecuteArrayResult(script))
             Log.Write($"PROBE lua {result.Results.Span[0]}");
         Vector3Int spawn = ServerManager.GetSpawnPoint().Position;
