@@ -20,11 +20,14 @@ namespace Welremex
             return false;
         }
 
+        // A null array counts as empty (an item type without behaviours holds null).
         public static T[] Append<T>(this T[] array, T item)
         {
-            T[] result = new T[array.Length + 1];
-            Array.Copy(array, result, array.Length);
-            result[array.Length] = item;
+            int length = array == null ? 0 : array.Length;
+            T[] result = new T[length + 1];
+            if (length > 0)
+                Array.Copy(array, result, length);
+            result[length] = item;
             return result;
         }
 

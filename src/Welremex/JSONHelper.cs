@@ -6,9 +6,10 @@ using Welremex.Helpers;
 namespace Welremex
 {
     // JSON files and JSON inside byte messages (as a ByteBuilder string). Missing members get their [DefaultValue].
+    // A property that leads back to a value being written (PathingImpactValue.WithoutReservedBit) is left out.
     public static class JSONHelper
     {
-        private static readonly JsonSerializerSettings settings = new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Populate };
+        private static readonly JsonSerializerSettings settings = new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Populate, ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
         private static readonly JsonSerializer serializer = JsonSerializer.Create(settings);
 
         public static JToken DeserializeToToken(string path) => JToken.Parse(File.ReadAllText(path));

@@ -8,9 +8,10 @@ namespace Welremex.Helpers
     public static class IOHelper
     {
         // Resolves path against basePath ("" = working directory), folding "." and ".." into a "/" path.
+        // A path already rooted at gamedata/ is taken from the working directory as it is.
         public static string SimplifyRelativeDirectory(string path, string basePath)
         {
-            string full = Path.Combine(basePath, path).Replace('\\', '/');
+            string full = (path.Replace('\\', '/').StartsWith("gamedata/") ? path : Path.Combine(basePath, path)).Replace('\\', '/');
             var parts = new List<string>();
             foreach (string part in full.Split('/', System.StringSplitOptions.RemoveEmptyEntries))
             {
