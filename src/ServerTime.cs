@@ -96,6 +96,9 @@ public static class ServerTime
 		// broadcasts when the state actually changes.
 		IsPaused = ServerManager.ChunkQueue == null || !ServerManager.ChunkQueue.CompletedInitialLoad || Players.GetPauseState();
 		float simSpeed = GoalSimSpeed;
+		// Above speed 1 the frame rate is raised by the speed instead (GoalSimSpeedOverride), so a
+		// frame then takes and advances one normal tick's share.
+		float frameRateScale = Math.Max(simSpeed, 1f);
 		long deltaMilliseconds;
 		if (IsPaused || simSpeed <= 0f)
 		{
@@ -110,7 +113,7 @@ public static class ServerTime
 			double lastFrameMilliseconds = (RealTicksEndFrame - RealTicksStartFrame) * 0.0001;
 			// Real time one tick may take at this speed; at a tick rate of 20 and speed 1 that is
 			// 50 ms.
-			double goalFrameMilliseconds = simSpeed * (1000d / ServerManager.ServerSettings.Time.ServerTickRate);
+			double goalFrameMilliseconds = Math.Min(simSpeed, 1f / frameRateScale) * (1000d / ServerManager.ServerSettings.Time.ServerTickRate);
 			// Over budget lowers the reached speed 0.5% per frame, under 80% of budget raises it
 			// 0.5% per frame up to the goal, and in between it holds steady so the speed does not
 			// oscillate.
@@ -135,7 +138,7 @@ public static class ServerTime
 			// The fraction lost to rounding is carried into the next frame; at speed 1 and 30
 			// ticks per second, 33.33 ms becomes 33 with 0.33 left over, so every third frame
 			// sends 34.
-			double simMilliseconds = simSpeed * (1000d / ServerManager.ServerSettings.Time.ServerTickRate);
+			double simMilliseconds = simSpeed / frameRateScale * (1000d / ServerManager.ServerSettings.Time.ServerTickRate);
 			simMilliseconds += LastSimLeftover;
 			deltaMilliseconds = (long)(simMilliseconds + 0.5);
 			// A delta is never below 1 ms while unpaused, so sim time always moves forward; the

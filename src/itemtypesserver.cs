@@ -401,11 +401,12 @@ public static class ItemTypesServer
 
     static AsyncPatchLoader<TextureMappingPatch> TextureMappingPatches = new AsyncPatchLoader<TextureMappingPatch>();
     /// <summary>
-    /// Item patches are applied grouped by item name, then by patch type in enum order (add, Lua,
-    /// override), then by file index. This ordering puts an AddNewTypes entry ahead of the
-    /// overrides for the same name. All Lua patches share the name ".lua", so they form one group.
+    /// Item patches are applied by patch type in enum order (add, Lua, override), then by item
+    /// name, then by file index. Every AddNewTypes entry is thus in place before a Lua result
+    /// replaces a type of the same name, and overrides come last. All Lua patches share the name
+    /// ".lua", so they run in file order.
     /// </summary>
-    static AsyncPatchLoader<ItemTypePatch> ItemTypePatches = new AsyncPatchLoader<ItemTypePatch>((patches) => patches.OrderBy(patch => patch.ItemName).ThenBy(patch => patch.Type).ThenBy(patch => patch.Index));
+    static AsyncPatchLoader<ItemTypePatch> ItemTypePatches = new AsyncPatchLoader<ItemTypePatch>((patches) => patches.OrderBy(patch => patch.Type).ThenBy(patch => patch.ItemName).ThenBy(patch => patch.Index));
     
     public struct ItemTypePatch : IPatch
     {

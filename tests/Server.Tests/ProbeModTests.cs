@@ -7,12 +7,16 @@ using Xunit;
 /// <summary>
 /// Loaded into the server as a mod (gamedata/mods/probe names this assembly): once the startup chunks are baked it runs
 /// a path query and a Lua script through the server's own managers, logs what came back and quits the server.
+/// It also logs the type its typesLua script gave over a JSON type, and the sim time against real time at speed 2.
 /// </summary>
 [ModLoader.ModManager]
 public static class ProbeMod
 {
     static int frames;
     static bool queued;
+    static volatile bool pathDone;
+    static long simStart;
+    static System.Diagnostics.Stopwatch real;
 
     class PathAction : PathingManager.IPathingThreadAction
     {
@@ -29,7 +33,7 @@ public static class ProbeMod
                     && (i == 0 || (path.pathPrecise[i] - path.pathPrecise[i - 1]).MaxPartAbs <= 1);
             }
             Log.Write($"PROBE path {result} valid {valid} steps {(path == null ? 0 : path.pathPrecise.Count)}");
-            ThreadManager.InvokeOnMainThread(Application.QueueKill);
+            pathDone = true;
         }
     }
 
@@ -47,9 +51,25 @@ public static class ProbeMod
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.update")]
     static void Update()
     {
-        if (queued || ++frames < 30)
+        frames++;
+        if (frames == 200)
+        {
+            real = System.Diagnostics.Stopwatch.StartNew();
+            simStart = ServerTime.MillisecondsSinceStart;
+        }
+        if (frames == 260)
+            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.0}");
+        if (frames >= 260 && pathDone)
+            Application.QueueKill();
+        if (queued || frames < 30)
             return;
         queued = true;
+        ItemTypes.TryGetType("stone", out var stone);
+        Log.Write($"PROBE stone {stone?.DestructionTime} water {BlockTypes.BuiltinBlocks.Types.water != null}");
+        // the clock runs with no player connected, at speed 2 (reached after some 140 frames)
+        ServerManager.ServerSettings.Time.UseServerPausing = false;
+        Players.SetPauseStateDirty();
+        ServerTime.GoalSimSpeedOverride = 2f;
         ServerManager.LuaManager.TryGetID("probe.sum", out var script);
         using (var result = ServerManager.LuaManager.ExecuteArrayResult(script))
             Log.Write($"PROBE lua {result.Results.Span[0]}");
@@ -72,12 +92,18 @@ public class ProbeModTests
             string folder = System.IO.Path.Combine(work, "gamedata/mods/probe");
             Directory.CreateDirectory(folder);
             File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t))\n");
+            // a Lua type over basegame's JSON "stone"
+            File.WriteAllText(System.IO.Path.Combine(folder, "types.lua"), "return { { name = \"stone\", sideall = \"SELF\", destructionTime = 123 } }\n");
             File.WriteAllText(System.IO.Path.Combine(folder, "modInfo.json"), "[{ \"name\": \"probe\", \"version\": \"1\", \"dllpath\": "
-                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }] }]");
+                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }, { \"id\": \"probe.types\", \"relativePath\": \"types.lua\" }]"
+                + ", \"jsonFiles\": [{ \"fileType\": \"typesLua\", \"relativePath\": \"types.lua\", \"script\": \"probe.types\" }] }]");
             string log = StartTests.Run(work, null, false, "probeworld", "42");
             Assert.Contains("PROBE lua sum=55", log);
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
+            Assert.Contains("PROBE stone 123 water True", log);
+            double speed = double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(speed, 1.5, 2.5);
         }
         finally
         {
