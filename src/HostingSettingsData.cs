@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Shared.Options;
 
 /// <summary>
 /// Hosting settings (gamedata/settings/), read into ServerManager.HostingSettings.
@@ -11,4 +12,6 @@ public class HostingSettingsData
     public double NetworkTimeoutSeconds;
     [DefaultValue(5.0)]
     public double ResetTimeoutAtFrameTime;
+    [DefaultValue(EServerNetworkType.LocalHost)]
+    public EServerNetworkType NetworkType;
 }

@@ -33,10 +33,10 @@ public static class Program
         ServerManager.LuaManager = new LuaScripting.LuaManager();
         Log.Write("Loading mods");
         ModLoadingState mods = LoadMods();
-        if (!ServerManager.InitializeNewWorld(new NewWorldOptions { WorldName = args[0], Seed = args.Length > 1 ? args[1] : null }, EServerNetworkType.LocalHost, mods))
+        if (!ServerManager.InitializeNewWorld(new NewWorldOptions { WorldName = args[0], Seed = args.Length > 1 ? args[1] : null }, ServerManager.HostingSettings.NetworkType, mods))
             return 1;
         Callbacks.AfterWorldLoad.Invoke();
-        ServerManager.InitializeNetwork(EServerNetworkType.LocalHost);
+        ServerManager.InitializeNetwork(ServerManager.HostingSettings.NetworkType);
 
         Log.Write("Running; Ctrl-C saves and quits");
         double autoSaveSeconds = ServerManager.ServerSettings.Saving.SecondsBetweenMiscAutoSaving;

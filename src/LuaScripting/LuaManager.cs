@@ -456,7 +456,7 @@ namespace LuaScripting
                         var parent = ItemTypes.GetType(id).ParentType;
 
                         var buffer = context.GetReturnBuffer(1);
-                        buffer[0] = parent;
+                        buffer[0] = parent == null ? LuaValue.Nil : parent;
 
                         return new ValueTask<int>(1);
                     }
@@ -687,12 +687,9 @@ namespace LuaScripting
                         var input = context.GetArgument<string>(0);
                         var value = context.GetArgument<string>(1);
                         var index = context.GetArgument<int>(2);
-                        // This check reads past the end of input when index + value.Length exceeds
-                        // its length. For example, with input "abc", value "bc" and index 2, the
-                        // result is true.
                         index = index - 1; //lua starts at 1, c# at 0
-                        var ret = true;
-                        for(var i = 0; i < value.Length; i++)
+                        var ret = index >= 0 && index + value.Length <= input.Length;
+                        for(var i = 0; ret && i < value.Length; i++)
                         {
                             if (input[index + i] != value[i])
                                 ret = false;

@@ -71,11 +71,11 @@ public class ProbeModTests
         {
             string folder = System.IO.Path.Combine(work, "gamedata/mods/probe");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t))\n");
+            File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t)) .. \" \" .. tostring(types_getparent(\"dirt\")) .. \" \" .. tostring(string_contains_at(\"abc\", \"bc\", 3))\n");
             File.WriteAllText(System.IO.Path.Combine(folder, "modInfo.json"), "[{ \"name\": \"probe\", \"version\": \"1\", \"dllpath\": "
                 + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }] }]");
             string log = StartTests.Run(work, null, false, "probeworld", "42");
-            Assert.Contains("PROBE lua sum=55", log);
+            Assert.Contains("PROBE lua sum=55 nil false", log);
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
         }
