@@ -58,50 +58,58 @@ public static class Program
             Console.Error.WriteLine(Usage);
             return 2;
         }
+        // Every message is built before connecting, so a wrong one stops the run before anything is sent.
+        var messages = new List<(string name, byte[] bytes, double wait)>();
+        for (int i = 1; i < args.Length; i++)
+        {
+            int colon = args[i].IndexOf(':');
+            string name = colon < 0 ? args[i] : args[i].Substring(0, colon);
+            string argument = colon < 0 ? null : args[i].Substring(colon + 1);
+            try
+            {
+                if (name == "wait")
+                {
+                    messages.Add((name, null, double.Parse(argument ?? "", Inv)));
+                    continue;
+                }
+                if (!Enum.TryParse(name, out ServerMessageType type) || !Enum.IsDefined(type))
+                    throw new ArgumentException("no such message");
+                using (ByteBuilder builder = ByteBuilder.Get())
+                {
+                    builder.Write(type);
+                    if (argument != null && argument.StartsWith("@"))
+                        WriteRaw(builder, argument.Substring(1));
+                    else if (Writers.TryGetValue(type, out var write))
+                        write(builder, new Args(argument));
+                    messages.Add((type.ToString(), builder.ToArray(), 0));
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine("{0}: {1} (run without arguments for the usage)", args[i], e.Message);
+                return 2;
+            }
+        }
+
         using TcpClient client = new TcpClient();
         client.Connect("127.0.0.1", port);
         client.NoDelay = true;
         NetworkStream stream = client.GetStream();
         Console.WriteLine("connected to 127.0.0.1:{0}", port);
         new Thread(() => Receive(stream)) { IsBackground = true }.Start();
-
-        for (int i = 1; i < args.Length; i++)
+        foreach (var (name, bytes, wait) in messages)
         {
-            int colon = args[i].IndexOf(':');
-            string name = colon < 0 ? args[i] : args[i].Substring(0, colon);
-            string argument = colon < 0 ? null : args[i].Substring(colon + 1);
-            if (name == "wait")
+            if (bytes == null)
             {
-                Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, Inv)));
+                Thread.Sleep(TimeSpan.FromSeconds(wait));
                 continue;
             }
-            if (!Enum.TryParse(name, out ServerMessageType type) || !Enum.IsDefined(type))
-            {
-                Console.Error.WriteLine("unknown message {0}\n{1}", name, Usage);
-                return 2;
-            }
-            using (ByteBuilder builder = ByteBuilder.Get())
-            {
-                builder.Write(type);
-                try
-                {
-                    if (argument != null && argument.StartsWith("@"))
-                        WriteRaw(builder, argument.Substring(1));
-                    else if (Writers.TryGetValue(type, out var write))
-                        write(builder, new Args(argument));
-                }
-                catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException)
-                {
-                    Console.Error.WriteLine("bad argument for {0}: {1}\n{2}", name, e.Message, Usage);
-                    return 2;
-                }
-                byte[] head = new byte[4];
-                BinaryPrimitives.WriteInt32LittleEndian(head, builder.Length);
-                stream.Write(head, 0, 4);
-                stream.Write(builder.Array, 0, builder.Length);
-                lock (printLock)
-                    Console.WriteLine("-> {0} ({1} bytes)", type, builder.Length);
-            }
+            byte[] head = new byte[4];
+            BinaryPrimitives.WriteInt32LittleEndian(head, bytes.Length);
+            stream.Write(head, 0, 4);
+            stream.Write(bytes, 0, bytes.Length);
+            lock (printLock)
+                Console.WriteLine("-> {0} ({1} bytes)", name, bytes.Length);
         }
         Thread.Sleep(2000);
         lock (printLock)
@@ -214,7 +222,6 @@ public static class Program
                     break;
                 case "npc":
                     var npcHit = PlayerClickedData.PoolGet<PlayerClickedData.NPCHit>();
-                    npcHit.DistanceToHit = float.Parse(a.N.GetValueOrDefault("dist", "2"), Inv);
                     npcHit.NPCID = new NPC.NPCID(a.I(2));
                     WriteClick(b, a, clickType, npcHit, 0, 0);
                     break;
@@ -343,7 +350,7 @@ public static class Program
     static PlayerClickedData.VoxelHit BlockHit(Vector3Int position, ushort typeHit, ushort typeBuild)
     {
         var hit = PlayerClickedData.PoolGet<PlayerClickedData.VoxelHit>();
-        hit.SetData(2f, position, VoxelSide.yPlus, typeHit, 0, typeBuild);
+        hit.SetData(0f, position, VoxelSide.yPlus, typeHit, 0, typeBuild);
         return hit;
     }
 
@@ -356,8 +363,8 @@ public static class Program
             voxel.SideHit = a.NE("side", voxel.SideHit);
             voxel.TypeColliderIndexHit = a.NI("collider", 0);
         }
-        if (hit != null && a.N.TryGetValue("dist", out string dist))
-            hit.DistanceToHit = float.Parse(dist, Inv);
+        if (hit != null)
+            hit.DistanceToHit = float.Parse(a.N.GetValueOrDefault("dist", "2"), Inv);
         click.SetHit(hit);
         click.PlayerAimDirection = new Vector3(0f, 0f, 1f);
         click.ClickType = clickType;
@@ -518,6 +525,10 @@ public static class Program
         // AnimationManager.SetAnimationState
         [(ClientMessageType)76] = r => "animation " + r.ReadVariableVector3Int() + " type " + r.ReadVariableUShort()
             + (r.ReadBool() ? " layer " + r.ReadVariableInt() + " progress " + F(r.ReadF32()) : "") + " animating " + r.ReadBool() + " looping " + r.ReadBool() + " timeLeft " + F(r.ReadF32()),
+        // World.SendData, Players.SendNames, TimeCycle.SendHeartBeat
+        [ClientMessageType.WorldData] = r => "\"" + r.ReadString() + "\" spawn " + r.ReadVector3Int() + " rotation " + F(r.ReadVector3Single()) + " game time " + TimeSpan.FromTicks(r.ReadS64()),
+        [ClientMessageType.PlayerNames] = r => string.Join(" ", Enumerable.Range(0, int.MaxValue).TakeWhile(_ => !r.AtEnd).Select(_ => r.ReadVariableInt() + ":" + r.ReadString())),
+        [ClientMessageType.TimeOfDay] = r => "client time " + r.ReadF64() + " game time " + TimeSpan.FromTicks(r.ReadS64()) + " scale " + F(r.ReadF32()),
         [ClientMessageType.LocaleData] = r => r.ReadString() + " " + r.ReadVariableInt() + " sentences" + Skip(r),
         [ClientMessageType.FileTable] = r => r.ReadVariableInt() + " files" + Skip(r),
         [ClientMessageType.FileTableContent] = r => "file " + r.ReadVariableInt() + Skip(r),
