@@ -667,7 +667,7 @@ public static class Program
             {
                 text = decode(reader) + (reader.AtEnd ? "" : " (+ bytes not decoded)");
             }
-            catch (Exception e) when (e is EndOfStreamException || e is FormatException || e is JsonException || e is InvalidDataException)
+            catch (Exception e)
             {
                 text = "(" + message.Length + " bytes, not in the layout decoded here: " + e.GetType().Name + ")";
             }
