@@ -38,13 +38,14 @@ public static class Program
         "    | SetActiveColonyPriorities,<colony>... | ResetActiveColonyPriorities>\n" +
         "  PlayerNetworkUIAction:<button>[,<json>]  ReceiveChangedNetworkUIStorage:<menu>[,<json>]\n" +
         "  SelectedTypePopup:<type>[,<json>]  SelectedTypePopupCancel[:<json>]  NotificationAction:<Dismiss,<index> | DismissAll>\n" +
+        "  MakePointRecipe:<meal type>,<count>  RequestToolshopData:[<tool type>,<minimum>...]\n" +
         "  RequestStatistics:x,y,z,<period>[,<config>]  ProjectileHit:<held type>,<block,<x,y,z floats> | npc,<id> | player,<id>>\n" +
         "  AutoCrafterAddToQueue:x,y,z,<recipe>,<count>  AutoCrafterRequestUpdate|CancelQueue|TakeToHotbar|TakeToStockpile:x,y,z\n" +
         "  BlueprintCreationRequest:<name>,<colony>,x1,y1,z1,x2,y2,z2  BlueprintRequestEdges|RequestString|Delete:<id>\n" +
         "  BlueprintPlacementRequest:<id>,<colony>,x1,y1,z1,x2,y2,z2[,<rotation VoxelSide>[,<flipX>[,<flipZ>]]]\n" +
         "  BlueprintImportString:<base64, as ExportBlueprintReply prints it>\n" +
         "  any message:@<field>[,<field>...] writes raw fields, each u8:|bool:|u16:|i32:|f32:|vi:|vu:|vl:|s:|v3:x;y;z|vv3:x;y;z <value>\n" +
-        "    (LimitsAction, MakePointRecipe, RequestToolshopData and TopdownCommandToolClick have no body layout in the server yet)\n" +
+        "    (LimitsAction and TopdownCommandToolClick have no body layout in the server yet)\n" +
         "  any other name is sent with no body (RequestLoadingData, RequestWorld, RequestServerTickFull, OnPlayerDeath, ClientDisconnect ...).\n" +
         "  After the last message it listens 2 seconds more, then closes.";
 
@@ -309,6 +310,22 @@ public static class Program
             else
                 b.WriteVariable(a.I(2));
         },
+        // ColonyGroup.ProcessPointRecipe: var u16 meal type, var count
+        [ServerMessageType.MakePointRecipe] = (b, a) =>
+        {
+            b.WriteVariable(a.U(0));
+            b.WriteVariable(a.I(1));
+        },
+        // ColonyGroup.ProcessRequestToolMinimums: var count, then (var u16 tool type, var minimum) pairs
+        [ServerMessageType.RequestToolshopData] = (b, a) =>
+        {
+            b.WriteVariable(a.P.Length / 2);
+            for (int i = 0; i + 1 < a.P.Length; i += 2)
+            {
+                b.WriteVariable(a.U(i));
+                b.WriteVariable(a.I(i + 1));
+            }
+        },
         [ServerMessageType.AutoCrafterAddToQueue] = (b, a) =>
         {
             b.WriteVariable(a.V(0));
@@ -535,7 +552,7 @@ public static class Program
     };
 
     // Variables: 8 colonies (Player.SendColonies), 9 recipes (RecipeStorage), 10 the active group's recipe state,
-    // 11 researchables and 12 the group's research state (ScienceManager).
+    // 11 researchables and 12 the group's research state (ScienceManager), 13 tool minimums (ColonyGroup).
     static string DecodeVariable(ByteReader r)
     {
         int id = r.ReadVariableInt();
@@ -554,6 +571,8 @@ public static class Program
                 return "11 researchables: n=" + Repeat(r, x => x.ReadString());
             case 12:
                 return "12 research selected " + r.ReadVariableInt() + " completed [" + Repeat(r, x => x.ReadVariableInt().ToString()) + "]";
+            case 13:
+                return "13 tool minimums: " + Repeat(r, x => "[type " + x.ReadVariableUShort() + " min " + x.ReadVariableInt() + " stock " + x.ReadVariableInt() + "]");
             default:
                 return id + " (not decoded)";
         }
