@@ -1673,6 +1673,25 @@ public static class Players
   #endregion
 
   /// <summary>
+  /// A left click on an NPC punches it; a right click opens its context menu.
+  /// </summary>
+  [ModCallback(EModCallbackType.OnPlayerClicked, "welremex.server.clicknpc")]
+  private static void OnPlayerClickedNPC(Player player, PlayerClickedData click)
+  {
+    if (click.HitType != PlayerClickedData.EHitType.NPC || (click.ConsumedType != PlayerClickedData.EConsumedType.Not && click.ConsumedType != PlayerClickedData.EConsumedType.Reserved))
+      return;
+    if (click.ClickType == PlayerClickedData.EClickType.Left)
+    {
+      PunchNPC(player, click);
+    }
+    else if (click.ClickType == PlayerClickedData.EClickType.Right)
+    {
+      click.ConsumedType = PlayerClickedData.EConsumedType.TriggeredUI;
+      NetworkUI.NetworkMenuManager.SendNetworkUI(player, new JObject { ["identifier"] = "npccontextmenu", ["npc"] = click.GetNPCHit().NPCID.id });
+    }
+  }
+
+  /// <summary>
   /// Punches an NPC and causes it to react.
   /// </summary>
   /// <param name="player"></param>

@@ -171,9 +171,29 @@ public class Colony
         return true;
     }
 
+    /// <summary>
+    /// The visitor eats one meal from the group's stockpile, which gives the group its points; null when there is none.
+    /// </summary>
     public ushort? OnNPCShopVisit(NPCBase npc)
     {
-        throw new NotImplementedException("Colony.OnNPCShopVisit: pick an item the colony's shop offers to the visiting NPC, take it from the stockpile and return its type (null if none)");
+        if (!ColonyGroup.Stockpile.TryRemoveMeals(1, out ushort type))
+            return null;
+        ItemTypes.ItemType meal = ItemTypes.GetType(type);
+        ColonyGroup.AddPoints(meal.ColonyPointsMeal, meal.SanctifiedPointsMeal);
+        Statistics.RecordConsumed(type);
+        npc.LastNPCShopVisitSuccessTimeGameTicks = TimeCycle.TotalTime.Value.Ticks;
+        return type;
+    }
+
+    /// <summary>
+    /// A new laborer at position joins the colony and the NPC tracker.
+    /// </summary>
+    public NPCBase AddNewNPC(Vector3Int position)
+    {
+        NPCBase npc = new NPCBase(this, position);
+        AddNPC(npc);
+        NPCTracker.Add(npc);
+        return npc;
     }
 
     public void GetFullBytes(ByteBuilder b)

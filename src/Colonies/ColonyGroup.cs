@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Recipes;
 using Science;
 using Welremex;
@@ -227,13 +228,69 @@ public class ColonyGroup
             Owners[i].SendColonies();
     }
 
-    public void ProcessPointRecipe(Players.Player player, ByteReader reader)
+    /// <summary>
+    /// Adds points up to the caps: the start colony point cap and the sanctified point capacity.
+    /// </summary>
+    public void AddPoints(long colonyPoints, long sanctifiedPoints)
     {
-        throw new NotImplementedException("ColonyGroup.ProcessPointRecipe: read the colony point recipe the player picked, check and pay its cost from the stockpile, add its points");
+        long colonyCap = ServerManager.ServerSettings.Colony.ColonyPointsCapStart;
+        if (ColonyPoints < colonyCap)
+            ColonyPoints = System.Math.Min(colonyCap, ColonyPoints + colonyPoints);
+        if (SanctifiedPoints < SanctifiedPointsCapacity)
+            SanctifiedPoints = (int)System.Math.Min(SanctifiedPointsCapacity, SanctifiedPoints + sanctifiedPoints);
+        SendColoniesToOwners();
     }
 
+    /// <summary>
+    /// var ushort meal type, var int count: the stockpile pays count of that type and the group gets its points per meal.
+    /// </summary>
+    public void ProcessPointRecipe(Players.Player player, ByteReader reader)
+    {
+        ItemTypes.ItemType type = ItemTypes.GetType(reader.ReadVariableUShort());
+        int count = reader.ReadVariableInt();
+        if (count <= 0 || (type.ColonyPointsMeal == 0 && type.SanctifiedPointsMeal == 0) || !Stockpile.TryRemove(type.ItemIndex, count, true))
+            return;
+        AddPoints((long)type.ColonyPointsMeal * count, (long)type.SanctifiedPointsMeal * count);
+    }
+
+    /// <summary>
+    /// RemoteVariableTransmission ID of the tool shop data (Players.SendColonies uses 8).
+    /// </summary>
+    public const int VariableToolMinimums = 13;
+
+    /// <summary>
+    /// Per tool type, the stock the owners want kept.
+    /// </summary>
+    public Dictionary<ushort, int> ToolMinimums = new Dictionary<ushort, int>();
+
+    /// <summary>
+    /// var int count, then count times (var ushort tool type, var int minimum; 0 drops it); answers the owners with every
+    /// minimum and the stock of its type.
+    /// </summary>
     public void ProcessRequestToolMinimums(Players.Player player, ByteReader reader)
     {
-        throw new NotImplementedException("ColonyGroup.ProcessRequestToolMinimums: read and store the group's tool stock minimums the player set, answer with the new values");
+        int count = reader.ReadVariableInt();
+        for (int i = 0; i < count; i++)
+        {
+            ushort type = reader.ReadVariableUShort();
+            int minimum = reader.ReadVariableInt();
+            if (minimum > 0)
+                ToolMinimums[type] = minimum;
+            else
+                ToolMinimums.Remove(type);
+        }
+        using (ByteBuilder b = ByteBuilder.Get())
+        {
+            b.Write(Shared.Networking.ClientMessageType.RemoteVariableTransmission);
+            b.WriteVariable(VariableToolMinimums);
+            b.WriteVariable(ToolMinimums.Count);
+            foreach (var pair in ToolMinimums)
+            {
+                b.WriteVariable(pair.Key);
+                b.WriteVariable(pair.Value);
+                b.WriteVariable(Stockpile.AmountContained(pair.Key));
+            }
+            SendToActiveOwners(b);
+        }
     }
 }

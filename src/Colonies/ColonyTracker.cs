@@ -83,6 +83,9 @@ public class ColonyTracker
             JArray colonies = new JArray();
             for (int i = 0; i < group.Colonies.Count; i++)
                 colonies.Add(new JObject { { "id", group.Colonies[i].ColonyID.Value }, { "name", group.Colonies[i].Name } });
+            JObject toolMinimums = new JObject();
+            foreach (var pair in group.ToolMinimums)
+                toolMinimums[ItemTypes.IndexLookup.GetName(pair.Key)] = pair.Value;
             groups.Add(new JObject
             {
                 { "id", group.ColonyGroupID.Value },
@@ -92,7 +95,8 @@ public class ColonyTracker
                 { "colonyPoints", group.ColonyPoints },
                 { "sanctifiedPoints", group.SanctifiedPoints },
                 { "difficulty", group.DifficultySetting.Key },
-                { "science", group.ScienceData.ToJSON() }
+                { "science", group.ScienceData.ToJSON() },
+                { "toolMinimums", toolMinimums }
             });
         }
         ServerManager.SaveManager.WorldDataBase.SetWorldKeyValue("colonies", new JObject { { "groups", groups } });
@@ -112,6 +116,11 @@ public class ColonyTracker
             group.DifficultySetting.Key = entry.Value<string>("difficulty") ?? group.DifficultySetting.Key;
             group.Stockpile.LoadJSON(entry["stockpile"] as JArray);
             group.ScienceData.LoadJSON(entry["science"] as JArray);
+            foreach (var pair in entry["toolMinimums"] as JObject ?? new JObject())
+            {
+                if (ItemTypes.IndexLookup.TryGetIndex(pair.Key, out ushort type))
+                    group.ToolMinimums[type] = pair.Value.Value<int>();
+            }
             foreach (JToken colony in entry["colonies"])
             {
                 AddColony(new Colony(new ColonyID(colony.Value<int>("id")), group, colony.Value<string>("name")));

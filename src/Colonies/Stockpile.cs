@@ -73,6 +73,42 @@ public class Stockpile
         return taken;
     }
 
+    /// <summary>
+    /// Removes amount items of the meal types (those giving colony or sanctified points per meal), of any mix, or nothing
+    /// if the stockpile holds less; type is the last type taken.
+    /// </summary>
+    public bool TryRemoveMeals(int amount, out ushort type)
+    {
+        type = 0;
+        int contained = 0;
+        foreach (var pair in items)
+        {
+            if (IsMeal(pair.Key))
+                contained += pair.Value;
+        }
+        if (contained < amount)
+            return false;
+        foreach (ushort key in new List<ushort>(items.Keys))
+        {
+            if (amount <= 0)
+                break;
+            if (!IsMeal(key))
+                continue;
+            int taken = Math.Min(amount, items[key]);
+            Set(key, items[key] - taken);
+            amount -= taken;
+            type = key;
+        }
+        SendUpdate();
+        return true;
+    }
+
+    static bool IsMeal(ushort type)
+    {
+        ItemTypes.ItemType itemType = ItemTypes.GetType(type);
+        return itemType.ColonyPointsMeal > 0 || itemType.SanctifiedPointsMeal > 0;
+    }
+
     void Set(ushort type, int amount)
     {
         if (amount > 0)

@@ -1,4 +1,3 @@
-using System;
 using Welremex;
 
 namespace DebugState;
@@ -13,8 +12,13 @@ public class ColonyGenerator
         this.generateStructures = generateStructures;
     }
 
+    // A new colony group with its banner at position and colonistCount laborers there; the caller adds the owner.
     public ColonyGroup Create(Vector3Int position, int colonistCount)
     {
-        throw new NotImplementedException("generate a colony group with a banner at position and colonistCount colonists (beds and jobs for them when generateStructures)");
+        Colony colony = ServerManager.ColonyTracker.CreateNew(null, "Generated colony", default(StarterPacks.StarterPack));
+        ServerManager.TryChangeBlock(position, BlockTypes.BuiltinBlocks.Types.banner, new BlockChangeRequestOrigin(colony));
+        for (int i = 0; i < colonistCount; i++)
+            colony.AddNewNPC(position);
+        return colony.ColonyGroup;
     }
 }

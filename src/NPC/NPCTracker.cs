@@ -29,7 +29,7 @@ namespace NPC
             return npcs.TryGetValue(id, out npc) && npc.IsValid;
         }
 
-        static void Add(NPCBase npc)
+        public static void Add(NPCBase npc)
         {
             npcs[npc.ID] = npc;
             AddToChunk(npc, npc.lastChunkPosition);

@@ -20,12 +20,50 @@ namespace NetworkUI
         // string menu name; the menu is built by the mods of its callback, then sent.
         public static void RequestNetworkUI(ByteReader data, Players.Player player)
         {
-            string name = data.ReadString();
-            NetworkMenu menu = new NetworkMenu(new JObject { ["identifier"] = name });
+            SendNetworkUI(player, new JObject { ["identifier"] = data.ReadString() });
+        }
+
+        // Builds the menu that storage's identifier names through the mods of its callback and sends it. The banner menu
+        // reads its banner from storage x, y, z, the NPC menu its NPC from "npc"; the colony menus are for the active colony.
+        public static void SendNetworkUI(Players.Player player, JObject storage)
+        {
+            string name = storage.Value<string>("identifier");
+            NetworkMenu menu = new NetworkMenu(storage);
+            Colony colony = player.ActiveColony;
             switch (name)
             {
                 case "bannerplacement":
                     ModLoader.Callbacks.OnConstructBannerPlacementUI.Invoke(player, menu);
+                    break;
+                case "bannerclicked":
+                    if (ServerManager.BlockEntityTracker.BannerTracker.TryGetAt(new Vector3Int(storage.Value<int>("x"), storage.Value<int>("y"), storage.Value<int>("z")), out var banner))
+                        ModLoader.Callbacks.OnConstructBannerClickedUI.Invoke(player, menu, banner);
+                    break;
+                case "npccontextmenu":
+                    if (NPC.NPCTracker.TryGetNPC(new NPC.NPCID(storage.Value<int>("npc")), out NPC.NPCBase npc))
+                        ModLoader.Callbacks.OnConstructNPCContextMenu.Invoke(player, menu, npc);
+                    break;
+                case "colonyrecruitment":
+                    ModLoader.Callbacks.OnConstructColonyRecruitmentUI.Invoke(player, menu.LocalStorage, menu.Items);
+                    break;
+                case "colonysettings":
+                    ModLoader.Callbacks.OnConstructColonySettingsUI.Invoke(player, menu.LocalStorage, menu.Items);
+                    break;
+                case "colonymanagejobs":
+                    if (colony != null)
+                        ModLoader.Callbacks.OnConstructColonyManageJobsUI.Invoke(player, menu, colony);
+                    break;
+                case "diplomacy":
+                    if (colony != null)
+                        ModLoader.Callbacks.OnConstructDiplomacyUI.Invoke(player, menu, colony);
+                    break;
+                case "inventorymanagecolony":
+                    {
+                        var tables = (new Items.Table(), new Items.Table());
+                        ModLoader.Callbacks.OnConstructInventoryManageColonyUI.Invoke(player, menu, tables);
+                        menu.Items.Add(tables.Item1);
+                        menu.Items.Add(tables.Item2);
+                    }
                     break;
                 case "colonyownermanagement":
                     ModLoader.Callbacks.OnConstructColonyOwnerManagementUI.Invoke(player, menu);

@@ -112,7 +112,9 @@ namespace Networking
             switch (e.kind)
             {
                 case EEvent.Accepted:
-                    e.connection.Player = Players.Connect(Players.ClaimInternalID());
+                    // The host's own client comes back as the singleplayer player; a second one at the same time gets a fresh ID.
+                    Players.PlayerID id = Players.GetSingleplayerID();
+                    e.connection.Player = Players.Connect(connections.ContainsKey(id.ID) ? Players.ClaimInternalID() : id);
                     connections[e.connection.Player.ID.ID] = e.connection;
                     Client = e.connection.Player;
                     return EMessageResult.Garbage;
