@@ -81,12 +81,13 @@ namespace BlockEntities.Helpers
             }
         }
 
-        // Drops the landmarks of the chunk (keys are chunk-local indices) whose instance is missing or fails filter.
+        // Drops the landmarks of the chunk whose instance is missing or fails filter.
         public void FilterLandmarks(Vector3Int chunk, Colony colony, ref UnsafeNativeSortedList<ushort, PlausibleLandmark, LandmarkSorter, UnsafePersistentAllocator> plausibleLandmarks, Func<Colony, T, bool> filter)
         {
             for (int i = plausibleLandmarks.Count - 1; i >= 0; i--)
             {
-                Vector3Int position = new Vector3Byte(plausibleLandmarks.GetKeyAtIndex(i)).ToWorld(chunk);
+                // the key is the stand cell; the block entity sits at the landmark's own cell
+                Vector3Int position = plausibleLandmarks.GetValueAtIndex(i).Landmark.Location.ToWorld(chunk);
                 if (!TryGetValue(position, out T instance) || !filter(colony, instance))
                 {
                     plausibleLandmarks.RemoveAt(i);
