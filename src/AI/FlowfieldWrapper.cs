@@ -72,7 +72,7 @@ public class FlowfieldWrapper : IDisposable, PathingManager.IPathingThreadAction
     {
         hasActions = this.Actions.Count > 0;
         long ms = this.NextRefresh.TimeSinceThis;
-        if (ms >= 0L)
+        if (this.NextRefresh.IsPassed)
         {
             // We should do a rebake!
             if (this.NextRefresh.Milliseconds > 0 && ms > this.RefreshDelay.Milliseconds * REFRESH_DISPOSE_MULTIPLIER)

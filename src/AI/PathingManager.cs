@@ -298,8 +298,7 @@ namespace AI
 
                 manager.queuedActionInterfaces.Clear();
 
-                //In theory we don't need to clear adhoc actions every frame, but we still need to do it occasionally
-                if (ServerTimeStamp.Now.Milliseconds > 0)
+                // Every flowfield action ran in this read-only phase, whether or not server time has started yet.
                 {
                     // Actions queued onto flowfields are consumed during the read-only phase, so
                     // they are dropped here.

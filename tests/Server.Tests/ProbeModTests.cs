@@ -29,11 +29,11 @@ public static class ProbeMod
                     && (i == 0 || (path.pathPrecise[i] - path.pathPrecise[i - 1]).MaxPartAbs <= 1);
             }
             Log.Write($"PROBE path {result} valid {valid} steps {(path == null ? 0 : path.pathPrecise.Count)}");
-            ThreadManager.InvokeOnMainThread(Application.QueueKill);
+            ThreadManager.InvokeOnMainThread(MonsterProbe.Start);
         }
     }
 
-    static Vector3Int? FindStand(Vector3Int around)
+    internal static Vector3Int? FindStand(Vector3Int around)
     {
         for (int y = around.y + 20; y > around.y - 30; y--)
         {
@@ -72,12 +72,24 @@ public class ProbeModTests
             string folder = System.IO.Path.Combine(work, "gamedata/mods/probe");
             Directory.CreateDirectory(folder);
             File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t))\n");
+            File.WriteAllText(System.IO.Path.Combine(folder, "types.json"), "{ \"probe.banner\": { \"isSolid\": false, \"attachBehaviour\": [\"banner\"] } }");
             File.WriteAllText(System.IO.Path.Combine(folder, "modInfo.json"), "[{ \"name\": \"probe\", \"version\": \"1\", \"dllpath\": "
-                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }] }]");
+                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }],"
+                + " \"jsonFiles\": [{ \"fileType\": \"addNewTypes\", \"relativePath\": \"types.json\" }] }]");
+            // server time runs with no player connected, and monsters come twice as strong
+            string settingsPath = System.IO.Path.Combine(work, "gamedata/settings/serversettings.json");
+            var settings = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(settingsPath));
+            settings["Time"]["UseServerPausing"] = false;
+            settings["DifficultyOptions"]["Presets"][0]["MonsterScaling"] = 2f;
+            File.WriteAllText(settingsPath, settings.ToString());
             string log = StartTests.Run(work, null, false, "probeworld", "42");
             Assert.Contains("PROBE lua sum=55", log);
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
+            // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
+            Assert.Contains("PROBE banner Success", log);
+            Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
+            Assert.Contains("PROBE monster walks True", log);
         }
         finally
         {
