@@ -34,10 +34,11 @@ public static class ProbeMod
             }
             Log.Write($"PROBE path {result} valid {valid} steps {(path == null ? 0 : path.pathPrecise.Count)}");
             pathDone = true;
+            ThreadManager.InvokeOnMainThread(MonsterProbe.Start);
         }
     }
 
-    static Vector3Int? FindStand(Vector3Int around)
+    internal static Vector3Int? FindStand(Vector3Int around)
     {
         for (int y = around.y + 20; y > around.y - 30; y--)
         {
@@ -59,7 +60,7 @@ public static class ProbeMod
         }
         if (frames == 260)
             Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.0}");
-        if (frames >= 260 && pathDone)
+        if (frames >= 260 && pathDone && MonsterProbe.Finished)
             Application.QueueKill();
         if (queued || frames < 30)
             return;
@@ -97,6 +98,12 @@ public class ProbeModTests
             File.WriteAllText(System.IO.Path.Combine(folder, "modInfo.json"), "[{ \"name\": \"probe\", \"version\": \"1\", \"dllpath\": "
                 + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }, { \"id\": \"probe.types\", \"relativePath\": \"types.lua\" }]"
                 + ", \"jsonFiles\": [{ \"fileType\": \"typesLua\", \"relativePath\": \"types.lua\", \"script\": \"probe.types\" }] }]");
+            // server time runs with no player connected, and monsters come twice as strong
+            string settingsPath = System.IO.Path.Combine(work, "gamedata/settings/serversettings.json");
+            var settings = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(settingsPath));
+            settings["Time"]["UseServerPausing"] = false;
+            settings["DifficultyOptions"]["Presets"][0]["MonsterScaling"] = 2f;
+            File.WriteAllText(settingsPath, settings.ToString());
             string log = StartTests.Run(work, null, false, "probeworld", "42");
             Assert.Contains("PROBE lua sum=55 nil false", log);
             Assert.Contains("PROBE stand True True", log);
@@ -104,6 +111,10 @@ public class ProbeModTests
             Assert.Contains("PROBE stone 123 water True", log);
             double speed = double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(speed, 1.5, 2.5);
+            // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
+            Assert.Contains("PROBE banner Success", log);
+            Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
+            Assert.Contains("PROBE monster walks True", log);
         }
         finally
         {
