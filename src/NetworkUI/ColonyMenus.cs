@@ -124,7 +124,7 @@ namespace NetworkUI
                 Chat.Send(player, "popup.bannerplacement.blocked");
                 return;
             }
-            Colony colony = ServerManager.ColonyTracker.CreateNew(player, storage.Value<string>("colonystartsettings.name") ?? player.Name, default(StarterPacks.StarterPack));
+            Colony colony = ServerManager.ColonyTracker.CreateNew(player, storage.Value<string>("colonystartsettings.name") ?? player.Name, StarterPacks.Manager.PrimaryColonyStart);
             colony.ColonyGroup.DifficultySetting.Key = difficulty;
             ServerManager.TryChangeBlock(position, BuiltinBlocks.Types.air, BuiltinBlocks.Types.banner, new BlockChangeRequestOrigin(player, colony.ColonyID), ESetBlockFlags.DefaultAudio);
             player.RecalculateActiveColony();

@@ -1,10 +1,124 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
 using AI;
+using Newtonsoft.Json.Linq;
+using Shared;
+using Shared.Networking;
 using Welremex;
 using Welremex.Collections.Native;
 using Xunit;
 
+[Collection("server runs")]
 public class ColonyTests
 {
+    static void Send(Stream stream, ServerMessageType type, Action<ByteBuilder> body = null)
+    {
+        using (var b = ByteBuilder.Get())
+        {
+            b.Write(type);
+            body?.Invoke(b);
+            StartTests.WriteFrame(stream, b);
+        }
+    }
+
+    // Reads messages until one of type comes; returns it for the caller to read on.
+    static ByteReader Expect(Stream stream, ClientMessageType type)
+    {
+        while (true)
+        {
+            ByteReader reader = StartTests.ReadFrame(stream);
+            if (reader.ReadClientMessageType() == type)
+                return reader;
+            reader.Dispose();
+        }
+    }
+
+    static JObject PushButton(Stream stream, string button, JObject storage)
+    {
+        Send(stream, ServerMessageType.PlayerNetworkUIAction, b => { b.Write(button); b.Write(storage.ToString()); });
+        using (ByteReader reader = Expect(stream, ClientMessageType.NetworkMenu))
+            return (JObject)JObject.Parse(reader.ReadString())["storage"];
+    }
+
+    // Connects as Alice; returns the colony that becomes active, 0 if none does before the world data is followed by the time.
+    static int Join(TcpClient client, out Stream stream, out Vector3Int spawn)
+    {
+        stream = client.GetStream();
+        stream.ReadTimeout = 20000;
+        Send(stream, ServerMessageType.SetName, b => b.Write("Alice"));
+        Send(stream, ServerMessageType.RequestWorld);
+        using (ByteReader reader = Expect(stream, ClientMessageType.WorldData))
+        {
+            reader.ReadString();
+            spawn = reader.ReadVector3Int();
+        }
+        while (true)
+        {
+            using (ByteReader reader = StartTests.ReadFrame(stream))
+            {
+                ClientMessageType type = reader.ReadClientMessageType();
+                if (type == ClientMessageType.SetActiveColony)
+                    return reader.ReadVariableInt();
+                if (type == ClientMessageType.ServerTimeFull)
+                    return 0;
+            }
+        }
+    }
+
+    [Fact]
+    public void AFoundedColonyAndItsRecruitsAreTheReturningPlayersAfterARestart()
+    {
+        string work = StartTests.MakeWorkFolder(out int port);
+        try
+        {
+            int colony = 0;
+            StartTests.Run(work, () =>
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    Assert.Equal(0, Join(client, out Stream stream, out Vector3Int spawn));
+                    // the banner tool (hotbar slot -1) used on the block under the spawn
+                    Send(stream, ServerMessageType.PlayerClicked, b =>
+                    {
+                        var click = PlayerClickedData.PoolGet();
+                        click.InventoryIndexSelected = -1;
+                        click.ClickType = PlayerClickedData.EClickType.Right;
+                        var hit = PlayerClickedData.PoolGet<PlayerClickedData.VoxelHit>();
+                        hit.SetData(2f, spawn.Add(0, -1, 0), VoxelSide.yPlus, 1, 0, 0);
+                        click.SetHit(hit);
+                        click.WriteTo(b);
+                    });
+                    JObject storage;
+                    using (ByteReader reader = Expect(stream, ClientMessageType.NetworkMenu))
+                        storage = (JObject)JObject.Parse(reader.ReadString())["storage"];
+                    Assert.Equal("bannerplacement", (string)storage["identifier"]);
+                    storage = PushButton(stream, "bannerplacement.newcolony", storage);
+                    Assert.Equal("colonystartsettings", (string)storage["identifier"]);
+                    Send(stream, ServerMessageType.PlayerNetworkUIAction, b => { b.Write("colonystartsettings.start.normal"); b.Write(storage.ToString()); });
+                    using (ByteReader reader = Expect(stream, ClientMessageType.SetActiveColony))
+                        colony = reader.ReadVariableInt();
+                    Assert.NotEqual(0, colony);
+                    for (int i = 0; i < 2; i++)
+                        PushButton(stream, "colonyrecruitment.recruit", new JObject { ["identifier"] = "colonyrecruitment" });
+                }
+                System.Threading.Thread.Sleep(500);
+            }, true, "colonyworld", "42");
+
+            string log = StartTests.Run(work, () =>
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                    Assert.Equal(colony, Join(client, out _, out _));
+            }, true, "colonyworld");
+            Assert.Contains("Loaded 1 colony groups with 1 colonies", log);
+            Assert.Contains("Loaded 2 NPCs", log);
+        }
+        finally
+        {
+            Directory.Delete(work, true);
+        }
+    }
+
     [Fact]
     public void LandmarkFilterFindsTheShopBesideItsStandCell()
     {
