@@ -267,12 +267,12 @@ public static class Program
         },
         [ServerMessageType.PlayerNetworkUIAction] = (b, a) =>
         {
-            b.Write(a.Rest(0, ""));
+            b.Write(a.S(0, ""));
             b.Write(a.Rest(1, "{}"));
         },
         [ServerMessageType.ReceiveChangedNetworkUIStorage] = (b, a) =>
         {
-            b.Write(a.Rest(0, ""));
+            b.Write(a.S(0, ""));
             b.Write(a.Rest(1, "{}"));
         },
         [ServerMessageType.SelectedTypePopup] = (b, a) =>
