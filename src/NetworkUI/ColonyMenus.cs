@@ -109,7 +109,7 @@ namespace NetworkUI
             int cost = RecruitmentCost(colony);
             if (cost > 0 && !colony.ColonyGroup.Stockpile.TryRemoveMeals(cost, out _))
             {
-                Chat.Send(player, "popup.recruitment.notenoughfood");
+                Chat.Send(player, Localization.GetSentence(player.LastKnownLocale, "popup.recruitment.notenoughfood"));
                 return;
             }
             colony.AddNewNPC(colony.GetClosestBanner(player.PositionVoxelStanding).Position);
@@ -121,7 +121,7 @@ namespace NetworkUI
             Vector3Int position = new Vector3Int(storage.Value<int>("x"), storage.Value<int>("y"), storage.Value<int>("z"));
             if (!World.TryGetTypeAt(position, out ushort type) || type != BuiltinBlocks.Indices.air)
             {
-                Chat.Send(player, "popup.bannerplacement.blocked");
+                Chat.Send(player, Localization.GetSentence(player.LastKnownLocale, "popup.bannerplacement.blocked"));
                 return;
             }
             Colony colony = ServerManager.ColonyTracker.CreateNew(player, storage.Value<string>("colonystartsettings.name") ?? player.Name, StarterPacks.Manager.PrimaryColonyStart);
