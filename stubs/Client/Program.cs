@@ -38,14 +38,14 @@ public static class Program
         "    | SetActiveColonyPriorities,<colony>... | ResetActiveColonyPriorities>\n" +
         "  PlayerNetworkUIAction:<button>[,<json>]  ReceiveChangedNetworkUIStorage:<menu>[,<json>]\n" +
         "  SelectedTypePopup:<type>[,<json>]  SelectedTypePopupCancel[:<json>]  NotificationAction:<Dismiss,<index> | DismissAll>\n" +
-        "  MakePointRecipe:<meal type>,<count>  RequestToolshopData:[<tool type>,<minimum>...]\n" +
+        "  MakePointRecipe:<meal type>,<count>  RequestToolshopData:[<tool type>,<minimum>...]  TopdownCommandToolClick:x1,y1,z1,x2,y2,z2\n" +
+        "  LimitsAction:<npc type>,<config index>[,<recipe>,<limit; below 0 none>]\n" +
         "  RequestStatistics:x,y,z,<period>[,<config>]  ProjectileHit:<held type>,<block,<x,y,z floats> | npc,<id> | player,<id>>\n" +
         "  AutoCrafterAddToQueue:x,y,z,<recipe>,<count>  AutoCrafterRequestUpdate|CancelQueue|TakeToHotbar|TakeToStockpile:x,y,z\n" +
         "  BlueprintCreationRequest:<name>,<colony>,x1,y1,z1,x2,y2,z2  BlueprintRequestEdges|RequestString|Delete:<id>\n" +
         "  BlueprintPlacementRequest:<id>,<colony>,x1,y1,z1,x2,y2,z2[,<rotation VoxelSide>[,<flipX>[,<flipZ>]]]\n" +
         "  BlueprintImportString:<base64, as ExportBlueprintReply prints it>\n" +
-        "  any message:@<field>[,<field>...] writes raw fields, each u8:|bool:|u16:|i32:|f32:|vi:|vu:|vl:|s:|v3:x;y;z|vv3:x;y;z <value>\n" +
-        "    (LimitsAction and TopdownCommandToolClick have no body layout in the server yet)\n" +
+        "  any message:@<field>[,<field>...] writes raw fields instead, each u8:|bool:|u16:|i32:|f32:|vi:|vu:|vl:|s:|v3:x;y;z|vv3:x;y;z <value>\n" +
         "  any other name is sent with no body (RequestLoadingData, RequestWorld, RequestServerTickFull, OnPlayerDeath, ClientDisconnect ...).\n" +
         "  After the last message it listens 2 seconds more, then closes.";
 
@@ -148,7 +148,7 @@ public static class Program
         public Vector3Int V(int i) => new Vector3Int(I(i), I(i + 1), I(i + 2));
         public Vector3 VF(int i) => new Vector3(F(i), F(i + 1), F(i + 2));
         // The text after the n-th comma (JSON may hold commas), or def.
-        public string Rest(int n, string def) { string[] s = Raw.Split(',', n + 1); return s.Length > n ? s[n] : def; }
+        public string Rest(int n, string def) { string[] s = Raw.Split(',', n + 1); return s.Length > n && s[n] != "" ? s[n] : def; }
         public T E<T>(int i) where T : struct, Enum => Enum.Parse<T>(S(i), true);
         public T NE<T>(string key, T def) where T : struct, Enum => N.TryGetValue(key, out string v) ? Enum.Parse<T>(v, true) : def;
         public int NI(string key, int def) => N.TryGetValue(key, out string v) ? int.Parse(v, Inv) : def;
@@ -267,12 +267,12 @@ public static class Program
         },
         [ServerMessageType.PlayerNetworkUIAction] = (b, a) =>
         {
-            b.Write(a.Rest(0, ""));
+            b.Write(a.Raw.Split(',')[0]);
             b.Write(a.Rest(1, "{}"));
         },
         [ServerMessageType.ReceiveChangedNetworkUIStorage] = (b, a) =>
         {
-            b.Write(a.Rest(0, ""));
+            b.Write(a.Raw.Split(',')[0]);
             b.Write(a.Rest(1, "{}"));
         },
         [ServerMessageType.SelectedTypePopup] = (b, a) =>
@@ -325,6 +325,24 @@ public static class Program
                 b.WriteVariable(a.U(i));
                 b.WriteVariable(a.I(i + 1));
             }
+        },
+        // JobConfigManager.ProcessAction: bool set, var u16 NPC type, var u16 config index, when set var recipe key and var limit
+        [ServerMessageType.LimitsAction] = (b, a) =>
+        {
+            b.Write(a.P.Length > 2);
+            b.WriteVariable(a.U(0));
+            b.WriteVariable(a.U(1));
+            if (a.P.Length > 2)
+            {
+                b.WriteVariable((uint)a.I(2));
+                b.WriteVariable(a.I(3));
+            }
+        },
+        // CommandToolManager.OnReceiveTopDownRequest: the clicked box, start and end
+        [ServerMessageType.TopdownCommandToolClick] = (b, a) =>
+        {
+            b.Write(a.V(0));
+            b.Write(a.V(3));
         },
         [ServerMessageType.AutoCrafterAddToQueue] = (b, a) =>
         {
