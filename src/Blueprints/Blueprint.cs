@@ -685,10 +685,10 @@ public class Blueprint
             }
 
             var arrayBuilder = builder.ToArray();
-            // With a single distinct type, data is left as default with bit size 0, and Read then
-            // always returns palette[0].
+            // With a single distinct type, data has bit size 0 and no cells, and Read then always
+            // returns palette[0].
             if (arrayBuilder.Length == 1)
-                ret.data = new();
+                ret.data = new(types.Length, 0, Array.Empty<ulong>());
             else
             {
                 // For example, 5 distinct types need ceillog2(5) = 3 bits per cell.
