@@ -60,7 +60,7 @@ public static class ProbeMod
         }
         if (frames == 260)
             Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.0}");
-        if (frames >= 260 && pathDone && MonsterProbe.Finished)
+        if (frames >= 260 && pathDone && MonsterProbe.Finished && ConstructionProbe.Finished)
             Application.QueueKill();
         if (queued || frames < 30)
             return;
@@ -115,6 +115,11 @@ public class ProbeModTests
             Assert.Contains("PROBE banner Success", log);
             Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
             Assert.Contains("PROBE monster walks True", log);
+            Assert.Contains("PROBE blueprint exported True", log);
+            Assert.Contains("PROBE loaded area BlueprintBuilder npc True", log);
+            Assert.Contains("PROBE builder done True [planks, 8] planks left 0", log);
+            Assert.Contains("PROBE replacer done True [dirt, 8] dirt left 0", log);
+            Assert.Contains("PROBE digger {\"constructionType\":\"welremex.digger\",\"shape\":2} done True [air, 8]", log);
         }
         finally
         {

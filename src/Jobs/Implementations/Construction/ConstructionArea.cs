@@ -32,13 +32,13 @@ namespace Jobs.Implementations.Construction
             return new ConstructionArea(this, owner, min, max);
         }
 
-        // The saved args are applied again, and the saved NPC takes the job back.
+        // The saved args are applied again; the saved NPC is named, for the job finder to hand the area back to.
         public IAreaJob LoadAreaJob(Colony owner, Vector3Int min, Vector3Int max, NPCID? npcID, JObject miscData)
         {
             ConstructionArea area = new ConstructionArea(this, owner, min, max);
             area.SetArgument(miscData);
-            if (area.IsValid && npcID.HasValue && NPCTracker.TryGetNPC(npcID.Value, out NPCBase npc) && npc.Colony == owner)
-                npc.TakeJob(area);
+            if (npcID.HasValue && NPCTracker.TryGetNPC(npcID.Value, out NPCBase npc))
+                area.NPC = npc;
             return area;
         }
     }
