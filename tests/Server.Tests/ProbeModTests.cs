@@ -16,6 +16,7 @@ public static class ProbeMod
     static bool queued;
     static volatile bool pathDone;
     static long simStart;
+    static float reachedStart;
     static System.Diagnostics.Stopwatch real;
 
     class PathAction : PathingManager.IPathingThreadAction
@@ -57,9 +58,10 @@ public static class ProbeMod
         {
             real = System.Diagnostics.Stopwatch.StartNew();
             simStart = ServerTime.MillisecondsSinceStart;
+            reachedStart = ServerTime.ReachedSimSpeed;
         }
         if (frames == 260)
-            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.0}");
+            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.00} at reached {(reachedStart + ServerTime.ReachedSimSpeed) / 2:0.00}");
         if (frames >= 260 && pathDone && MonsterProbe.Finished)
             Application.QueueKill();
         if (queued || frames < 30)
@@ -109,8 +111,9 @@ public class ProbeModTests
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
             Assert.Contains("PROBE stone 123 water True", log);
-            double speed = double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            Assert.InRange(speed, 1.5, 2.5);
+            // the sim clock runs at the speed it reports (it ran at twice that: speed 2 gave 4x real time)
+            var speed = System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+) at reached ([0-9.]+)");
+            Assert.InRange(double.Parse(speed.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) / double.Parse(speed.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 0.8, 1.25);
             // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
             Assert.Contains("PROBE banner Success", log);
             Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
