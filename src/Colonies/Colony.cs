@@ -218,7 +218,7 @@ public class Colony
         monsterHitTaken = true;
         lastMonsterHit = now;
         if (Followers.Count > 0)
-            Followers[Welremex.Random.Next(0, Followers.Count)].OnDeath();
+            Followers[Welremex.Random.Next(0, Followers.Count)].OnDeath(Shared.Notifications.NPCDeath.EReason.Monster);
         return true;
     }
 
