@@ -138,17 +138,21 @@ namespace Jobs.Implementations.Construction
             Area.IsDirty = true;
         }
 
-        // With items to hand in the NPC empties its inventory into the stockpile, else it walks to
-        // the iterator's position (GoalJob) and works there.
+        // With items to hand in the NPC walks to the stockpile and empties its inventory there, else
+        // it walks next to the iterator's position (GoalJob) and works there.
         public void OnNPCUpdate(NPCBase npc)
         {
-            if (ShouldTakeItems)
+            if (npc.ActiveGoal is GoalStockpile stockpile && stockpile.succeeded)
             {
                 npc.Inventory.Dump(Owner);
                 StoredItemCount = Area.ConstructionType.OnStockpileNewItemCount;
                 ShouldTakeItems = false;
+                npc.state.JobIsDone = true;
             }
-            npc.SetGoal<GoalJob>();
+            if (ShouldTakeItems)
+                npc.SetGoal<GoalStockpile>();
+            else
+                npc.SetGoal<GoalJob>();
         }
 
         public void OnNPCAtJob(ref NPCBase.NPCState state)
