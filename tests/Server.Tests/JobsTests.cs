@@ -49,13 +49,8 @@ public static class JobsMod
                 return;
             }
             colony = ServerManager.ColonyTracker.CreateNew(player, "jobs", default);
-            var add = typeof(NPCTracker).GetMethod("Add", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             for (int i = 0; i < 4; i++)
-            {
-                var npc = new NPCBase(colony, Ground(i - 2, -3));
-                add.Invoke(null, new object[] { npc });
-                colony.AddNPC(npc);
-            }
+                colony.AddNewNPC(Ground(i - 2, -3));
             ServerManager.TryChangeBlock(Ground(0, -2), ItemTypes.GetType("jobtest.crate"), colony);
             farm = AreaJobTracker.CreateNewAreaJob("jobtest.farm", colony, Ground(0, 0), Ground(0, 0));
             ServerManager.TryChangeBlock(Ground(3, 0), ItemTypes.GetType("jobtest.desk"), colony);
@@ -126,7 +121,7 @@ public class JobsTests
                 + " \"jobtest.desk\": { \"attachBehaviour\": [{ \"id\": \"researcher\" }] }, \"jobtest.bench\": { \"isSolid\": false, \"attachBehaviour\": [\"trapfixer\"] },"
                 + " \"jobtest.wisteria\": { \"attachBehaviour\": [\"wisteriafarmer\"] } }");
             Write(folder, "grass.json", "{ \"grass\": { \"blockFertility\": 1 } }");
-            Write(folder, "npctypes.json", "[{ \"keyName\": \"jobtest.farmer\", \"movementSpeed\": 4 }, { \"keyName\": \"welremex.researcher\", \"movementSpeed\": 4 }]");
+            Write(folder, "npctypes.json", "[{ \"keyName\": \"jobtest.farmer\", \"movementSpeed\": 4 }]");
             Write(folder, "areajobs.json", "[{ \"patchType\": \"simpleFarm\", \"identifier\": \"jobtest.farm\", \"npcType\": \"jobtest.farmer\", \"stages\": [\"jobtest.crop1\", \"jobtest.crop2\"],"
                 + " \"maxGathersPerRun\": 1, \"shouldTurnArableIntoDirt\": true }]");
             Action play = () =>
@@ -134,6 +129,7 @@ public class JobsTests
                 using (var client = new TcpClient("127.0.0.1", port))
                 {
                     NetworkStream stream = client.GetStream();
+                    stream.ReadTimeout = 120000;
                     foreach (var type in new[] { Shared.Networking.ServerMessageType.SetName, Shared.Networking.ServerMessageType.RequestWorld })
                     {
                         using (var b = ByteBuilder.Get())

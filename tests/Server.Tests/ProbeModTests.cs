@@ -7,12 +7,17 @@ using Xunit;
 /// <summary>
 /// Loaded into the server as a mod (gamedata/mods/probe names this assembly): once the startup chunks are baked it runs
 /// a path query and a Lua script through the server's own managers, logs what came back and quits the server.
+/// It also logs the type its typesLua script gave over a JSON type, and the sim time against real time at speed 2.
 /// </summary>
 [ModLoader.ModManager]
 public static class ProbeMod
 {
     static int frames;
     static bool queued;
+    static volatile bool pathDone;
+    static long simStart;
+    static float reachedStart;
+    static System.Diagnostics.Stopwatch real;
 
     class PathAction : PathingManager.IPathingThreadAction
     {
@@ -29,11 +34,12 @@ public static class ProbeMod
                     && (i == 0 || (path.pathPrecise[i] - path.pathPrecise[i - 1]).MaxPartAbs <= 1);
             }
             Log.Write($"PROBE path {result} valid {valid} steps {(path == null ? 0 : path.pathPrecise.Count)}");
-            ThreadManager.InvokeOnMainThread(Application.QueueKill);
+            pathDone = true;
+            ThreadManager.InvokeOnMainThread(MonsterProbe.Start);
         }
     }
 
-    static Vector3Int? FindStand(Vector3Int around)
+    internal static Vector3Int? FindStand(Vector3Int around)
     {
         for (int y = around.y + 20; y > around.y - 30; y--)
         {
@@ -47,10 +53,30 @@ public static class ProbeMod
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.update")]
     static void Update()
     {
-        // the assembly is other tests' mod too: only the probe's own run has its script
-        if (queued || ++frames < 30 || !ServerManager.LuaManager.TryGetID("probe.sum", out var script))
+        // the assembly is other tests' mod too: the probes act only in the probe's own run
+        if (!ServerManager.LuaManager.TryGetID("probe.sum", out _))
+            return;
+        frames++;
+        if (frames == 200)
+        {
+            real = System.Diagnostics.Stopwatch.StartNew();
+            simStart = ServerTime.MillisecondsSinceStart;
+            reachedStart = ServerTime.ReachedSimSpeed;
+        }
+        if (frames == 260)
+            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.00} at reached {(reachedStart + ServerTime.ReachedSimSpeed) / 2:0.00}");
+        if (frames >= 260 && pathDone && MonsterProbe.Finished && ConstructionProbe.Finished)
+            Application.QueueKill();
+        if (queued || frames < 30)
             return;
         queued = true;
+        ItemTypes.TryGetType("stone", out var stone);
+        Log.Write($"PROBE stone {stone?.DestructionTime} water {BlockTypes.BuiltinBlocks.Types.water != null}");
+        // the clock runs with no player connected, at speed 2 (reached after some 140 frames)
+        ServerManager.ServerSettings.Time.UseServerPausing = false;
+        Players.SetPauseStateDirty();
+        ServerTime.GoalSimSpeedOverride = 2f;
+        ServerManager.LuaManager.TryGetID("probe.sum", out var script);
         using (var result = ServerManager.LuaManager.ExecuteArrayResult(script))
             Log.Write($"PROBE lua {result.Results.Span[0]}");
         Vector3Int spawn = ServerManager.GetSpawnPoint().Position;
@@ -71,13 +97,35 @@ public class ProbeModTests
         {
             string folder = System.IO.Path.Combine(work, "gamedata/mods/probe");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t))\n");
+            File.WriteAllText(System.IO.Path.Combine(folder, "sum.lua"), "local t = 0\nfor i = 1, 10 do t = t + i end\nreturn string_replace(\"sum=?\", \"?\", tostring(t)) .. \" \" .. tostring(types_getparent(\"dirt\")) .. \" \" .. tostring(string_contains_at(\"abc\", \"bc\", 3))\n");
+            // a Lua type over basegame's JSON "stone"
+            File.WriteAllText(System.IO.Path.Combine(folder, "types.lua"), "return { { name = \"stone\", sideall = \"SELF\", destructionTime = 123 } }\n");
             File.WriteAllText(System.IO.Path.Combine(folder, "modInfo.json"), "[{ \"name\": \"probe\", \"version\": \"1\", \"dllpath\": "
-                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }] }]");
+                + Newtonsoft.Json.JsonConvert.ToString(typeof(ProbeMod).Assembly.Location) + ", \"luaFiles\": [{ \"id\": \"probe.sum\", \"relativePath\": \"sum.lua\" }, { \"id\": \"probe.types\", \"relativePath\": \"types.lua\" }]"
+                + ", \"jsonFiles\": [{ \"fileType\": \"typesLua\", \"relativePath\": \"types.lua\", \"script\": \"probe.types\" }] }]");
+            // server time runs with no player connected, and monsters come twice as strong
+            string settingsPath = System.IO.Path.Combine(work, "gamedata/settings/serversettings.json");
+            var settings = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(settingsPath));
+            settings["Time"]["UseServerPausing"] = false;
+            settings["DifficultyOptions"]["Presets"][0]["MonsterScaling"] = 2f;
+            File.WriteAllText(settingsPath, settings.ToString());
             string log = StartTests.Run(work, null, false, "probeworld", "42");
-            Assert.Contains("PROBE lua sum=55", log);
+            Assert.Contains("PROBE lua sum=55 nil false", log);
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
+            Assert.Contains("PROBE stone 123 water True", log);
+            // the sim clock runs at the speed it reports (it ran at twice that: speed 2 gave 4x real time)
+            var speed = System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+) at reached ([0-9.]+)");
+            Assert.InRange(double.Parse(speed.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) / double.Parse(speed.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 0.8, 1.25);
+            // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
+            Assert.Contains("PROBE banner Success", log);
+            Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
+            Assert.Contains("PROBE monster walks True", log);
+            Assert.Contains("PROBE blueprint exported True", log);
+            Assert.Contains("PROBE loaded area BlueprintBuilder npc True", log);
+            Assert.Contains("PROBE builder done True [planks, 8] planks left 0", log);
+            Assert.Contains("PROBE replacer done True [dirt, 8] dirt left 0", log);
+            Assert.Contains("PROBE digger {\"constructionType\":\"welremex.digger\",\"shape\":2} done True [air, 8]", log);
         }
         finally
         {
