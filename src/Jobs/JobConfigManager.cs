@@ -37,13 +37,13 @@ namespace Recipes
         /// <summary>
         /// RemoteVariableTransmission ID of the limits reply.
         /// </summary>
-        public const int VariableLimits = 13;
+        public const int VariableLimits = 14;
 
         /// <summary>
         /// The limits menu: bool set, varushort NPC type, varushort config index, and when set a varuint
         /// recipe key and a varint limit (below 0: no limit). The player's colony group answers with the
-        /// limits of that config: varint group, NPC type, config index, count, then per recipe of the
-        /// NPC type its key and limit (-1 for none).
+        /// limits of that config: varint group, NPC type, config index, count, then per limited recipe
+        /// its key and limit.
         /// </summary>
         public void ProcessAction(Players.Player player, ColonyGroup colonyGroup, ByteReader data)
         {
@@ -62,7 +62,6 @@ namespace Recipes
                 else
                     group.RecipeLimits[recipe] = limit;
             }
-            ServerManager.RecipeStorage.RecipesByNPCType.TryGetValue(npcType, out List<Recipe> recipes);
             using (ByteBuilder b = ByteBuilder.Get())
             {
                 b.Write(Shared.Networking.ClientMessageType.RemoteVariableTransmission);
@@ -70,11 +69,11 @@ namespace Recipes
                 b.WriteVariable(colonyGroup.ColonyGroupID.Value);
                 b.WriteVariable(npcType.Type);
                 b.WriteVariable(index);
-                b.WriteVariable(recipes?.Count ?? 0);
-                for (int i = 0; recipes != null && i < recipes.Count; i++)
+                b.WriteVariable(group.RecipeLimits.Count);
+                foreach (KeyValuePair<uint, int> limit in group.RecipeLimits)
                 {
-                    b.WriteVariable(recipes[i].Key.Index);
-                    b.WriteVariable(group.RecipeLimits.TryGetValue(recipes[i].Key.Index, out int limit) ? limit : -1);
+                    b.WriteVariable(limit.Key);
+                    b.WriteVariable(limit.Value);
                 }
                 NetworkWrapper.Send(b, player);
             }
