@@ -37,7 +37,7 @@ namespace Recipes
         /// <summary>
         /// RemoteVariableTransmission ID of the limits reply.
         /// </summary>
-        public const int VariableLimits = 13;
+        public const int VariableLimits = 14;
 
         /// <summary>
         /// The limits menu: bool set, varushort NPC type, varushort config index, and when set a varuint

@@ -570,7 +570,8 @@ public static class Program
     };
 
     // Variables: 8 colonies (Player.SendColonies), 9 recipes (RecipeStorage), 10 the active group's recipe state,
-    // 11 researchables and 12 the group's research state (ScienceManager), 13 tool minimums (ColonyGroup).
+    // 11 researchables and 12 the group's research state (ScienceManager), 13 tool minimums (ColonyGroup), 14 recipe
+    // limits (JobConfigManager).
     static string DecodeVariable(ByteReader r)
     {
         int id = r.ReadVariableInt();
@@ -591,6 +592,9 @@ public static class Program
                 return "12 research selected " + r.ReadVariableInt() + " completed [" + Repeat(r, x => x.ReadVariableInt().ToString()) + "]";
             case 13:
                 return "13 tool minimums: " + Repeat(r, x => "[type " + x.ReadVariableUShort() + " min " + x.ReadVariableInt() + " stock " + x.ReadVariableInt() + "]");
+            case 14:
+                return "14 limits: group " + r.ReadVariableInt() + " npcType " + r.ReadVariableUShort() + " config " + r.ReadVariableUShort()
+                    + " recipes " + Repeat(r, x => "[" + x.ReadVariableUInt() + " limit " + x.ReadVariableInt() + "]");
             default:
                 return id + " (not decoded)";
         }
