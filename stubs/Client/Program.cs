@@ -570,8 +570,8 @@ public static class Program
     };
 
     // Variables: 8 colonies (Player.SendColonies), 9 recipes (RecipeStorage), 10 the active group's recipe state,
-    // 11 researchables and 12 the group's research state (ScienceManager), 13 tool minimums (ColonyGroup),
-    // 14 a job config's crafting limits (JobConfigManager).
+    // 11 researchables and 12 the group's research state (ScienceManager), 13 tool minimums (ColonyGroup), 14 recipe
+    // limits (JobConfigManager).
     static string DecodeVariable(ByteReader r)
     {
         int id = r.ReadVariableInt();
@@ -593,8 +593,8 @@ public static class Program
             case 13:
                 return "13 tool minimums: " + Repeat(r, x => "[type " + x.ReadVariableUShort() + " min " + x.ReadVariableInt() + " stock " + x.ReadVariableInt() + "]");
             case 14:
-                return "14 limits: group " + r.ReadVariableInt() + " npc type " + r.ReadVariableUShort() + " config " + r.ReadVariableUShort()
-                    + " " + Repeat(r, x => "[recipe " + x.ReadVariableUInt() + " limit " + x.ReadVariableInt() + "]");
+                return "14 limits: group " + r.ReadVariableInt() + " npcType " + r.ReadVariableUShort() + " config " + r.ReadVariableUShort()
+                    + " recipes " + Repeat(r, x => "[" + x.ReadVariableUInt() + " limit " + x.ReadVariableInt() + "]");
             default:
                 return id + " (not decoded)";
         }
