@@ -750,7 +750,7 @@ public static class ServerManager
         Log.Write("Making world named [{0}]", WorldName);
         // Mods are loaded before AfterSelectedWorld, which creates the SaveManager; item types are
         // read only after that.
-        ModLoader.LoadFiles(modLoadingState);
+        ModLoader.LoadFiles(WorldConfigFile.SelectWorldMods(modLoadingState, "gamedata/savegames/" + WorldName, networkType));
         ModLoader.Callbacks.AfterSelectedWorld.Invoke();
         Log.Write("Mod: AfterSelectedWorld");
         try
@@ -858,7 +858,7 @@ public static class ServerManager
         StartSharedWorkaround(networkType);
         WorldName = loadWorldOptions.WorldName;
         Log.Write("Loading world named [{0}]", WorldName);
-        ModLoader.LoadFiles(modLoadingState);
+        ModLoader.LoadFiles(WorldConfigFile.SelectWorldMods(modLoadingState, "gamedata/savegames/" + WorldName, networkType));
         ModLoader.Callbacks.AfterSelectedWorld.Invoke();
         Log.Write("Mod: AfterSelectedWorld");
         try

@@ -82,7 +82,7 @@ public class ColonyTracker
                 owners.Add(group.Owners[i].ID.ID.ID);
             JArray colonies = new JArray();
             for (int i = 0; i < group.Colonies.Count; i++)
-                colonies.Add(new JObject { { "id", group.Colonies[i].ColonyID.Value }, { "name", group.Colonies[i].Name } });
+                colonies.Add(new JObject { { "id", group.Colonies[i].ColonyID.Value }, { "name", group.Colonies[i].Name }, { "statistics", Statistics.StatisticsRecorder.ToJSON(group.Colonies[i]) } });
             JObject toolMinimums = new JObject();
             foreach (var pair in group.ToolMinimums)
                 toolMinimums[ItemTypes.IndexLookup.GetName(pair.Key)] = pair.Value;
@@ -96,7 +96,8 @@ public class ColonyTracker
                 { "sanctifiedPoints", group.SanctifiedPoints },
                 { "difficulty", group.DifficultySetting.Key },
                 { "science", group.ScienceData.ToJSON() },
-                { "toolMinimums", toolMinimums }
+                { "toolMinimums", toolMinimums },
+                { "statistics", Statistics.StatisticsRecorder.ToJSON(group) }
             });
         }
         ServerManager.SaveManager.WorldDataBase.SetWorldKeyValue("colonies", new JObject { { "groups", groups } });
@@ -121,9 +122,10 @@ public class ColonyTracker
                 if (ItemTypes.IndexLookup.TryGetIndex(pair.Key, out ushort type))
                     group.ToolMinimums[type] = pair.Value.Value<int>();
             }
+            Statistics.StatisticsRecorder.LoadJSON(group, entry["statistics"]);
             foreach (JToken colony in entry["colonies"])
             {
-                AddColony(new Colony(new ColonyID(colony.Value<int>("id")), group, colony.Value<string>("name")));
+                Statistics.StatisticsRecorder.LoadJSON(AddColony(new Colony(new ColonyID(colony.Value<int>("id")), group, colony.Value<string>("name"))), colony["statistics"]);
                 colonyCount++;
             }
             foreach (JToken owner in entry["owners"])

@@ -6,7 +6,7 @@ using static ModLoader;
 namespace GrowableBlocks
 {
     /// <summary>
-    /// Collects the growable block definitions (saplings growing into trees) by identifier.
+    /// Collects the growable block definitions (saplings growing into trees) by identifier and has them grown.
     /// </summary>
     [ModManager]
     public static class GrowablePatchHandler
@@ -30,10 +30,24 @@ namespace GrowableBlocks
         public static void QueuePatch(SaplingPatch patch) => Patches.AddPatch(patch);
 
         [ModCallback(EModCallbackType.AfterItemTypesDefined, "creategrowabledefinitions")]
-        [ModDocumentation("Applies the queued growable definitions, later ones replacing earlier ones of the same identifier")]
+        [ModCallbackDependsOn("create_servermanager_trackers")]
+        [ModDocumentation("Applies the queued growable definitions, later ones replacing earlier ones of the same identifier, and registers a GrowableType for each")]
         static void CreateGrowableDefinitions()
         {
             Patches.Consume(patch => Definitions[patch.Definition.Value<string>("identifier")] = patch.Definition);
+            var growables = new List<BlockEntities.IEntityManager>();
+            foreach (JObject definition in Definitions.Values)
+            {
+                try
+                {
+                    growables.Add(new GrowableType(definition));
+                }
+                catch (System.Exception e)
+                {
+                    Log.WriteException("Error parsing growable definition " + definition.Value<string>("identifier"), e);
+                }
+            }
+            ServerManager.BlockEntityCallbacks.RegisterEntityManager(growables.ToArray());
             Log.Write("Loaded {0} growable definitions", Definitions.Count);
         }
     }

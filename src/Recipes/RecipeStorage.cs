@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Jobs;
+using Newtonsoft.Json.Linq;
 using NPC;
 using Shared.Networking;
 using Welremex;
@@ -21,6 +22,65 @@ namespace Recipes
         public Dictionary<NPCType, List<Recipe>> RecipesByNPCType = new Dictionary<NPCType, List<Recipe>>();
 
         public Recipe GetRecipe(RecipeKey key) => key.Index > 0 && key.Index <= Recipes.Count ? Recipes[(int)key.Index - 1] : null;
+
+        [ModLoader.ModManager]
+        static class Loader
+        {
+            static readonly List<JObject> definitions = new List<JObject>();
+
+            [ModLoader.ModCallback(ModLoader.EModCallbackType.OnAssemblyLoaded, "welremex.server.registerrecipehandler")]
+            static void RegisterJSONFileHandler(string file)
+            {
+                ModLoader.RegisterJSONFileHandler("addRecipes", (string path, int index, JObject node) => definitions.AddRange(JSONHelper.DeserializeToToken(path).Children<JObject>()));
+            }
+
+            /// <summary>
+            /// The recipes of the mods' "addRecipes" files, keyed from 1 in file order:
+            /// {name, cooldown, requires [{type, amount}], results [{type, amount, chance}], autocrafter, npcType}.
+            /// </summary>
+            [ModLoader.ModCallback(ModLoader.EModCallbackType.AfterItemTypesDefined, "welremex.server.recipeload")]
+            [ModLoader.ModCallbackDependsOn("welremex.server.loadnpctypes")]
+            [ModLoader.ModCallbackDependsOn("create_servermanager_trackers")]
+            static void LoadRecipes()
+            {
+                RecipeStorage storage = ServerManager.RecipeStorage;
+                foreach (JObject definition in definitions)
+                {
+                    Recipe recipe = new Recipe { Name = definition.GetAsOrDefault("name", (string)null), Cooldown = definition.GetAsOrDefault("cooldown", 1f) };
+                    bool typesKnown = true;
+                    foreach (JToken item in definition["requires"] ?? new JArray())
+                    {
+                        typesKnown &= ItemTypes.IndexLookup.TryGetIndex(item.Value<string>("type"), out ushort type);
+                        recipe.Requirements.Add(new InventoryItem(type, item.GetAsOrDefault("amount", 1)));
+                    }
+                    foreach (JToken item in definition["results"] ?? new JArray())
+                    {
+                        typesKnown &= ItemTypes.IndexLookup.TryGetIndex(item.Value<string>("type"), out ushort type);
+                        recipe.Results.Add(new RecipeResult { Type = type, Amount = item.GetAsOrDefault("amount", 1), Chance = item.GetAsOrDefault("chance", 1f) });
+                    }
+                    if (!typesKnown)
+                    {
+                        Log.WriteWarning("Recipe {0} names an item type that doesn't exist; skipped", recipe.Name);
+                        continue;
+                    }
+                    recipe.Key = new RecipeKey((uint)storage.Recipes.Count + 1);
+                    storage.Recipes.Add(recipe);
+                    if (definition.GetAsOrDefault("autocrafter", false))
+                        storage.AutoCrafterRecipes.Add(recipe);
+                    string npcKey = definition.GetAsOrDefault("npcType", (string)null);
+                    NPCType npcType = NPCType.GetByKeyNameOrDefault(npcKey);
+                    if (npcKey != null && !npcType.IsValid)
+                        Log.WriteWarning("Recipe {0}: there is no NPC type {1}", recipe.Name, npcKey);
+                    else if (npcKey != null)
+                    {
+                        if (!storage.RecipesByNPCType.TryGetValue(npcType, out List<Recipe> recipes))
+                            storage.RecipesByNPCType[npcType] = recipes = new List<Recipe>();
+                        recipes.Add(recipe);
+                    }
+                }
+                Log.Write("Loaded {0} recipes", storage.Recipes.Count);
+            }
+        }
 
         /// <summary>
         /// Sends every recipe: key, name, cooldown, requirements and results.

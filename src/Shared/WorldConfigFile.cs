@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 
 using Welremex;
 using Welremex.Helpers;
+using Shared.Options;
 using Steamworks;
 
 using System;
@@ -142,6 +143,40 @@ namespace Shared
 			{
 				ModConfigEntries.Remove(entry);
 			}
+		}
+
+		/// <summary>
+		/// The mods the world in worldFolder loads its files from. Its worldconfig.json (made for a new world with the
+		/// world type of the network type) gets an entry per mod found: a new install is enabled, a version change is
+		/// logged, and a mod whose entry is disabled is left out. The file is written back with the versions found.
+		/// </summary>
+		public static ModLoadingState SelectWorldMods(ModLoadingState state, string worldFolder, EServerNetworkType networkType)
+		{
+			WorldConfigFile config = Deserialize(worldFolder) ?? new WorldConfigFile { WorldType = networkType == EServerNetworkType.Singleplayer ? WorldTypeSingleplayer : WorldTypeMultiplayer };
+			ModLoadingState enabled = new ModLoadingState();
+			foreach (var (file, mod) in state.ModDescriptions)
+			{
+				switch (config.GetEntry(file, mod, addIfMissing: true, out Entry entry))
+				{
+					case EGetEntryResult.NewInstall:
+						Log.Write("Mod {0} {1} is new to this world and enabled", mod.name, mod.version);
+						entry.EnabledNew = true;
+						break;
+					case EGetEntryResult.VersionChange:
+						Log.Write("Mod {0} changed from version {1} to {2} since this world last ran", mod.name, entry.ModVersionLastKnown, mod.version);
+						break;
+				}
+				if (entry.EnabledNew)
+				{
+					enabled.ModDescriptions.Add((file, mod));
+				}
+				else
+				{
+					Log.Write("Mod {0} is disabled for this world", mod.name);
+				}
+			}
+			config.Serialize(state, worldFolder, updateLastKnownVersions: true);
+			return enabled;
 		}
 
 		public static WorldConfigFile Deserialize(string worldFolder)

@@ -54,6 +54,8 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        if (args.Length > 0 && args[0] == "convert")
+            return WorldConversion.Run(args);
         if (args.Length == 0 || !int.TryParse(args[0], out int port))
         {
             Console.Error.WriteLine(Usage);
@@ -493,13 +495,19 @@ public static class Program
             }
             return "blueprint " + id + " edges " + edges;
         },
-        // StatisticsManager.ProcessRequestInstance: packet type, then SharedStatisticsData.Serialize.
+        // StatisticsManager.ProcessRequestInstance: packet type, then SharedStatisticsData.Serialize (times, then each graph).
         [ClientMessageType.HandleStatistics] = r =>
         {
             string text = "packet " + r.ReadVariableInt() + " intervalMS " + r.ReadVariableInt();
             var times = new Shared.Stats.GraphItem();
             times.Deserialize(r);
-            return text + " times " + times.SampleCount + " samples (sum " + times.GetSum() + ")";
+            return text + " times " + times.SampleCount + " samples (sum " + times.GetSum() + ") graphs " + Repeat(r, x =>
+            {
+                string name = (Shared.Stats.EGraphType)x.ReadVariableInt() + ":" + x.ReadVariableUShort();
+                var graph = new Shared.Stats.GraphItem();
+                graph.Deserialize(x);
+                return name + " " + graph.SampleCount + " samples (sum " + graph.GetSum() + ")";
+            });
         },
         // AchievementGathering: item type -> total
         [ClientMessageType.ReceiveExtraStats] = r => Repeat(r, x => "[type " + x.ReadVariableUShort() + " total " + x.ReadVariableInt() + "]"),
@@ -568,9 +576,9 @@ public static class Program
             case 10:
                 return "10 recipe colony group " + r.ReadVariableInt();
             case 11:
-                return "11 researchables: n=" + Repeat(r, x => x.ReadString());
+                return "11 researchables: n=" + Repeat(r, x => x.ReadString() + "x" + x.ReadVariableInt());
             case 12:
-                return "12 research selected " + r.ReadVariableInt() + " completed [" + Repeat(r, x => x.ReadVariableInt().ToString()) + "]";
+                return "12 research selected " + r.ReadVariableInt() + " progress " + r.ReadVariableInt() + " completed [" + Repeat(r, x => x.ReadVariableInt().ToString()) + "]";
             case 13:
                 return "13 tool minimums: " + Repeat(r, x => "[type " + x.ReadVariableUShort() + " min " + x.ReadVariableInt() + " stock " + x.ReadVariableInt() + "]");
             default:

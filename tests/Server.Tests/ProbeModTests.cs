@@ -52,6 +52,8 @@ public static class ProbeMod
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.update")]
     static void Update()
     {
+        if (ServerManager.WorldName != "probeworld")
+            return;
         frames++;
         if (frames == 200)
         {

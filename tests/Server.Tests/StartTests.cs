@@ -137,14 +137,14 @@ public class StartTests
         }
     }
 
-    static void WriteFrame(Stream stream, ByteBuilder message)
+    internal static void WriteFrame(Stream stream, ByteBuilder message)
     {
         byte[] length = BitConverter.GetBytes(message.Length);
         stream.Write(length, 0, 4);
         stream.Write(message.ToArray(), 0, message.Length);
     }
 
-    static ByteReader ReadFrame(Stream stream)
+    internal static ByteReader ReadFrame(Stream stream)
     {
         byte[] length = new byte[4];
         stream.ReadExactly(length, 0, 4);

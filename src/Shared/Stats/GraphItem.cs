@@ -32,6 +32,8 @@ namespace Shared.Stats
 
         public int SampleCount => samples == null ? 0 : samples.Count;
 
+        public byte LastVersion => lastVersion;
+
         public void PadToSampleCount(int sampleCount)
         {
             samples ??= new List<int>();
