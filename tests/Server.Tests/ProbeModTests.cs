@@ -16,6 +16,7 @@ public static class ProbeMod
     static bool queued;
     static volatile bool pathDone;
     static long simStart;
+    static float reachedStart;
     static System.Diagnostics.Stopwatch real;
 
     class PathAction : PathingManager.IPathingThreadAction
@@ -59,10 +60,11 @@ public static class ProbeMod
         {
             real = System.Diagnostics.Stopwatch.StartNew();
             simStart = ServerTime.MillisecondsSinceStart;
+            reachedStart = ServerTime.ReachedSimSpeed;
         }
         if (frames == 260)
-            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.0}");
-        if (frames >= 260 && pathDone && MonsterProbe.Finished)
+            Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.00} at reached {(reachedStart + ServerTime.ReachedSimSpeed) / 2:0.00}");
+        if (frames >= 260 && pathDone && MonsterProbe.Finished && ConstructionProbe.Finished)
             Application.QueueKill();
         if (queued || frames < 30)
             return;
@@ -111,12 +113,18 @@ public class ProbeModTests
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
             Assert.Contains("PROBE stone 123 water True", log);
-            double speed = double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            Assert.InRange(speed, 1.5, 2.5);
+            // the sim clock runs at the speed it reports (it ran at twice that: speed 2 gave 4x real time)
+            var speed = System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+) at reached ([0-9.]+)");
+            Assert.InRange(double.Parse(speed.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) / double.Parse(speed.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 0.8, 1.25);
             // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
             Assert.Contains("PROBE banner Success", log);
             Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
             Assert.Contains("PROBE monster walks True", log);
+            Assert.Contains("PROBE blueprint exported True", log);
+            Assert.Contains("PROBE loaded area BlueprintBuilder npc True", log);
+            Assert.Contains("PROBE builder done True [planks, 8] planks left 0", log);
+            Assert.Contains("PROBE replacer done True [dirt, 8] dirt left 0", log);
+            Assert.Contains("PROBE digger {\"constructionType\":\"welremex.digger\",\"shape\":2} done True [air, 8]", log);
         }
         finally
         {
