@@ -22,14 +22,18 @@ namespace GrowableBlocks
         public float RandomGrowthStartMax;
         public List<(Vector3Int offset, ItemTypes.ItemType type)> Blocks = new List<(Vector3Int, ItemTypes.ItemType)>();
 
+        /// <summary>
+        /// A type the definition names that doesn't exist throws, so the definition is left out.
+        /// </summary>
         public GrowableType(JObject definition)
         {
-            TypeToRegister = ItemTypes.GetType(definition["saplingStage"].Value<string>("type"));
+            ItemTypes.ItemType Type(string name) => ItemTypes.TryGetType(name, out ItemTypes.ItemType type) ? type : throw new KeyNotFoundException("there is no item type " + name);
+            TypeToRegister = Type(definition["saplingStage"].Value<string>("type"));
             GrowthHours = definition["saplingStage"].GetAsOrDefault("growthTime", 1f);
             RandomGrowthStartMax = definition.GetAsOrDefault("randomGrowthStartMax", 0f);
             foreach (JToken group in definition["blocks"] ?? new JArray())
             {
-                ItemTypes.ItemType type = ItemTypes.GetType(group.Value<string>("type"));
+                ItemTypes.ItemType type = Type(group.Value<string>("type"));
                 foreach (JToken offset in group["blocks"])
                     Blocks.Add((new Vector3Int(offset.Value<int>("x"), offset.Value<int>("y"), offset.Value<int>("z")), type));
             }
