@@ -557,6 +557,14 @@ public static class Program
                 + " strength " + F(r.ReadF32()) + " smoke " + F(r.ReadF32()) + " size " + F(r.ReadF32()),
         },
         [ClientMessageType.SendForce] = r => F(r.ReadVector3Single()),
+        // Indicator: health of an NPC or at a position, a cancel, an icon over an NPC or at a position (state kind, item type)
+        [ClientMessageType.Indicator] = r => r.ReadU8() switch
+        {
+            0 => "health npc " + r.ReadVariableInt() + " for " + F(r.ReadF32()) + "s at " + F(r.ReadF32()),
+            1 => "health at " + F(r.ReadVector3Single()) + " for " + F(r.ReadF32()) + "s at " + F(r.ReadF32()),
+            2 => "cancel npc " + r.ReadVariableInt(),
+            byte kind => (kind == 3 ? "icon npc " + r.ReadVariableInt() : "icon at " + F(r.ReadVector3Single())) + " kind " + r.ReadU8() + " item " + r.ReadVariableUShort() + Skip(r),
+        },
         // AnimationManager.SetAnimationState
         [(ClientMessageType)76] = r => "animation " + r.ReadVariableVector3Int() + " type " + r.ReadVariableUShort()
             + (r.ReadBool() ? " layer " + r.ReadVariableInt() + " progress " + F(r.ReadF32()) : "") + " animating " + r.ReadBool() + " looping " + r.ReadBool() + " timeLeft " + F(r.ReadF32()),

@@ -66,6 +66,19 @@ public class ColonyTests
         }
     }
 
+    // A click on the block at position; hotbar slot -1 is the banner tool's, which also places without taking from the inventory.
+    static void WriteClick(ByteBuilder b, PlayerClickedData.EClickType type, Vector3Int position, ushort typeHit, ushort selected, sbyte slot = -1)
+    {
+        var click = PlayerClickedData.PoolGet();
+        click.InventoryIndexSelected = slot;
+        click.ClickType = type;
+        click.TypeSelected = selected;
+        var hit = PlayerClickedData.PoolGet<PlayerClickedData.VoxelHit>();
+        hit.SetData(2f, position, VoxelSide.yPlus, typeHit, 0, selected);
+        click.SetHit(hit);
+        click.WriteTo(b);
+    }
+
     [Fact]
     public void AFoundedColonyAndItsRecruitsAreTheReturningPlayersAfterARestart()
     {
@@ -79,16 +92,7 @@ public class ColonyTests
                 {
                     Assert.Equal(0, Join(client, out Stream stream, out Vector3Int spawn));
                     // the banner tool (hotbar slot -1) used on the block under the spawn
-                    Send(stream, ServerMessageType.PlayerClicked, b =>
-                    {
-                        var click = PlayerClickedData.PoolGet();
-                        click.InventoryIndexSelected = -1;
-                        click.ClickType = PlayerClickedData.EClickType.Right;
-                        var hit = PlayerClickedData.PoolGet<PlayerClickedData.VoxelHit>();
-                        hit.SetData(2f, spawn.Add(0, -1, 0), VoxelSide.yPlus, 1, 0, 0);
-                        click.SetHit(hit);
-                        click.WriteTo(b);
-                    });
+                    Send(stream, ServerMessageType.PlayerClicked, b => WriteClick(b, PlayerClickedData.EClickType.Right, spawn.Add(0, -1, 0), 1, 0));
                     JObject storage;
                     using (ByteReader reader = Expect(stream, ClientMessageType.NetworkMenu))
                         storage = (JObject)JObject.Parse(reader.ReadString())["storage"];
@@ -105,10 +109,32 @@ public class ColonyTests
                 System.Threading.Thread.Sleep(500);
             }, true, "colonyworld", "42");
 
+            System.Collections.Generic.Dictionary<string, int> types;
+            using (var db = new Saving.WorldDB(System.IO.Path.Combine(work, "gamedata/savegames/colonyworld/world.sqlite3")))
+                types = db.ExtractItemMapping();
             string log = StartTests.Run(work, () =>
             {
                 using (var client = new TcpClient("127.0.0.1", port))
-                    Assert.Equal(colony, Join(client, out _, out _));
+                {
+                    Assert.Equal(colony, Join(client, out Stream stream, out Vector3Int spawn));
+                    // a fuse chain in the air lit with the bomb lighter climbs one step through the high fuse and sets off its bomb
+                    Vector3Int start = spawn.Add(2, 4, 2);
+                    var chain = new[] { (start, "bombfuseblock"), (start.Add(1, 0, 0), "bombfuseblock"), (start.Add(2, 1, 0), "bombfusehigh"), (start.Add(3, 1, 0), "bombearly") };
+                    foreach (var (position, type) in chain)
+                        Send(stream, ServerMessageType.ChangeBlock, b => { b.WriteVariable(position); b.WriteVariable((ushort)0); b.WriteVariable((ushort)types[type]); WriteClick(b, PlayerClickedData.EClickType.Left, position, 0, (ushort)types[type]); });
+                    Send(stream, ServerMessageType.PlayerClicked, b => WriteClick(b, PlayerClickedData.EClickType.Right, start, (ushort)types["bombfuseblock"], (ushort)types["bombfuse"], 0));
+                    while (true)
+                    {
+                        using (ByteReader reader = Expect(stream, ClientMessageType.SendCubeParticleEffect))
+                        {
+                            if (reader.ReadU8() == 2)
+                            {
+                                Assert.Equal(chain[3].Item1.Vector, reader.ReadVector3Single());
+                                break;
+                            }
+                        }
+                    }
+                }
             }, true, "colonyworld");
             Assert.Contains("Loaded 1 colony groups with 1 colonies", log);
             Assert.Contains("Loaded 2 NPCs", log);
