@@ -40,7 +40,8 @@ public static class ConstructionProbe
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.construction")]
     static void Update()
     {
-        if (++frames != 40 || !ServerManager.LuaManager.TryGetID("probe.sum", out _))
+        // only the probe's own run has its script
+        if (!ServerManager.LuaManager.TryGetID("probe.sum", out _) || ++frames != 40)
             return;
         var player = new Players.Player(90, 0, "builder", 100f, default, default, new JObject());
         Colony colony = ServerManager.ColonyTracker.CreateNew(player, "construction probe", default(StarterPacks.StarterPack));

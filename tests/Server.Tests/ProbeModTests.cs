@@ -53,8 +53,8 @@ public static class ProbeMod
     [ModLoader.ModCallback(ModLoader.EModCallbackType.OnUpdate, "probe.update")]
     static void Update()
     {
-        // the assembly is other tests' mod too: the probes act only in the probe's own run
-        if (!ServerManager.LuaManager.TryGetID("probe.sum", out _))
+        // the assembly is other tests' mod too: only the probe's own run has its script
+        if (!ServerManager.LuaManager.TryGetID("probe.sum", out var script))
             return;
         frames++;
         if (frames == 200)
@@ -76,7 +76,6 @@ public static class ProbeMod
         ServerManager.ServerSettings.Time.UseServerPausing = false;
         Players.SetPauseStateDirty();
         ServerTime.GoalSimSpeedOverride = 2f;
-        ServerManager.LuaManager.TryGetID("probe.sum", out var script);
         using (var result = ServerManager.LuaManager.ExecuteArrayResult(script))
             Log.Write($"PROBE lua {result.Results.Span[0]}");
         Vector3Int spawn = ServerManager.GetSpawnPoint().Position;
