@@ -29,6 +29,19 @@ namespace GrowableBlocks
 
         public static void QueuePatch(SaplingPatch patch) => Patches.AddPatch(patch);
 
+        /// <summary>
+        /// A mod's "addOrOverrideGrowables" file lists growable definitions of its own, such as a farm's crop stage that grows into the next.
+        /// </summary>
+        [ModCallback(EModCallbackType.OnAssemblyLoaded, "registergrowablesimporter")]
+        static void RegisterJSONHandler(string modDir)
+        {
+            RegisterJSONFileHandler("addOrOverrideGrowables", (path, index, node) =>
+            {
+                foreach (JObject definition in JSONHelper.DeserializeToToken(path).Children<JObject>())
+                    QueuePatch(new SaplingPatch(index, definition));
+            });
+        }
+
         [ModCallback(EModCallbackType.AfterItemTypesDefined, "creategrowabledefinitions")]
         [ModCallbackDependsOn("create_servermanager_trackers")]
         [ModDocumentation("Applies the queued growable definitions, later ones replacing earlier ones of the same identifier, and registers a GrowableType for each")]

@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>
 /// Loaded into the server as a mod (gamedata/mods/jobtest): the first run makes a colony of four laborers, a crate,
-/// a farm and the three job blocks, grows the crop, waits until every job is taken and the farm's harvest reached
+/// a farm whose crop grows by its growables file and the three job blocks, waits until every job is taken and the farm's harvest reached
 /// the stockpile, sets a crafting limit and quits; the second run logs who holds the jobs that came back, removes
 /// the farm and logs the grass under it.
 /// </summary>
@@ -76,10 +76,6 @@ public static class JobsMod
             }
             return;
         }
-        // the crop grows
-        ushort first = ItemTypes.GetType("jobtest.crop1").ItemIndex;
-        if (frames % 20 == 0 && World.TryGetTypeAt(farm.Minimum, out ushort crop) && crop == first)
-            ServerManager.TryChangeBlock(farm.Minimum, first, ItemTypes.GetType("jobtest.crop2").ItemIndex);
         int harvested = colony.ColonyGroup.Stockpile.AmountContained(ItemTypes.GetType("jobtest.crop2").ItemIndex);
         if ((harvested == 0 || colony.Followers.Any(npc => !(npc.Job is FarmAreaJob || npc.Job is BlockJobInstance))) && frames < 6000)
             return;
@@ -116,10 +112,13 @@ public class JobsTests
             Directory.CreateDirectory(folder);
             Write(folder, "modInfo.json", "[{ \"name\": \"jobtest\", \"version\": \"1\", \"dllpath\": " + Newtonsoft.Json.JsonConvert.ToString(typeof(JobsMod).Assembly.Location)
                 + ", \"jsonFiles\": [{ \"fileType\": \"addNewTypes\", \"relativePath\": \"types.json\" }, { \"fileType\": \"overrideTypeProperties\", \"relativePath\": \"grass.json\" },"
-                + " { \"fileType\": \"addNPCTypes\", \"relativePath\": \"npctypes.json\" }, { \"fileType\": \"addOrOverrideAreaJobs\", \"relativePath\": \"areajobs.json\" }] }]");
+                + " { \"fileType\": \"addNPCTypes\", \"relativePath\": \"npctypes.json\" }, { \"fileType\": \"addOrOverrideAreaJobs\", \"relativePath\": \"areajobs.json\" },"
+                + " { \"fileType\": \"addOrOverrideGrowables\", \"relativePath\": \"growables.json\" }] }]");
             Write(folder, "types.json", "{ \"jobtest.crate\": { \"attachBehaviour\": [\"crate\"] }, \"jobtest.crop1\": { \"isSolid\": false }, \"jobtest.crop2\": { \"isSolid\": false },"
                 + " \"jobtest.desk\": { \"attachBehaviour\": [{ \"id\": \"researcher\" }] }, \"jobtest.bench\": { \"isSolid\": false, \"attachBehaviour\": [\"trapfixer\"] },"
                 + " \"jobtest.wisteria\": { \"attachBehaviour\": [\"wisteriafarmer\"] } }");
+            Write(folder, "growables.json", "[{ \"identifier\": \"jobtest.crop1\", \"saplingStage\": { \"type\": \"jobtest.crop1\", \"growthTime\": 0.02 },"
+                + " \"blocks\": [{ \"type\": \"jobtest.crop2\", \"blocks\": [{ \"x\": 0, \"y\": 0, \"z\": 0 }] }] }]");
             Write(folder, "grass.json", "{ \"grass\": { \"blockFertility\": 1 } }");
             Write(folder, "npctypes.json", "[{ \"keyName\": \"jobtest.farmer\", \"movementSpeed\": 4 }]");
             Write(folder, "areajobs.json", "[{ \"patchType\": \"simpleFarm\", \"identifier\": \"jobtest.farm\", \"npcType\": \"jobtest.farmer\", \"stages\": [\"jobtest.crop1\", \"jobtest.crop2\"],"
