@@ -69,7 +69,8 @@ namespace Jobs
                 node = node ?? new JObject();
                 string missingBookcase = node.GetAsOrDefault("missingBookcaseType", "bookcase");
                 managers.Add(new BlockJobManager<ResearcherInstance>(new ResearcherSettings(node.GetAsOrDefault("landmarktype", "bookcase"), type,
-                    node.GetAsOrDefault("npcType", "welremex.researcher"), node.GetAsOrDefault<string>("onCraftedAudio", null), new ToolSet(),
+                    node.GetAsOrDefault("npcType", "welremex.researcher"), node.GetAsOrDefault<string>("onCraftedAudio", null),
+                    new ToolSet { Types = node["tools"]?.Select(name => ItemTypes.GetType(name.Value<string>()).ItemIndex).ToArray() },
                     ItemTypes.IndexLookup.TryGetIndex(missingBookcase, out ushort index) ? ItemTypes.GetType(index) : type)));
             }
             managers.Add(new BlockJobManager<WisteriaFarmerInstance>(new WisteriaSettings()));

@@ -2,9 +2,10 @@ using Welremex;
 
 namespace Jobs
 {
-    // The tools a job can use; no tool kinds are defined yet.
+    // The tool types a job can use, best first (its settings' "tools" names).
     public struct ToolSet
     {
+        public ushort[] Types;
     }
 
     // Per job instance: the tool in use and the tool time left on it.
@@ -25,14 +26,27 @@ namespace Jobs
             ToolTimeLeft = reader.ReadF32();
         }
 
-        // With no tool kinds in the set there is nothing to fetch from the tool shop.
+        // A worn-out tool is replaced by the first of the set the stockpile holds (or that needs no stockpile item),
+        // which the NPC then fetches at the tool shop; without one the job goes on untooled.
         public void PrepareUse(Colony colony, ref ToolSet tools, ref ushort? shouldMoveToToolShop)
         {
+            if (ToolTimeLeft > 0f || tools.Types == null)
+                return;
+            foreach (ushort type in tools.Types)
+            {
+                if (!ItemTypesServer.TryGetToolConfig(type, out ItemTypesServer.ItemToolConfigFull config)
+                    || (config.CoreData.RequiresStockpileItem && !colony.ColonyGroup.Stockpile.TryRemove(type, 1, true)))
+                    continue;
+                ToolType = type;
+                ToolTimeLeft = config.CoreData.DurabilityMS / 1000f;
+                shouldMoveToToolShop = type;
+                return;
+            }
         }
 
         public void GetTooledCooldown(float cooldown, out float tooledCooldown)
         {
-            tooledCooldown = cooldown;
+            tooledCooldown = ToolType != 0 && ItemTypesServer.TryGetToolConfig(ToolType, out ItemTypesServer.ItemToolConfigFull config) ? cooldown / config.CoreData.CraftingSpeed : cooldown;
         }
 
         public void RecordUse(ref Statistics.ColonyStatsTracker stats, float seconds)
