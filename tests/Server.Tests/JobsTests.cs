@@ -56,6 +56,11 @@ public static class JobsMod
             ServerManager.TryChangeBlock(Ground(3, 0), ItemTypes.GetType("jobtest.desk"), colony);
             ServerManager.TryChangeBlock(Ground(-3, 0), ItemTypes.GetType("jobtest.bench"), colony);
             ServerManager.TryChangeBlock(Ground(0, 3), ItemTypes.GetType("jobtest.wisteria"), colony);
+            // the researcher's tool trip: a bookcase to work from, a candle to craft, two stone tools and a tool shop
+            ServerManager.TryChangeBlock(Ground(3, 2), ItemTypes.GetType("bookcasefilled"), colony);
+            ServerManager.TryChangeBlock(Ground(-3, 3), ItemTypes.GetType("toolshop2"), colony);
+            colony.ColonyGroup.Stockpile.Add(ItemTypes.GetType("candle").ItemIndex, 1);
+            colony.ColonyGroup.Stockpile.Add(ItemTypes.GetType("stonetools").ItemIndex, 2);
             return;
         }
         if (loaded)
@@ -77,10 +82,12 @@ public static class JobsMod
             return;
         }
         int harvested = colony.ColonyGroup.Stockpile.AmountContained(ItemTypes.GetType("jobtest.crop2").ItemIndex);
-        if ((harvested == 0 || colony.Followers.Any(npc => !(npc.Job is FarmAreaJob || npc.Job is BlockJobInstance))) && frames < 6000)
+        int tools = colony.ColonyGroup.Stockpile.AmountContained(ItemTypes.GetType("stonetools").ItemIndex);
+        bool fetched = tools == 1 && colony.Followers.Any(npc => npc.Job is Jobs.Implementations.Researcher.ResearcherInstance && npc.state.ShouldMoveToToolShop == null);
+        if ((harvested == 0 || !fetched || colony.Followers.Any(npc => !(npc.Job is FarmAreaJob || npc.Job is BlockJobInstance))) && frames < 6000)
             return;
         frames = int.MinValue;
-        Log.Write($"JOBS taken {Held()} harvested {harvested > 0} floor below farm {(World.TryGetTypeAt(farm.Minimum.Add(0, -1, 0), out ItemTypes.ItemType dirt) ? dirt.Name : "?")}");
+        Log.Write($"JOBS taken {Held()} harvested {harvested > 0} floor below farm {(World.TryGetTypeAt(farm.Minimum.Add(0, -1, 0), out ItemTypes.ItemType dirt) ? dirt.Name : "?")} tool fetched {fetched}");
         using (ByteBuilder b = ByteBuilder.Get())
         {
             b.Write(true);
@@ -115,7 +122,7 @@ public class JobsTests
                 + " { \"fileType\": \"addNPCTypes\", \"relativePath\": \"npctypes.json\" }, { \"fileType\": \"addOrOverrideAreaJobs\", \"relativePath\": \"areajobs.json\" },"
                 + " { \"fileType\": \"addOrOverrideGrowables\", \"relativePath\": \"growables.json\" }] }]");
             Write(folder, "types.json", "{ \"jobtest.crate\": { \"attachBehaviour\": [\"crate\"] }, \"jobtest.crop1\": { \"isSolid\": false }, \"jobtest.crop2\": { \"isSolid\": false },"
-                + " \"jobtest.desk\": { \"attachBehaviour\": [{ \"id\": \"researcher\" }] }, \"jobtest.bench\": { \"isSolid\": false, \"attachBehaviour\": [\"trapfixer\"] },"
+                + " \"jobtest.desk\": { \"attachBehaviour\": [{ \"id\": \"researcher\", \"tools\": [\"stonetools\"] }] }, \"jobtest.bench\": { \"isSolid\": false, \"attachBehaviour\": [\"trapfixer\"] },"
                 + " \"jobtest.wisteria\": { \"attachBehaviour\": [\"wisteriafarmer\"] } }");
             Write(folder, "growables.json", "[{ \"identifier\": \"jobtest.crop1\", \"saplingStage\": { \"type\": \"jobtest.crop1\", \"growthTime\": 0.02 },"
                 + " \"blocks\": [{ \"type\": \"jobtest.crop2\", \"blocks\": [{ \"x\": 0, \"y\": 0, \"z\": 0 }] }] }]");
@@ -145,7 +152,7 @@ public class JobsTests
                 }
             };
             string first = StartTests.Run(work, play, false, "jobworld", "42");
-            Assert.Contains("JOBS taken FarmAreaJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance harvested True floor below farm dirt", first);
+            Assert.Contains("JOBS taken FarmAreaJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance harvested True floor below farm dirt tool fetched True", first);
             Assert.Contains("JOBS limit 25", first);
             string second = StartTests.Run(work, play, false, "jobworld");
             Assert.Contains("JOBS loaded FarmAreaJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance farm held True", second);
