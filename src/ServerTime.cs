@@ -142,11 +142,12 @@ public static class ServerTime
 			simMilliseconds += LastSimLeftover;
 			deltaMilliseconds = (long)(simMilliseconds + 0.5);
 			// A delta is never below 1 ms while unpaused, so sim time always moves forward; the
-			// leftover is kept as it was rather than carried negative.
+			// leftover is kept as it was rather than carried negative. The speed is the one 1 ms a frame gives at the
+			// raised frame rate, so the speed climbs back from it.
 			if (deltaMilliseconds < 1L)
 			{
 				deltaMilliseconds = 1L;
-				simSpeed = ServerManager.ServerSettings.Time.ServerTickRate / 1000f;
+				simSpeed = frameRateScale * ServerManager.ServerSettings.Time.ServerTickRate / 1000f;
 			}
 			else
 			{

@@ -17,6 +17,7 @@ public static class ProbeMod
     static volatile bool pathDone;
     static long simStart;
     static float reachedStart;
+    static int recoverFrom;
     static System.Diagnostics.Stopwatch real;
 
     class PathAction : PathingManager.IPathingThreadAction
@@ -65,8 +66,19 @@ public static class ProbeMod
         }
         if (frames == 260)
             Log.Write($"PROBE speed {(ServerTime.MillisecondsSinceStart - simStart) / (double)real.ElapsedMilliseconds:0.00} at reached {(reachedStart + ServerTime.ReachedSimSpeed) / 2:0.00}");
-        if (frames >= 260 && pathDone && MonsterProbe.Finished && ConstructionProbe.Finished)
+        // then the clock drops to its 1 ms a frame floor (speed 0.01) and, at speed 5, climbs back from it
+        if (frames >= 260 && pathDone && MonsterProbe.Finished && ConstructionProbe.Finished && recoverFrom == 0)
+        {
+            recoverFrom = frames;
+            ServerTime.GoalSimSpeedOverride = 0.01f;
+        }
+        if (recoverFrom > 0 && frames == recoverFrom + 10)
+            ServerTime.GoalSimSpeedOverride = 5f;
+        if (recoverFrom > 0 && frames == recoverFrom + 60)
+        {
+            Log.Write($"PROBE recovered {ServerTime.ReachedSimSpeed > 0.1f}");
             Application.QueueKill();
+        }
         if (queued || frames < 30)
             return;
         queued = true;
@@ -116,6 +128,8 @@ public class ProbeModTests
             // the sim clock runs at the speed it reports (it ran at twice that: speed 2 gave 4x real time)
             var speed = System.Text.RegularExpressions.Regex.Match(log, @"PROBE speed ([0-9.]+) at reached ([0-9.]+)");
             Assert.InRange(double.Parse(speed.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) / double.Parse(speed.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 0.8, 1.25);
+            // above speed 2 the clock stayed at 1 ms a frame once it had been there
+            Assert.Contains("PROBE recovered True", log);
             // threat 2 x (30 - 20) makes 50 x 20 x 1.2 = 1200 HP a night: 12 hourly waves of 4 of the 25 HP monsters
             Assert.Contains("PROBE banner Success", log);
             Assert.Contains("PROBE waves 12 monsters 48 hp 1200 spawned True", log);
