@@ -41,6 +41,7 @@ public static class Program
         Log.Write("Running; Ctrl-C saves and quits");
         double autoSaveSeconds = ServerManager.ServerSettings.Saving.SecondsBetweenMiscAutoSaving;
         double nextAutoSave = Time.SecondsSinceStartDouble + autoSaveSeconds;
+        double nextFrame = 0;
         while (!Application.IsQuitQueued)
         {
             double frameStart = Time.SecondsSinceStartDouble;
@@ -51,7 +52,9 @@ public static class Program
             // the pathing jobs run while the main thread waits out the frame
             Callbacks.OnStartReadOnly.Invoke();
             int rate = UnityEngine.Application.targetFrameRate;
-            int sleepMS = rate > 0 ? (int)((frameStart + 1.0 / rate - Time.SecondsSinceStartDouble) * 1000.0) : 0;
+            // frames keep to a schedule, so that a rate above 1000 a second holds too; a frame that starts late starts it anew
+            nextFrame = System.Math.Max(nextFrame, frameStart) + (rate > 0 ? 1.0 / rate : 0);
+            int sleepMS = rate > 0 ? (int)((nextFrame - Time.SecondsSinceStartDouble) * 1000.0) : 0;
             if (sleepMS > 0)
                 Thread.Sleep(sleepMS);
             Callbacks.OnEndReadOnly.Invoke();
