@@ -177,9 +177,8 @@ public struct NativeContext : IDisposable
             NavGraphSizes.Insert(id.ID, count);
     }
     /// <summary>
-    /// Returns the remaining count. When the count reaches zero the entry is removed but 1 is still
-    /// returned, so the result cannot tell a removal apart from one remaining use; use GetGraphSize
-    /// to check.
+    /// Returns the remaining count. When the count reaches zero the entry is removed and 0 is
+    /// returned.
     /// </summary>
     public int DecrementGraphIDUsage(NavMeshGraphID id)
     {
@@ -188,7 +187,10 @@ public struct NativeContext : IDisposable
         {
             ref int val = ref NavGraphSizes.GetInternalValueRef(index);
             if (val == 1)
+            {
                 NavGraphSizes.RemoveNoReturn(id.ID);
+                return 0;
+            }
             else
                 --val;
             return val;
