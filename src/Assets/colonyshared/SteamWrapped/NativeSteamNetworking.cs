@@ -5,7 +5,7 @@ using Steamworks;
 namespace Assets.colonyshared.SteamWrapped
 {
     [Serializable]
-    [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 40)]
+    [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 136)]
     public struct NativeSteamNetworkingIdentity
     {
         public ESteamNetworkingIdentityType m_eType;
