@@ -213,7 +213,7 @@ namespace BlockEntities.Implementations
                 return;
             }
 
-            if (reader == null)
+            if (reader == null || reader.AtEnd)
             {
                 return;
             }
