@@ -46,9 +46,8 @@ namespace BlockEntities.Implementations
 
                 try
                 {
-                    // A fuse without a "timer" key is skipped entirely, so the 0.2 second default
-                    // below only applies once the key exists.
-                    if (jObject == null || !jObject.ContainsKey("timer"))
+                    // A fuse without a "timer" key uses the 0.2 second default below.
+                    if (jObject == null)
                     {
                         continue;
                     }
