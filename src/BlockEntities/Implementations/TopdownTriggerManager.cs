@@ -63,6 +63,8 @@ namespace BlockEntities.Implementations
             }
 
             var colony = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
+            if (colony is null)
+                return;
             var trigger = new TriggerBlock(colony);
             chunk.GetOrAllocateEntities().Add(blockPosition, trigger);
         }
