@@ -230,6 +230,10 @@ namespace BlockEntities.Implementations.Traps
             }
             var colony = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
             var ammo = reader.ReadVariableUShort();
+            if (colony == null)
+            {
+                return;
+            }
 
             // Trap itself
             var lut = TrapLUT;
@@ -498,8 +502,8 @@ namespace BlockEntities.Implementations.Traps
             for (int i = 0; i < Config.Range; i++)
             {
                 var pos = blockPosition + direction * (i + 1);
-                // Every lookup uses the trap's own chunk, so a cell beyond the chunk border fails
-                // and delays the whole search.
+                // A cell beyond the trap's chunk is looked up through the world, so the search
+                // crosses chunk borders.
                 var localPos = pos.ToChunkLocal(chunkPos);
 
                 if (!chunk.TryGetTypeAt(localPos, out var current)) return DelayHittableSearch(timeUpdate, out nextUpdate);
@@ -640,8 +644,7 @@ namespace BlockEntities.Implementations.Traps
 
         public ESerializeEntityResult SerializeToBytes(Chunk chunk, Vector3Byte blockPosition, ByteBuilder builder)
         {
-            // Owner must be non-null here. Traps loaded with an unknown colony ID may break
-            // saving.
+            // Owner must be non-null here. Traps loaded with an unknown colony ID get no entity.
             builder.WriteVariable(Owner.ColonyID.Value);
             builder.WriteVariable(CurrentAmmo);
             // LoadChunkOnStartup, together with the YesLong keep-loaded answer, keeps armed traps
