@@ -349,7 +349,7 @@ public static partial class ItemTypes
 		/// solid but unstandable.
 		/// </summary>
 		public bool IsAsStandableSolid => (Value & (MaskUnstandable | MaskSolid)) == MaskSolid;
-		public bool IsAsUnstandableSolid => (Value & MaskUnstandable) == MaskUnstandable;
+		public bool IsAsUnstandableSolid => (Value & (MaskUnstandable | MaskSolid)) == (MaskUnstandable | MaskSolid);
 		public bool ReservedBit => (Value & MaskReserved) == MaskReserved;
 
 		public PathingImpactValue WithoutReservedBit => new PathingImpactValue(unchecked((byte) (this.Value & ~MaskReserved)));
