@@ -100,7 +100,6 @@ namespace Jobs.Implementations.Researcher
                     // read, and the fields keep their defaults.
                     reader.ReadF32();
                     reader.ReadF32();
-                    reader.ReadF32();
                 }
             }
         }
