@@ -130,7 +130,7 @@ public static partial class LargeBoundsAwareness
             byte b = ((tNextIntersection.x <= tNextIntersection.y) ? ((tNextIntersection.x <= tNextIntersection.z) ? ((byte)0) : ((byte)2)) : ((tNextIntersection.y <= tNextIntersection.z) ? ((byte)1) : ((byte)2)));
             // Stops before stepping once the face to cross lies beyond maxDistance, so the last
             // voxel still gets visited by the caller.
-            if ((((float3)NextVoxel - source - 0.5f * (float3)directionSign) * (float3)directionSign * tDelta)[b] > maxDistance)
+            if (tNextIntersection[b] > maxDistance)
             {
                 return false;
             }
@@ -144,7 +144,7 @@ public static partial class LargeBoundsAwareness
         {
             // entrySide numbers faces in pairs per axis, 0 and 1 for x, 2 and 3 for y, 4 and 5 for
             // z. The odd value is used when moving in the positive direction.
-            float3 x = ((float3)NextVoxel - source - 0.5f * (float3)directionSign) * (float3)directionSign * tDelta;
+            float3 x = tNextIntersection;
             if (tNextIntersection.x <= tNextIntersection.y)
             {
                 if (tNextIntersection.x <= tNextIntersection.z)
