@@ -552,15 +552,15 @@ namespace Monsters
                     }
                 }
                 // Not every spawn found a path; the rest are marked for requeue. Siege is reported
-                // only when the field is not waiting for a refresh, since stale data can hide
-                // valid positions.
+                // only when no spawn found a path and the field is not waiting for a refresh,
+                // since stale data can hide valid positions.
                 if (num4 < QueuedSpawns.Count)
                 {
                     for (int i = num4; i < QueuedSpawns.Count; i++)
                     {
                         QueuedSpawns.GetAt(i).result = QueuedSpawn.EResult.BadFailSpawn;
                     }
-                    SiegeModeResult = !flowField.NeedsRefresh;
+                    SiegeModeResult = num4 == 0 && !flowField.NeedsRefresh;
                     return;
                 }
                 // At least one successful path proves the banner is reachable, so siege mode ends.
@@ -641,9 +641,14 @@ namespace Monsters
                 if (QueuedSpawns.Count > 0)
                 {
                     LastUse = ServerTimeStamp.Now;
-                    for (int i = 0; i < QueuedSpawns.Count; i++)
+                    for (int i = QueuedSpawns.Count - 1; i >= 0; i--)
                     {
                         ref QueuedSpawn at = ref QueuedSpawns.GetAt(i);
+                        // A spawn the pathing has not answered yet stays queued for its answer.
+                        if (at.result == QueuedSpawn.EResult.None)
+                        {
+                            continue;
+                        }
                         switch (at.result)
                         {
                             // Every failed kind is put back into the colony's schedule, so no
@@ -661,8 +666,8 @@ namespace Monsters
                         }
                         // Clears the reference so the path is held only by the spawned monster.
                         at.path = null;
+                        QueuedSpawns.RemoveSwapback(i);
                     }
-                    QueuedSpawns.ClearBlittables();
                 }
                 if (SiegeModeResult.HasValue)
                 {
