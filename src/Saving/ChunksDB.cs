@@ -80,8 +80,11 @@ namespace Saving
 			CheckResult(raw.sqlite3_bind_blob(insert_or_update_chunk, 5, chunk.data));
 			// The statement is reset after every step so the next Save can bind fresh values;
 			// binds stay in place until they are overwritten.
-			CheckResult(raw.sqlite3_step(insert_or_update_chunk));
+			int result = raw.sqlite3_step(insert_or_update_chunk);
 			CheckResult(raw.sqlite3_reset(insert_or_update_chunk));
+			if(result != raw.SQLITE_DONE) {
+				throw new InvalidOperationException($"SQLiteChunksDB failed to save chunk at {chunk.position}: {result}");
+			}
 		}
 
 		public void Save(SaveManager.SaveJob chunk) {

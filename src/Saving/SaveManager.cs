@@ -105,8 +105,13 @@ public class SaveManager : ISaveManager
 		BeginChunkTransaction();
 		foreach (Chunk chunk in World.Chunks) {
 			if (chunk.IsDirty) {
-				SaveChunk(chunk);
-				saved++;
+				// a chunk that fails to save stays dirty for the next save; the others are saved
+				try {
+					SaveChunk(chunk);
+					saved++;
+				} catch (System.InvalidOperationException e) {
+					Log.WriteException("Saving chunk " + chunk.Position + " failed:", e);
+				}
 			}
 		}
 		CommitChunkTransaction();
