@@ -187,11 +187,19 @@ public static class ThreadManager
 			futureFrameLock.ExitWriter();
 		}
 
-		for (int i = 0; i < actionsBuffer.Count; i++)
+		int done = 0;
+		try
 		{
-			actionsBuffer[i]();
+			for (; done < actionsBuffer.Count; done++)
+			{
+				actionsBuffer[done]();
+			}
 		}
-		actionsBuffer.Clear();
+		finally
+		{
+			// drop the actions that ran (including one that threw); any left run on the next call
+			actionsBuffer.RemoveRange(0, Math.Min(done + 1, actionsBuffer.Count));
+		}
 
 		// Drains until empty, so actions enqueued while running are run in the same call.
 		while (actionsThisFrame.TryDequeue(out Action threadedAction))

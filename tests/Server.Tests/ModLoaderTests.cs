@@ -20,4 +20,16 @@ public class ModLoaderTests
         list.Invoke();
         Assert.Equal(new[] { "c", "d", "a", "b" }, ran);
     }
+
+    [Fact]
+    public void MainThreadActionsQueuedFromAnotherThreadRunOnceThoughOneFails()
+    {
+        var ran = new List<string>();
+        ThreadManager.InvokeOnMainThreadFrameOffset(() => { ran.Add("a"); throw new System.InvalidOperationException("fails"); }, -1);
+        ThreadManager.InvokeOnMainThreadFrameOffset(() => ran.Add("b"), 0);
+        Assert.Throws<System.InvalidOperationException>(ThreadManager.ExecuteMainThread);
+        ThreadManager.ExecuteMainThread();
+        ThreadManager.ExecuteMainThread();
+        Assert.Equal(new[] { "a", "b" }, ran);
+    }
 }
