@@ -116,8 +116,11 @@ namespace Welremex {
 
     public BoundsPip Rotate(Quaternion rot) {
       var min = rot * this.Min;
-      var max = rot * this.Max;
-      return new BoundsPip(Vector3.Min(min, max), Vector3.Max(min, max));
+      var result = new BoundsPip(min, min);
+      for(var i = 1; i < 8; i++) {
+        result.Encapsulate(rot * new Vector3((i & 1) == 0 ? this.Min.x : this.Max.x, (i & 2) == 0 ? this.Min.y : this.Max.y, (i & 4) == 0 ? this.Min.z : this.Max.z));
+      }
+      return result;
     }
 
     /// <summary>Returns true if a ray intersects with the bounds, distance will be set to where the hit occured.</summary>
