@@ -186,7 +186,7 @@ namespace Welremex.Collections.Native
         {
             return new BorrowedNativeSlice()
             {
-                Slice = NativeSliceUnsafeUtility.ConvertExistingDataToNativeSlice<T>((void*)(this.pointer.GetPointer() + start), 0, count),
+                Slice = NativeSliceUnsafeUtility.ConvertExistingDataToNativeSlice<T>((void*)(this.pointer.GetPointer() + start), UnsafeUtility.SizeOf<T>(), count),
             };
         }
 
@@ -329,10 +329,9 @@ namespace Welremex.Collections.Native
             }
             else if (sizeTypeT < sizeTypeU)
             {
-                int diff = sizeTypeU / sizeTypeT;
                 // When U is larger, any leftover T items that cannot make up a whole U are
                 // dropped; for example, a tCount of 3 with a ratio of 2 gives 1.
-                finalCount = tCount / diff;
+                finalCount = (int)((long)tCount * sizeTypeT / sizeTypeU);
             }
             else
             {
@@ -383,8 +382,7 @@ namespace Welremex.Collections.Native
             }
             else if (sizeTypeT < sizeTypeU)
             {
-                int diff = sizeTypeU / sizeTypeT;
-                finalCount = tCount / diff;
+                finalCount = (int)((long)tCount * sizeTypeT / sizeTypeU);
             }
             else
             {
