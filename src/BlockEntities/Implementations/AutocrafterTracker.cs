@@ -219,6 +219,10 @@ namespace BlockEntities.Implementations
             }
 
             AutocrafterInstance instance = new AutocrafterInstance(result, reader, blockPosition);
+            if (instance.Owner == null)
+            {
+                return;
+            }
             chunk.GetOrAllocateEntities().Add(blockPosition, instance);
             RegisterInstance(instance);
         }

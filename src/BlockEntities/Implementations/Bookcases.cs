@@ -113,6 +113,10 @@ namespace BlockEntities.Implementations
             else
             {
                 owner = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
+                if (owner == null)
+                {
+                    return;
+                }
             }
 
             // The read order, colony id then growth float, must match SerializeToBytes.

@@ -48,6 +48,10 @@ namespace BlockEntities.Implementations
             else
             {
                 Colony owner = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
+                if (owner == null)
+                {
+                    return;
+                }
                 crate = new Crate(owner);
                 if (chunk.GetOrAllocateEntities().Add(blockPosition, crate))
                 {

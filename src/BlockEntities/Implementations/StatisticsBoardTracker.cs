@@ -46,6 +46,8 @@ namespace BlockEntities.Implementations
             else
                 colony = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
 
+            if (colony is null)
+                return;
             var instance = new StatisticsBoard(colony);
             chunk.GetOrAllocateEntities().Add(blockPosition, instance);
         }

@@ -73,6 +73,8 @@ namespace BlockEntities.Implementations
             else
                 colony = ServerManager.ColonyTracker.Get(new ColonyID(reader.ReadVariableInt()));
 
+            if (colony is null)
+                return;
             var instance = new ToolShop(colony);
             // A shop is only added to Positions when the chunk accepted the entity, so the two
             // stay in step.
