@@ -157,24 +157,24 @@ namespace Monsters
                     continue;
                 }
                 // Walks backwards so RemoveAt on an expired entry does not skip the next one.
-                for (int num = monsterSpawnData.Spawns.Count - 1; num >= 0; num--)
+                for (int i = monsterSpawnData.Spawns.Count - 1; i >= 0; i--)
                 {
-                    ref ColonyMonsterData.SpawnEntry entry = ref monsterSpawnData.Spawns.GetAt(num);
+                    ref ColonyMonsterData.SpawnEntry entry = ref monsterSpawnData.Spawns.GetAt(i);
                     if (totalTime < entry.StartTime)
                     {
                         continue;
                     }
                     if (totalTime >= entry.EndTime)
                     {
-                        monsterSpawnData.Spawns.RemoveAt(num);
+                        monsterSpawnData.Spawns.RemoveAt(i);
                         continue;
                     }
                     // Target spawned count grows linearly across the entry's window; subtracting
                     // spawned and in-flight gives only the shortfall. Example: 100 spawns over a
                     // window, 30% elapsed, 20 spawned and 5 in flight gives ceil(30) - 20 - 5 = 5
                     // new queued spawns.
-                    int num2 = Welremex.Math.CeilToInt((float)TimeCycle.GameTimeSpan.InverseLerpClamped(entry.StartTime, entry.EndTime, totalTime) * (float)entry.Spawns) - entry.Spawned - entry.SpawnsInFlight;
-                    while (num2-- > 0)
+                    int toQueue = Welremex.Math.CeilToInt((float)TimeCycle.GameTimeSpan.InverseLerpClamped(entry.StartTime, entry.EndTime, totalTime) * entry.Spawns) - entry.Spawned - entry.SpawnsInFlight;
+                    while (toQueue-- > 0)
                     {
                         QueueSpawnZombie(current.GetRandomBanner(), entry.MonsterType);
                         // In-flight spawns are counted here so the next frame does not queue the
@@ -193,29 +193,28 @@ namespace Monsters
 
         public void QueueCheckSiegeMode(BannerTracker.Banner banner)
         {
-            if (!Flowfields.TryGetValue(banner.Position, out var value))
+            if (!Flowfields.TryGetValue(banner.Position, out var job))
             {
-                value = new SpawnJob(this, banner);
-                ActiveJobs.Add(value);
-                Flowfields.Insert(banner.Position, value);
+                job = new SpawnJob(this, banner);
+                ActiveJobs.Add(job);
+                Flowfields.Insert(banner.Position, job);
             }
-            value.QueueSiegeModeCheck();
+            job.QueueSiegeModeCheck();
         }
 
         public void QueueSpawnZombie(BannerTracker.Banner banner, NPC.NPCType typeToSpawn)
         {
-            Monsters.MonsterSpawner.QueuedSpawn item = default(Monsters.MonsterSpawner.QueuedSpawn);
-            item.TypeToSpawn = typeToSpawn;
-            item.path = null;
-            item.result = Monsters.MonsterSpawner.QueuedSpawn.EResult.None;
-            Monsters.MonsterSpawner.QueuedSpawn spawn = item;
-            if (!Flowfields.TryGetValue(banner.Position, out var value))
+            QueuedSpawn spawn = default(QueuedSpawn);
+            spawn.TypeToSpawn = typeToSpawn;
+            spawn.path = null;
+            spawn.result = QueuedSpawn.EResult.None;
+            if (!Flowfields.TryGetValue(banner.Position, out var job))
             {
-                value = new SpawnJob(this, banner);
-                ActiveJobs.Add(value);
-                Flowfields.Insert(banner.Position, value);
+                job = new SpawnJob(this, banner);
+                ActiveJobs.Add(job);
+                Flowfields.Insert(banner.Position, job);
             }
-            value.QueueSpawn(spawn);
+            job.QueueSpawn(spawn);
         }
 
         public void SpawnZombie(NPC.NPCType typeToSpawn, Path path, Colony colony)
@@ -255,8 +254,8 @@ namespace Monsters
                 {
                     for (int i = 0; i < excluders.Count; i++)
                     {
-                        ref PathFinder.Flowfield.Excluder @ref = ref excluders.GetRef(i);
-                        if (!math.any(blockPosition < @ref.Minimum | blockPosition >= @ref.MaximumExclusive))
+                        ref PathFinder.Flowfield.Excluder excluder = ref excluders.GetRef(i);
+                        if (!math.any(blockPosition < excluder.Minimum | blockPosition >= excluder.MaximumExclusive))
                         {
                             return true;
                         }
@@ -271,12 +270,12 @@ namespace Monsters
                 [MethodImpl(MethodImplOptions.AggressiveInlining)]
                 private static bool IsFullyBlocked(ref int3 chunkPosition, ref UnsafeNativeList<PathFinder.Flowfield.Excluder, UnsafePersistentAllocator> excluders)
                 {
-                    int3 @int = chunkPosition;
-                    int3 int2 = chunkPosition + 16;
+                    int3 min = chunkPosition;
+                    int3 maxExclusive = chunkPosition + 16;
                     for (int i = 0; i < excluders.Count; i++)
                     {
-                        ref PathFinder.Flowfield.Excluder @ref = ref excluders.GetRef(i);
-                        if (!math.any(int2 > @ref.MaximumExclusive | @int < @ref.Minimum))
+                        ref PathFinder.Flowfield.Excluder excluder = ref excluders.GetRef(i);
+                        if (!math.any(maxExclusive > excluder.MaximumExclusive | min < excluder.Minimum))
                         {
                             return true;
                         }
@@ -298,21 +297,21 @@ namespace Monsters
                     int count = resultPositions.Count;
                     resultPositions.EnsureSpareCapacity(makeAtLeast + 16);
                     meshCache.Clear();
-                    int num = 0;
-                    NavMeshGraphID item = default(NavMeshGraphID);
-                    if (navGraph.TryGetValue(new Vector3Int(field.Center).ToChunk(), out var value))
+                    int nodeCount = 0;
+                    NavMeshGraphID graphID = default(NavMeshGraphID);
+                    if (navGraph.TryGetValue(new Vector3Int(field.Center).ToChunk(), out var centerChunk))
                     {
-                        for (int i = 0; i < value.Data.Length; i++)
+                        for (int i = 0; i < centerChunk.Data.Length; i++)
                         {
-                            ref NavMesh @ref = ref value.Data.GetRef(i);
-                            if (@ref.ContainsChunkLocal(new Vector3Int(field.Center).ToChunkLocal()))
+                            ref NavMesh centerMesh = ref centerChunk.Data.GetRef(i);
+                            if (centerMesh.ContainsChunkLocal(new Vector3Int(field.Center).ToChunkLocal()))
                             {
-                                item = @ref.GraphID;
+                                graphID = centerMesh.GraphID;
                                 break;
                             }
                         }
                     }
-                    if (!item.IsValid)
+                    if (!graphID.IsValid)
                     {
                         return 0;
                     }
@@ -322,31 +321,31 @@ namespace Monsters
                         {
                             continue;
                         }
-                        ref UnsafeNativeLinearHashmap<int3, PathFinder.Flowfield.EntryRange, UnsafeInt3Hasher, UnsafePersistentAllocator>.Entry ref2 = ref chunkHeuristics._Entries.GetRef(j);
-                        NavMeshChunk value2;
-                        if (!IsFullyBlocked(ref ref2.Key, ref excluders) && navGraph.TryGetValue(ref2.Key, out value2))
+                        ref UnsafeNativeLinearHashmap<int3, PathFinder.Flowfield.EntryRange, UnsafeInt3Hasher, UnsafePersistentAllocator>.Entry chunkEntry = ref chunkHeuristics._Entries.GetRef(j);
+                        NavMeshChunk navChunk;
+                        if (!IsFullyBlocked(ref chunkEntry.Key, ref excluders) && navGraph.TryGetValue(chunkEntry.Key, out navChunk))
                         {
-                            for (int k = 0; k < value2.Data.Length; k++)
+                            for (int k = 0; k < navChunk.Data.Length; k++)
                             {
-                                ref NavMesh ref3 = ref value2.Data.GetRef(k);
-                                if (!(ref3.GraphID != item))
+                                ref NavMesh mesh = ref navChunk.Data.GetRef(k);
+                                if (mesh.GraphID == graphID)
                                 {
-                                    ref3.GetBounds(out var min, out var max);
-                                    int3 @int = min.Int3;
-                                    int3 int2 = max.Int3;
-                                    bool flag = false;
-                                    for (int j5 = ref2.Value.IndexStart; j5 < ref2.Value.IndexMaxExclusive; j5++)
+                                    mesh.GetBounds(out var min, out var max);
+                                    int3 meshMin = min.Int3;
+                                    int3 meshMax = max.Int3;
+                                    bool overlapsEntry = false;
+                                    for (int e = chunkEntry.Value.IndexStart; e < chunkEntry.Value.IndexMaxExclusive; e++)
                                     {
-                                        ref PathFinder.Flowfield.Entry ref4 = ref entries.GetRef(j5);
-                                        if (math.all(@int <= ref4.MaxInclusive.Int3 & int2 >= ref4.Min.Int3))
+                                        ref PathFinder.Flowfield.Entry entry = ref entries.GetRef(e);
+                                        if (math.all(meshMin <= entry.MaxInclusive.Int3 & meshMax >= entry.Min.Int3))
                                         {
-                                            flag = true;
+                                            overlapsEntry = true;
                                             break;
                                         }
                                     }
                                     // A mesh with no overlapping flowfield entry is skipped and
                                     // the field is marked for refresh.
-                                    if (!flag)
+                                    if (!overlapsEntry)
                                     {
                                         if (!field.NeedsRefresh)
                                         {
@@ -354,13 +353,13 @@ namespace Monsters
                                         }
                                         continue;
                                     }
-                                    num += ref3.Nodes.Count;
-                                    meshCache.Add(new NavMeshPointer(ref ref3));
+                                    nodeCount += mesh.Nodes.Count;
+                                    meshCache.Add(new NavMeshPointer(ref mesh));
                                 }
                             }
                         }
                     }
-                    if (num == 0)
+                    if (nodeCount == 0)
                     {
                         return 0;
                     }
@@ -374,48 +373,48 @@ namespace Monsters
                         randCache.Clear();
                         for (int l = 0; l < makeAtLeast + 16; l++)
                         {
-                            randCache.PrepareAddNoResize() = rand.NextInt(0, num);
+                            randCache.PrepareAddNoResize() = rand.NextInt(0, nodeCount);
                         }
                         randCache.SortUnstable(default(IntSorter));
-                        int num3 = 0;
-                        ref NavMesh ref5 = ref meshCache.GetRef(num3).GetRef();
-                        int num4 = 0;
-                        int num5 = ref5.Nodes.Count;
-                        int num6 = 0;
-                        for (int num7 = 0; num7 < randCache.Count; num7++)
+                        int meshIndex = 0;
+                        ref NavMesh currentMesh = ref meshCache.GetRef(meshIndex).GetRef();
+                        int meshStart = 0;
+                        int meshEnd = currentMesh.Nodes.Count;
+                        int added = 0;
+                        for (int r = 0; r < randCache.Count; r++)
                         {
-                            int num8 = randCache.GetRef(num7);
-                            while (num8 >= num5)
+                            int nodeIndex = randCache.GetRef(r);
+                            while (nodeIndex >= meshEnd)
                             {
-                                if (++num3 >= meshCache.Count)
+                                if (++meshIndex >= meshCache.Count)
                                 {
                                     // An index past the last mesh cannot occur while meshes are
                                     // unchanged, but the walk stops safely if it does.
                                     return resultPositions.Count - count;
                                 }
-                                ref5 = ref meshCache.GetRef(num3).GetRef();
-                                num4 = num5;
-                                num5 += ref5.Nodes.Count;
+                                currentMesh = ref meshCache.GetRef(meshIndex).GetRef();
+                                meshStart = meshEnd;
+                                meshEnd += currentMesh.Nodes.Count;
                             }
-                            int num9 = num8 - num4;
-                            int3 @int = new Vector3Byte((int)ref5.Nodes.GetKeyAtIndex(num9)).ToWorld(ref5.ChunkPosition);
+                            int localIndex = nodeIndex - meshStart;
+                            int3 position = new Vector3Byte((int)currentMesh.Nodes.GetKeyAtIndex(localIndex)).ToWorld(currentMesh.ChunkPosition);
                             // Positions estimated more than 450 blocks away, or inside a safe
                             // zone, are dropped.
-                            if (!(PathFinder.EstimatedWalkDistance(@int, field.Center) > maxNaiveWalkDistance) && !IsBlocked(ref @int, ref excluders))
+                            if (!(PathFinder.EstimatedWalkDistance(position, field.Center) > maxNaiveWalkDistance) && !IsBlocked(ref position, ref excluders))
                             {
-                                resultPositions.PrepareAddNoResize() = @int;
-                                num6++;
+                                resultPositions.PrepareAddNoResize() = position;
+                                added++;
                             }
                         }
                         // Stops when a whole round yields nothing, so the loop ends even where
                         // every candidate is excluded.
-                        if (num6 <= 0)
+                        if (added <= 0)
                         {
                             break;
                         }
                         // After the first round makeAtLeast may be zero or negative, but each
                         // round still draws 16 extra candidates.
-                        makeAtLeast -= num6;
+                        makeAtLeast -= added;
                     }
                     return resultPositions.Count - count;
                 }
@@ -500,7 +499,7 @@ namespace Monsters
                 ResultPositions.Clear();
                 // Position budget is at least 50 spare positions and at least double the queued
                 // spawns: 10 queued gives max(60, 20) = 60, 100 queued gives max(150, 200) = 200.
-                int val = math.max(QueuedSpawns.Count + 50, QueuedSpawns.Count * 2);
+                int positionBudget = math.max(QueuedSpawns.Count + MIN_SPARE_SPAWNS, QueuedSpawns.Count * MIN_MUL_SPAWNS);
                 // A siege check or an expired timeout discards cached extra positions, so a siege
                 // decision never rests on stale positions.
                 if (checkSiegeMode || ExtraSpawnsTimeout.IsPassed)
@@ -513,40 +512,40 @@ namespace Monsters
                     NavMeshGraphID graphID = pointer.GetRef().GraphID;
                     // Cached positions are reused only if they still lie on the same nav graph as
                     // the banner's center; others are dropped as they are popped.
-                    while (ExtraSpawnsCache.Count > 0 && ResultPositions.Count < val)
+                    while (ExtraSpawnsCache.Count > 0 && ResultPositions.Count < positionBudget)
                     {
-                        Vector3Int vector3Int = ExtraSpawnsCache.RemoveLast();
-                        if (context.NavWorld.TryGetAssociatedList(vector3Int, out var pointer2) && pointer2.GetRef().GraphID == graphID)
+                        Vector3Int cached = ExtraSpawnsCache.RemoveLast();
+                        if (context.NavWorld.TryGetAssociatedList(cached, out var cachedPointer) && cachedPointer.GetRef().GraphID == graphID)
                         {
-                            ResultPositions.Add(vector3Int);
+                            ResultPositions.Add(cached);
                         }
                     }
                 }
                 // A siege check always gathers fresh positions even when the cache already filled
                 // the budget.
-                if (ResultPositions.Count < val | checkSiegeMode)
+                if (ResultPositions.Count < positionBudget | checkSiegeMode)
                 {
                     ServerManager.ServerSettingsData.BannerSettings bannerSettings = ServerManager.ServerSettings.Banner;
                     // Asks for at least 256 new positions so one gather is not spent on a few
                     // spawns.
-                    int num2 = math.max(256, val - ResultPositions.Count);
+                    int gatherCount = math.max(MIN_SPAWNS, positionBudget - ResultPositions.Count);
                     Excluders.Clear();
-                    int num3 = bannerSettings.SafeRadiusMaximum;
+                    int safeRadius = bannerSettings.SafeRadiusMaximum;
                     // The search box is widened by the largest safe radius so banners just outside
                     // the field still exclude positions inside it.
-                    ServerManager.BlockEntityTracker.BannerTracker.Positions.Foreach(flowField.MinimumInclusiveWorldCorner - num3, flowField.MaximumExclusiveWorldCorner + num3, BannerGatherer, ref Excluders);
+                    ServerManager.BlockEntityTracker.BannerTracker.Positions.Foreach(flowField.MinimumInclusiveWorldCorner - safeRadius, flowField.MaximumExclusiveWorldCorner + safeRadius, BannerGatherer, ref Excluders);
                     // Seed starts at 1 because Unity.Mathematics.Random rejects a zero seed.
-                    Bursted.GetPositions(ref flowField, ref context.NavWorld, ref Excluders, ref ResultPositions, ref MeshCache, ref RandCache, num2, 450, new Unity.Mathematics.Random((uint)global::Welremex.Random.Next(1, int.MaxValue)));
+                    Bursted.GetPositions(ref flowField, ref context.NavWorld, ref Excluders, ref ResultPositions, ref MeshCache, ref RandCache, gatherCount, MAX_NAIVE_WALK_DISTANCE_ESTIMATE, new Unity.Mathematics.Random((uint)global::Welremex.Random.Next(1, int.MaxValue)));
                 }
-                int num4 = 0;
-                int num5 = 0;
+                int spawnsFilled = 0;
+                int positionsUsed = 0;
                 // Each position is tried once; a failed path moves on to the next position but
                 // keeps the same spawn, so spawns are filled in queue order.
-                while (num5 < ResultPositions.Count && num4 < QueuedSpawns.Count)
+                while (positionsUsed < ResultPositions.Count && spawnsFilled < QueuedSpawns.Count)
                 {
-                    if (context.Pathing.TryFindFlowfieldPath(ref context, ref flowField, ResultPositions.GetRef(num5++), out var res, 1.5f, 6000, -1f) == PathFinder.EFlowFieldPathResult.Success)
+                    if (context.Pathing.TryFindFlowfieldPath(ref context, ref flowField, ResultPositions.GetRef(positionsUsed++), out var res, 1.5f, 6000, -1f) == PathFinder.EFlowFieldPathResult.Success)
                     {
-                        ref QueuedSpawn at = ref QueuedSpawns.GetAt(num4++);
+                        ref QueuedSpawn at = ref QueuedSpawns.GetAt(spawnsFilled++);
                         at.path = res;
                         at.result = QueuedSpawn.EResult.SuccessPath;
                     }
@@ -554,17 +553,17 @@ namespace Monsters
                 // Not every spawn found a path; the rest are marked for requeue. Siege is reported
                 // only when no spawn found a path and the field is not waiting for a refresh,
                 // since stale data can hide valid positions.
-                if (num4 < QueuedSpawns.Count)
+                if (spawnsFilled < QueuedSpawns.Count)
                 {
-                    for (int i = num4; i < QueuedSpawns.Count; i++)
+                    for (int i = spawnsFilled; i < QueuedSpawns.Count; i++)
                     {
                         QueuedSpawns.GetAt(i).result = QueuedSpawn.EResult.BadFailSpawn;
                     }
-                    SiegeModeResult = num4 == 0 && !flowField.NeedsRefresh;
+                    SiegeModeResult = spawnsFilled == 0 && !flowField.NeedsRefresh;
                     return;
                 }
                 // At least one successful path proves the banner is reachable, so siege mode ends.
-                if (num4 > 0)
+                if (spawnsFilled > 0)
                 {
                     SiegeModeResult = false;
                 }
@@ -573,10 +572,10 @@ namespace Monsters
                     // With no queued spawns, up to 10 more positions are probed with a larger
                     // search limit just to test reachability; the found path is returned to the
                     // pool rather than used.
-                    int num6 = 10;
-                    while (num5 < ResultPositions.Count && num6-- > 0)
+                    int probesLeft = 10;
+                    while (positionsUsed < ResultPositions.Count && probesLeft-- > 0)
                     {
-                        if (context.Pathing.TryFindFlowfieldPath(ref context, ref flowField, ResultPositions.GetRef(num5++), out var res2, 1.5f, 12000, -1f) == PathFinder.EFlowFieldPathResult.Success)
+                        if (context.Pathing.TryFindFlowfieldPath(ref context, ref flowField, ResultPositions.GetRef(positionsUsed++), out var res2, 1.5f, 12000, -1f) == PathFinder.EFlowFieldPathResult.Success)
                         {
                             Path.Return(res2);
                             SiegeModeResult = false;
@@ -590,7 +589,7 @@ namespace Monsters
                 }
                 // Leftover positions are kept for a 2.5 to 3.5 second window so following spawn
                 // requests can skip a full gather.
-                if (num5 < ResultPositions.Count)
+                if (positionsUsed < ResultPositions.Count)
                 {
                     // The window is started only when none is running, so a running window is
                     // never extended by new leftovers.
@@ -599,9 +598,9 @@ namespace Monsters
                         ExtraSpawnsTimeout = ServerTimeStamp.Now.Add(ServerTimeSpan.FromRandom(2500, 3500));
                         ExtraSpawnsCache.Clear();
                     }
-                    while (num5 < ResultPositions.Count)
+                    while (positionsUsed < ResultPositions.Count)
                     {
-                        ExtraSpawnsCache.Add(ResultPositions.GetRef(num5++));
+                        ExtraSpawnsCache.Add(ResultPositions.GetRef(positionsUsed++));
                     }
                 }
             }
@@ -676,7 +675,7 @@ namespace Monsters
                     SiegeModeResult = null;
                     UsedColony.SetSiegeMode(value);
                 }
-                return LastUse.TimeSinceThis < 60000;
+                return LastUse.TimeSinceThis < JOB_TIMEOUT_MS;
             }
 
             public void PathingThreadAction(PathingManager.PathingContext context)
