@@ -30,10 +30,9 @@ public static partial class LargeBoundsAwareness
         {
             this.source = source;
             NextVoxel = (int3)new Vector3Int((UnityEngine.Vector3)source);
-            float3 x = direction;
-            dirNormalizedInverse = select((float3)10000000f, rcp(x), x != 0f);
+            dirNormalizedInverse = select((float3)10000000f, rcp(direction), direction != 0f);
             tDelta = abs(dirNormalizedInverse);
-            directionSign = select((int3)(-1), (int3)1, x >= 0f);
+            directionSign = select((int3)(-1), (int3)1, direction >= 0f);
             // The distance to the first cell face on each axis. For example, with source.x = 2.3
             // and a positive direction, the face is at 2.5, giving t = 0.2 / dir.x.
             tNextIntersection = ((float3)directionSign * 0.5f - source + round(source)) * dirNormalizedInverse;
@@ -44,35 +43,35 @@ public static partial class LargeBoundsAwareness
         {
             dist = 0f;
             hitSide = VoxelSide.None;
-            float3 x = (float3)bounds.Min - source;
-            float3 x2 = (float3)bounds.Max - source;
-            // A slab test. x5 holds the entry times per axis and y holds the exit times. The
+            float3 toMin = (float3)bounds.Min - source;
+            float3 toMax = (float3)bounds.Max - source;
+            // A slab test. tEntry holds the entry times per axis and tExit the exit times. The
             // intervals must overlap pairwise or the ray misses the box.
-            float3 x3 = x * dirNormalizedInverse;
-            float3 x4 = x2 * dirNormalizedInverse;
-            float3 x5 = min(x3, x4);
-            float3 y = max(x3, x4);
-            float4 x6 = float4(x5.x, x5.y, max(x5.x, x5.y), x5.z);
-            float4 y2 = float4(y.y, y.x, y.z, min(y.x, y.y));
-            if (any(x6 > y2))
+            float3 tToMin = toMin * dirNormalizedInverse;
+            float3 tToMax = toMax * dirNormalizedInverse;
+            float3 tEntry = min(tToMin, tToMax);
+            float3 tExit = max(tToMin, tToMax);
+            float4 entryPairs = float4(tEntry.x, tEntry.y, max(tEntry.x, tEntry.y), tEntry.z);
+            float4 exitPairs = float4(tExit.y, tExit.x, tExit.z, min(tExit.x, tExit.y));
+            if (any(entryPairs > exitPairs))
             {
                 return false;
             }
-            float num = cmax(x5);
+            float entryTime = cmax(tEntry);
             // The box lies behind the ray origin. A source inside the box also gives a negative
             // entry time, so it is reported as a miss.
-            if (num < 0f)
+            if (entryTime < 0f)
             {
                 return false;
             }
-            dist = num;
+            dist = entryTime;
             // The entry axis is the one with the latest entry time. The face hit is the one
             // opposite the travel direction.
-            if (num == x5.x)
+            if (entryTime == tEntry.x)
             {
                 hitSide = ((directionSign.x < 0) ? VoxelSide.xPlus : VoxelSide.xMin);
             }
-            else if (num == x5.y)
+            else if (entryTime == tEntry.y)
             {
                 hitSide = ((directionSign.y < 0) ? VoxelSide.yPlus : VoxelSide.yMin);
             }
@@ -87,29 +86,29 @@ public static partial class LargeBoundsAwareness
         {
             dist = 0f;
             hitSide = VoxelSide.None;
-            float3 x = bounds.Min - source;
-            float3 x2 = bounds.Max - source;
-            float3 x3 = x * dirNormalizedInverse;
-            float3 x4 = x2 * dirNormalizedInverse;
-            float3 x5 = min(x3, x4);
-            float3 y = max(x3, x4);
-            float4 x6 = float4(x5.x, x5.y, max(x5.x, x5.y), x5.z);
-            float4 y2 = float4(y.y, y.x, y.z, min(y.x, y.y));
-            if (any(x6 > y2))
+            float3 toMin = bounds.Min - source;
+            float3 toMax = bounds.Max - source;
+            float3 tToMin = toMin * dirNormalizedInverse;
+            float3 tToMax = toMax * dirNormalizedInverse;
+            float3 tEntry = min(tToMin, tToMax);
+            float3 tExit = max(tToMin, tToMax);
+            float4 entryPairs = float4(tEntry.x, tEntry.y, max(tEntry.x, tEntry.y), tEntry.z);
+            float4 exitPairs = float4(tExit.y, tExit.x, tExit.z, min(tExit.x, tExit.y));
+            if (any(entryPairs > exitPairs))
             {
                 return false;
             }
-            float num = cmax(x5);
-            if (num < 0f)
+            float entryTime = cmax(tEntry);
+            if (entryTime < 0f)
             {
                 return false;
             }
-            dist = num;
-            if (num == x5.x)
+            dist = entryTime;
+            if (entryTime == tEntry.x)
             {
                 hitSide = ((directionSign.x < 0) ? VoxelSide.xPlus : VoxelSide.xMin);
             }
-            else if (num == x5.y)
+            else if (entryTime == tEntry.y)
             {
                 hitSide = ((directionSign.y < 0) ? VoxelSide.yPlus : VoxelSide.yMin);
             }
@@ -127,16 +126,16 @@ public static partial class LargeBoundsAwareness
 
         public bool WalkNextVoxel(float maxDistance)
         {
-            byte b = ((tNextIntersection.x <= tNextIntersection.y) ? ((tNextIntersection.x <= tNextIntersection.z) ? ((byte)0) : ((byte)2)) : ((tNextIntersection.y <= tNextIntersection.z) ? ((byte)1) : ((byte)2)));
+            byte axis = ((tNextIntersection.x <= tNextIntersection.y) ? ((tNextIntersection.x <= tNextIntersection.z) ? ((byte)0) : ((byte)2)) : ((tNextIntersection.y <= tNextIntersection.z) ? ((byte)1) : ((byte)2)));
             // Stops before stepping once the face to cross lies beyond maxDistance, so the last
             // voxel still gets visited by the caller.
-            if (tNextIntersection[b] > maxDistance)
+            if (tNextIntersection[axis] > maxDistance)
             {
                 return false;
             }
-            NextVoxel[b] += directionSign[b];
-            tNextIntersection[b] += tDelta[b];
-            LastVectorAxisMin = b;
+            NextVoxel[axis] += directionSign[axis];
+            tNextIntersection[axis] += tDelta[axis];
+            LastVectorAxisMin = axis;
             return true;
         }
 
@@ -144,13 +143,12 @@ public static partial class LargeBoundsAwareness
         {
             // entrySide numbers faces in pairs per axis, 0 and 1 for x, 2 and 3 for y, 4 and 5 for
             // z. The odd value is used when moving in the positive direction.
-            float3 x = tNextIntersection;
             if (tNextIntersection.x <= tNextIntersection.y)
             {
                 if (tNextIntersection.x <= tNextIntersection.z)
                 {
                     entrySide = ((directionSign.x != 1) ? 0 : 1);
-                    nextDistance = x.x;
+                    nextDistance = tNextIntersection.x;
                     if (nextDistance > maxDistance)
                     {
                         return false;
@@ -161,7 +159,7 @@ public static partial class LargeBoundsAwareness
                     return true;
                 }
                 entrySide = ((directionSign.z != 1) ? 4 : 5);
-                nextDistance = x.z;
+                nextDistance = tNextIntersection.z;
                 if (nextDistance > maxDistance)
                 {
                     return false;
@@ -174,7 +172,7 @@ public static partial class LargeBoundsAwareness
             if (tNextIntersection.y <= tNextIntersection.z)
             {
                 entrySide = ((directionSign.y != 1) ? 2 : 3);
-                nextDistance = x.y;
+                nextDistance = tNextIntersection.y;
                 if (nextDistance > maxDistance)
                 {
                     return false;
@@ -185,7 +183,7 @@ public static partial class LargeBoundsAwareness
                 return true;
             }
             entrySide = ((directionSign.z != 1) ? 4 : 5);
-            nextDistance = x.z;
+            nextDistance = tNextIntersection.z;
             if (nextDistance > maxDistance)
             {
                 return false;
