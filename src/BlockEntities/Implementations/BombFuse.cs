@@ -60,7 +60,7 @@ namespace BlockEntities.Implementations
                 return;
             }
 
-            if (!BombFuses.TryGetValue(ItemTypes.GetType(click.TypeSelected), out var value))
+            if (!BombFuses.TryGetValue(ItemTypes.GetType(click.TypeSelected), out var fuse))
             {
                 return;
             }
@@ -76,13 +76,13 @@ namespace BlockEntities.Implementations
                 return;
             }
 
-            Chunk value2;
-            if (!World.TryGetChunk(voxelHit.BlockHit.ToChunk(), out value2))
+            Chunk chunk;
+            if (!World.TryGetChunk(voxelHit.BlockHit.ToChunk(), out chunk))
             {
                 return;
             }
 
-            if (!value2.TryGetEntities(out var entities))
+            if (!chunk.TryGetEntities(out var entities))
             {
                 return;
             }
@@ -95,9 +95,9 @@ namespace BlockEntities.Implementations
             entity.Light(new BlockChangeRequestOrigin(player), entities, voxelHit.BlockHit, BombTracker.ELitSource.Manual);
             // The sound plays after Light even if the entity was invalid or already burning sooner
             // and did nothing.
-            if (value.AudioClipIndex.IsValid)
+            if (fuse.AudioClipIndex.IsValid)
             {
-                AudioManager.Play(voxelHit.BlockHit.Vector, value.AudioClipIndex);
+                AudioManager.Play(voxelHit.BlockHit.Vector, fuse.AudioClipIndex);
             }
         }
     }

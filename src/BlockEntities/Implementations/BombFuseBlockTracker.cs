@@ -37,9 +37,9 @@ namespace BlockEntities.Implementations
             // tracker is the one they read.
             TrackerInstance = this;
             Configs = new Dictionary<ushort, FuseConfig>();
-            foreach (ItemTypes.ItemType value3 in ItemTypes._TypeByUShort.Values)
+            foreach (ItemTypes.ItemType type in ItemTypes._TypeByUShort.Values)
             {
-                if (!value3.HasBehaviour("fuse", out var jObject))
+                if (!type.HasBehaviour("fuse", out var jObject))
                 {
                     continue;
                 }
@@ -52,17 +52,17 @@ namespace BlockEntities.Implementations
                         continue;
                     }
 
-                    FuseConfig value = default(FuseConfig);
-                    value.Timer = ServerTimeSpan.FromSeconds(jObject.GetAsOrDefault("timer", 0.2f));
-                    value.AllowUpDownSpread = jObject.GetAsOrDefault("vertical", false);
-                    AudioManager.TryGetIndex(jObject.GetAsOrDefault("onLitAudioClip", (string)null), out value.AudioClipIndex);
-                    AudioManager.TryGetIndex(jObject.GetAsOrDefault("onLitAudioClipLong", (string)null), out value.AudioClipIndexLong);
-                    Configs[value3.ItemIndex] = value;
+                    FuseConfig config = default(FuseConfig);
+                    config.Timer = ServerTimeSpan.FromSeconds(jObject.GetAsOrDefault("timer", 0.2f));
+                    config.AllowUpDownSpread = jObject.GetAsOrDefault("vertical", false);
+                    AudioManager.TryGetIndex(jObject.GetAsOrDefault("onLitAudioClip", (string)null), out config.AudioClipIndex);
+                    AudioManager.TryGetIndex(jObject.GetAsOrDefault("onLitAudioClipLong", (string)null), out config.AudioClipIndexLong);
+                    Configs[type.ItemIndex] = config;
                 }
                 catch (Exception e)
                 {
                     // One bad config is logged and skipped so other fuse types still load.
-                    Log.WriteException("Exception parsing fuse config type " + value3.Name + ":", e);
+                    Log.WriteException("Exception parsing fuse config type " + type.Name + ":", e);
                 }
             }
         }
@@ -85,24 +85,24 @@ namespace BlockEntities.Implementations
                 }
             }
 
-            bool flag = false;
+            bool highFuseChanged = false;
             // Entity ownership follows the block type: leaving a fuse type drops the entity and
             // entering one creates a fresh, unlit entity.
             if (Configs.TryGetValue(typeOld.ItemIndex, out var _))
             {
                 chunk.GetEntities()?.Remove(blockPosition);
-                flag |= typeOld.HasBehaviour("fusehigh");
+                highFuseChanged |= typeOld.HasBehaviour("fusehigh");
             }
 
             if (Configs.TryGetValue(typeNew.ItemIndex, out var _))
             {
                 chunk.GetOrAllocateEntities().Add(blockPosition, new FuseEntity(typeNew.ItemIndex));
-                flag |= typeNew.HasBehaviour("fusehigh");
+                highFuseChanged |= typeNew.HasBehaviour("fusehigh");
             }
 
             // A "fusehigh" fuse placed or removed notifies the four diagonal-up neighbours, which
             // are the up-one positions SpreadFuse reaches for vertical spread.
-            if (flag)
+            if (highFuseChanged)
             {
                 TriggerUpdateAdjacent(new Vector3Int(1, 1, 0));
                 TriggerUpdateAdjacent(new Vector3Int(-1, 1, 0));
@@ -236,10 +236,10 @@ namespace BlockEntities.Implementations
                     return EUpdatableBlockEntityResult.StopUpdating;
                 }
 
-                ServerTimeStamp value = ExplosionTime.Value;
+                ServerTimeStamp explosionTime = ExplosionTime.Value;
                 // A timestamp still in the future reschedules for that exact time, so shortening
                 // ExplosionTime needs RestartUpdating to take effect sooner.
-                if (value <= timeUpdate)
+                if (explosionTime <= timeUpdate)
                 {
                     BlockChangeRequestOrigin origin;
                     // The burn is credited to the saved colony, then the saved player, and only if
@@ -272,7 +272,7 @@ namespace BlockEntities.Implementations
                     return EUpdatableBlockEntityResult.StopTracking;
                 }
 
-                nextUpdate = value;
+                nextUpdate = explosionTime;
                 isUpdating = true;
                 return EUpdatableBlockEntityResult.KeepUpdating;
             }
@@ -284,12 +284,12 @@ namespace BlockEntities.Implementations
                     return;
                 }
 
-                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var value))
+                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var config))
                 {
                     return;
                 }
 
-                ServerTimeStamp serverTimeStamp = ServerTimeStamp.Now.Add(value.Timer);
+                ServerTimeStamp serverTimeStamp = ServerTimeStamp.Now.Add(config.Timer);
                 if (ExplosionTime.HasValue)
                 {
                     // Relighting a burning fuse can only bring the time forward, never push it
@@ -314,9 +314,9 @@ namespace BlockEntities.Implementations
 
                     // The long clip is for timers over 300 ms; a shorter fuse plays no sound here,
                     // because a manual light plays the tool's sound instead.
-                    if (value.Timer.Milliseconds > 300 && value.AudioClipIndexLong.IsValid)
+                    if (config.Timer.Milliseconds > 300 && config.AudioClipIndexLong.IsValid)
                     {
-                        longFusePlayingID = AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), value.AudioClipIndexLong);
+                        longFusePlayingID = AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), config.AudioClipIndexLong);
                     }
 
                     if (origin.Type == BlockChangeRequestOrigin.EType.Player)
@@ -328,7 +328,7 @@ namespace BlockEntities.Implementations
                         SourceColonyID = origin.AsColony.ColonyID;
                     }
 
-                    particleEmitterID = SpawnEmitter(blockPosition, value);
+                    particleEmitterID = SpawnEmitter(blockPosition, config);
                 }
             }
 
@@ -344,7 +344,7 @@ namespace BlockEntities.Implementations
                     return false;
                 }
 
-                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var value))
+                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var config))
                 {
                     return false;
                 }
@@ -359,7 +359,7 @@ namespace BlockEntities.Implementations
 
                 // distanceFactor scales the burn; for example a 2 s timer with factor 0.5 goes off
                 // after 1 s.
-                float seconds = value.Timer.Seconds * distanceFactor;
+                float seconds = config.Timer.Seconds * distanceFactor;
                 ServerTimeStamp serverTimeStamp = ServerTimeStamp.Now.Add(ServerTimeSpan.FromSeconds(seconds));
                 if (ExplosionTime.HasValue)
                 {
@@ -385,16 +385,16 @@ namespace BlockEntities.Implementations
                     SourceColonyID = origin.AsColony.ColonyID;
                 }
 
-                if (value.Timer.Milliseconds > 300 && value.AudioClipIndexLong.IsValid)
+                if (config.Timer.Milliseconds > 300 && config.AudioClipIndexLong.IsValid)
                 {
-                    longFusePlayingID = AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), value.AudioClipIndexLong);
+                    longFusePlayingID = AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), config.AudioClipIndexLong);
                 }
-                else if (value.AudioClipIndex.IsValid)
+                else if (config.AudioClipIndex.IsValid)
                 {
-                    AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), value.AudioClipIndex);
+                    AudioManager.Play(blockPosition.Vector + new Vector3(0f, -0.4f, 0f), config.AudioClipIndex);
                 }
 
-                particleEmitterID = SpawnEmitter(blockPosition, value);
+                particleEmitterID = SpawnEmitter(blockPosition, config);
                 return true;
             }
 
@@ -405,7 +405,7 @@ namespace BlockEntities.Implementations
                     return;
                 }
 
-                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var value))
+                if (!BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var config))
                 {
                     return;
                 }
@@ -420,23 +420,22 @@ namespace BlockEntities.Implementations
                 for (int i = 0; i < Offsets.Length; i++)
                 {
                     // Vertical spread happens when either this fuse or the neighbour allows it.
-                    bool flag = i >= 4;
-                    Vector3Byte vector3Byte = Offsets[i];
-                    Vector3Int vector3Int = vector3Byte.ToWorld(blockPosition);
+                    bool isVertical = i >= 4;
+                    Vector3Int neighbour = Offsets[i].ToWorld(blockPosition);
                     // Air (type 0), water and positions that cannot be read never take the flame.
-                    if (!World.TryGetTypeAt(vector3Int, out ushort type) || type == 0 || type == BlockTypes.BuiltinBlocks.Indices.water)
+                    if (!World.TryGetTypeAt(neighbour, out ushort type) || type == 0 || type == BlockTypes.BuiltinBlocks.Indices.water)
                     {
                         continue;
                     }
 
-                    if ((BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(type, out var value2) && (!flag || value.AllowUpDownSpread || value2.AllowUpDownSpread))
-                        || (BombTracker.TrackerInstance.Configs.TryGetValue(type, out var value3) && (!flag || value.AllowUpDownSpread || value3.AllowUpDownSpread)))
+                    if ((BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(type, out var neighbourFuse) && (!isVertical || config.AllowUpDownSpread || neighbourFuse.AllowUpDownSpread))
+                        || (BombTracker.TrackerInstance.Configs.TryGetValue(type, out var neighbourBomb) && (!isVertical || config.AllowUpDownSpread || neighbourBomb.AllowUpDownSpread)))
                     {
                         // A neighbour in an unloaded chunk, or one without an entity, is skipped.
-                        BlockEntityTracker.EntityChunk entities = World.GetChunk(vector3Int.ToChunk())?.GetEntities();
-                        if (entities != null && entities.TryGet<BombTracker.IEntityCanBeLit>(vector3Int.ToChunkLocal(), out var entity))
+                        BlockEntityTracker.EntityChunk entities = World.GetChunk(neighbour.ToChunk())?.GetEntities();
+                        if (entities != null && entities.TryGet<BombTracker.IEntityCanBeLit>(neighbour.ToChunkLocal(), out var entity))
                         {
-                            entity.LightChain(origin, entities, vector3Int, BombTracker.ELitSource.Fuse);
+                            entity.LightChain(origin, entities, neighbour, BombTracker.ELitSource.Fuse);
                         }
                     }
                 }
@@ -478,11 +477,11 @@ namespace BlockEntities.Implementations
 
             public void OnRemove(Vector3Int blockPosition)
             {
-                if (longFusePlayingID.IsValid && BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var value))
+                if (longFusePlayingID.IsValid && BombFuseBlockTracker.TrackerInstance.Configs.TryGetValue(ItemIndex, out var config))
                 {
                     // The clip stopped is the one in the current config, which has to match the
                     // index passed to Play.
-                    AudioManager.Stop(blockPosition.Vector, value.AudioClipIndexLong, longFusePlayingID);
+                    AudioManager.Stop(blockPosition.Vector, config.AudioClipIndexLong, longFusePlayingID);
                 }
 
                 if (particleEmitterID.IsValid)
