@@ -1536,15 +1536,15 @@ public static class ItemTypesServer
         {
             get
             {
-                var num = PropertyOrDefault("maxStackSize", 50);
+                var maxStackSize = PropertyOrDefault("maxStackSize", 50);
                 // maxStackSize is stored as a ushort, so larger values are capped at 65535 with a
                 // warning.
-                if (num > (int)ushort.MaxValue)
+                if (maxStackSize > ushort.MaxValue)
                 {
-                    Log.WriteWarning($"Lowered stack size for type {name} to {ushort.MaxValue}, {num} is not supported");
-                    num = (int)ushort.MaxValue;
+                    Log.WriteWarning($"Lowered stack size for type {name} to {ushort.MaxValue}, {maxStackSize} is not supported");
+                    maxStackSize = ushort.MaxValue;
                 }
-                return (ushort)num;
+                return (ushort)maxStackSize;
             }
         }
 
@@ -1998,11 +1998,11 @@ public static class ItemTypesServer
             // A side key counts only when it is set at the same depth as "sideall" or closer.
             // Example: a parent sets "sidex+" at depth 1 while the type itself sets "sideall" at
             // depth 0; the parent's sidex+ is then hidden and null is returned.
-            if (!TryGetPropertyDepth("sideall", out int num1))
-                num1 = int.MaxValue;
+            if (!TryGetPropertyDepth("sideall", out int sideAllDepth))
+                sideAllDepth = int.MaxValue;
             // This lookup is recursive, and since the depth check passed, it finds the same value
             // the depth walk found.
-            if (TryGetPropertyDepth(key, out int num2) && num2 <= num1)
+            if (TryGetPropertyDepth(key, out int depth) && depth <= sideAllDepth)
                 return PropertyOrDefault<string>(key, null);
             return null;
         }

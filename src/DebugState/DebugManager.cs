@@ -63,23 +63,23 @@ public class DebugManager : MonoBehaviour
                 float3 neutralNormal = new float3(0, 0, 1);
                 // A pixel is counted when its dot product with the neutral normal is below this
                 // value. For 45 degrees the threshold is cos 45° ≈ 0.707.
-                float num = math.cos(math.radians(MaxDegrees));
-                int num2 = 0;
+                float minDot = math.cos(math.radians(MaxDegrees));
+                int tooAngled = 0;
                 for (int i = 0; i < Pixels.Length; i++)
                 {
                     ColorARGB32 colorARGB = Pixels[i];
                     // Maps each byte from 0..255 to -1..1. For example, (255, 128, 128) decodes to
                     // about (1, 0.004, 0.004); its dot product with (0, 0, 1) is about 0, so it is
                     // counted.
-                    float3 normalizedRGBTo01 = ((float3)new float3(colorARGB.R, colorARGB.G, colorARGB.B) / 255f * 2f) - 1;
-                    if (math.dot(math.normalize(normalizedRGBTo01), neutralNormal) < num)
+                    float3 normalizedRGBTo01 = (new float3(colorARGB.R, colorARGB.G, colorARGB.B) / 255f * 2f) - 1;
+                    if (math.dot(math.normalize(normalizedRGBTo01), neutralNormal) < minDot)
                     {
-                        num2++;
+                        tooAngled++;
                     }
                 }
 
                 // Only a single int is written, so the caller needs a one-element result array.
-                TooAngledResult[0] = num2;
+                TooAngledResult[0] = tooAngled;
             }
         }
 
@@ -97,16 +97,16 @@ public class DebugManager : MonoBehaviour
             public void Execute()
             {
                 float3 tgt = new float3(0, 0, 1);
-                float num = math.cos(math.radians(MaxDegrees));
+                float minDot = math.cos(math.radians(MaxDegrees));
                 for (int i = 0; i < Pixels.Length; i++)
                 {
                     ColorARGB32 colorARGB = Pixels[i];
-                    float3 normalizedRGBTo01 = (float3)new float3(colorARGB.R, colorARGB.G, colorARGB.B) / 255f;
+                    float3 normalizedRGBTo01 = new float3(colorARGB.R, colorARGB.G, colorARGB.B) / 255f;
                     normalizedRGBTo01 = normalizedRGBTo01 * 2f - 1;
                     normalizedRGBTo01 = math.normalize(normalizedRGBTo01);
                     // The float normal keeps bending until its byte encoding actually changes.
                     // Because the cast truncates, a single 5% step may not move any channel.
-                    while (math.dot(normalizedRGBTo01, tgt) < num)
+                    while (math.dot(normalizedRGBTo01, tgt) < minDot)
                     {
                         normalizedRGBTo01 = math.normalize(math.lerp(normalizedRGBTo01, tgt, 0.05f));
                         // Re-encodes from -1..1 back to 0..255. The byte casts below truncate
@@ -183,14 +183,14 @@ public class DebugManager : MonoBehaviour
                 // The job is completed at once, so each file is processed synchronously on the
                 // main thread before the next one is loaded.
                 job.Complete();
-                int num = tooAngledResult[0];
-                if (num > 0)
+                int tooAngled = tooAngledResult[0];
+                if (tooAngled > 0)
                 {
                     Results.Add(new Result
                     {
                         filename = Path.GetFileName(item),
                         path = item,
-                        count = num
+                        count = tooAngled
                     });
                 }
 
@@ -278,16 +278,16 @@ public class DebugManager : MonoBehaviour
             /// </summary>
             public void Execute()
             {
-                int num = Pixels[0].R;
-                int num2 = Pixels[0].R;
+                int min = Pixels[0].R;
+                int max = Pixels[0].R;
                 for (int i = 1; i < Pixels.Length; i++)
                 {
-                    num = math.min(num, Pixels[i].R);
-                    num2 = math.max(num2, Pixels[i].R);
+                    min = math.min(min, Pixels[i].R);
+                    max = math.max(max, Pixels[i].R);
                 }
 
-                MinMaxResult[0] = num;
-                MinMaxResult[1] = num2;
+                MinMaxResult[0] = min;
+                MinMaxResult[1] = max;
             }
         }
 
@@ -361,17 +361,17 @@ public class DebugManager : MonoBehaviour
                 JobHandle inputDeps = default(JobHandle);
                 JobHandle job = jobData.Schedule(inputDeps);
                 job.Complete();
-                int num = minMaxResult[0];
-                int num2 = minMaxResult[1];
+                int minHeight = minMaxResult[0];
+                int maxHeight = minMaxResult[1];
                 // A file that already has a pixel at 255 needs no shift, so it is not listed.
-                if (num2 < 255)
+                if (maxHeight < 255)
                 {
                     Results.Add(new Result
                     {
                         filename = Path.GetFileName(item),
                         path = item,
-                        maxHeight = num2,
-                        minHeight = num
+                        maxHeight = maxHeight,
+                        minHeight = minHeight
                     });
                 }
 
