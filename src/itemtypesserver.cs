@@ -1586,23 +1586,23 @@ public static class ItemTypesServer
                         case "AsSolid":
                             // These bit values are written to clients through PathingImpact.Value,
                             // so changing them changes the wire format.
-                            impact.Value |= 16;
+                            impact.Value |= PathingImpactValue.MaskSolid;
                             break;
                         case "AsUntouchableSolid":
-                            impact.Value |= 8 | 16;
+                            impact.Value |= PathingImpactValue.MaskUnstandable | PathingImpactValue.MaskSolid;
                             break;
                         case "AsDoor":
-                            impact.Value |= 32;
+                            impact.Value |= PathingImpactValue.MaskDoor;
                             break;
                         default:
                             Log.WriteError("Unrecognised pathingImpact value on a type: " + value.Value<string>() + ", type " + name);
-                            impact.Value |= (byte)(IsSolid ? 16 : 0);
+                            impact.Value |= (byte)(IsSolid ? PathingImpactValue.MaskSolid : 0);
                             break;
                     }
                 }
                 else
                 {
-                    impact.Value |= (byte) (IsSolid ? 16 : 0);
+                    impact.Value |= (byte) (IsSolid ? PathingImpactValue.MaskSolid : 0);
                 }
 
                 if (TryGetProperty("movementCost", out value, true))
