@@ -175,9 +175,9 @@ public class ColonyBeds
         closestChunksPriorityQueue.Sort((pairA, pairB) => pairA.Item1.CompareTo(pairB.Item1));
 
         int bestDist = int.MaxValue;
-        for (int num = 0; num < closestChunksPriorityQueue.Count; num++)
+        for (int i = 0; i < closestChunksPriorityQueue.Count; i++)
         {
-            var (cheapestChunkCost, cheapestChunkIndex) = closestChunksPriorityQueue[num];
+            var (cheapestChunkCost, cheapestChunkIndex) = closestChunksPriorityQueue[i];
             // With regions sorted by cost, once a region's lower bound reaches the best bed found,
             // no later region can hold a closer one.
             if (cheapestChunkCost >= bestDist)
@@ -258,10 +258,10 @@ public class ColonyBeds
 	/// </summary>
 	public void ForeachBedPosition<TData>(ForeachBedPositionDelegate<TData> foreachInstance, ref TData data)
 	{
-		for (int num = 0; num < BedChunks.Count; num++)
+		for (int i = 0; i < BedChunks.Count; i++)
 		{
-			var cornerpos = BedChunks.GetKeyAtIndex(num);
-			var bedscorner = BedChunks.GetValueAtIndex(num);
+			var cornerpos = BedChunks.GetKeyAtIndex(i);
+			var bedscorner = BedChunks.GetValueAtIndex(i);
 			for (int innerIndex = 0; innerIndex < bedscorner.Beds.Count; innerIndex++)
 			{
 				var pos = bedscorner.Beds.GetKeyAtIndex(innerIndex).ToWorld(cornerpos);
@@ -277,10 +277,10 @@ public class ColonyBeds
 	/// </summary>
 	public void ForeachBedInstance<TData>(ForeachBedInstanceDelegate<TData> foreachInstance, ref TData data)
 	{
-		for (int num = 0; num < BedChunks.Count; num++)
+		for (int i = 0; i < BedChunks.Count; i++)
 		{
-			var cornerpos = BedChunks.GetKeyAtIndex(num);
-			var bedscorner = BedChunks.GetValueAtIndex(num);
+			var cornerpos = BedChunks.GetKeyAtIndex(i);
+			var bedscorner = BedChunks.GetValueAtIndex(i);
 			for (int innerIndex = 0; innerIndex < bedscorner.Beds.Count; innerIndex++)
 			{
 				var pos = bedscorner.Beds.GetKeyAtIndex(innerIndex).ToWorld(cornerpos);

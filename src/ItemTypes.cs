@@ -632,13 +632,13 @@ public static partial class ItemTypes
 				totalWeight += particles [i].Chance;
 			}
 
-			int num = Random.Next (0, totalWeight);
+			int roll = Random.Next (0, totalWeight);
 			// Each particle owns a slice of 0..totalWeight as wide as its Chance; the last one is
 			// returned if nothing matched, which also covers a total weight of 0.
 			for (int i = 0; i < l; i++) {
-				if (num < particles [i].Chance)
+				if (roll < particles [i].Chance)
 					return particles [i];
-				num -= particles [i].Chance;
+				roll -= particles [i].Chance;
 			}
 			return particles [particles.Length - 1];
 		}

@@ -315,13 +315,13 @@ public static partial class LargeBoundsAwareness
         {
             this = default(TypeLargeBounds);
             Bounds = new UnsafeNativeArray<TypeBound, UnsafePersistentAllocator>(count, NativeArrayOptions.UninitializedMemory);
-            int num = 0;
+            int boundIndex = 0;
             for (int i = 0; i < type.Colliders.Count; i++)
             {
                 ItemTypes.ItemType.Collider collider = type.Colliders[i];
                 if (collider.ExceedsBox())
                 {
-                    if (num == 0)
+                    if (boundIndex == 0)
                     {
                         TotalBounds = new BoundsPipBurst(collider.Box);
                     }
@@ -330,7 +330,7 @@ public static partial class LargeBoundsAwareness
                         TotalBounds.Encapsulate((float3)collider.Box.Min);
                         TotalBounds.Encapsulate((float3)collider.Box.Max);
                     }
-                    Bounds[num++] = new TypeBound(collider, i);
+                    Bounds[boundIndex++] = new TypeBound(collider, i);
                 }
             }
         }
@@ -408,21 +408,21 @@ public static partial class LargeBoundsAwareness
         public ItemTypeCallbacks()
         {
             Initialise();
-            foreach (ItemTypes.ItemType value in ItemTypes._TypeByUShort.Values)
+            foreach (ItemTypes.ItemType type in ItemTypes._TypeByUShort.Values)
             {
-                if (value.Colliders != null && value.Colliders.Count > 0)
+                if (type.Colliders != null && type.Colliders.Count > 0)
                 {
-                    int num = 0;
-                    for (int i = 0; i < value.Colliders.Count; i++)
+                    int exceedingCount = 0;
+                    for (int i = 0; i < type.Colliders.Count; i++)
                     {
-                        if (value.Colliders[i].ExceedsBox())
+                        if (type.Colliders[i].ExceedsBox())
                         {
-                            num++;
+                            exceedingCount++;
                         }
                     }
-                    if (num > 0)
+                    if (exceedingCount > 0)
                     {
-                        TypeBoundsTable.Insert(value.ItemIndex, new TypeLargeBounds(value, num));
+                        TypeBoundsTable.Insert(type.ItemIndex, new TypeLargeBounds(type, exceedingCount));
                     }
                 }
             }

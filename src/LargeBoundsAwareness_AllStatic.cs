@@ -212,20 +212,20 @@ public static partial class LargeBoundsAwareness
     {
         // The Vector3Int(Vector3) constructor decides how fractional corners map to cells. That
         // mapping sets which edge cells are scanned.
-        Vector3Int vector3Int = new Vector3Int(min);
-        Vector3Int vector3Int2 = new Vector3Int(max);
-        for (int x = vector3Int.x; x <= vector3Int2.x; x++)
+        Vector3Int minCell = new Vector3Int(min);
+        Vector3Int maxCell = new Vector3Int(max);
+        for (int x = minCell.x; x <= maxCell.x; x++)
         {
-            for (int y = vector3Int.y; y <= vector3Int2.y; y++)
+            for (int y = minCell.y; y <= maxCell.y; y++)
             {
-                for (int z = vector3Int.z; z <= vector3Int2.z; z++)
+                for (int z = minCell.z; z <= maxCell.z; z++)
                 {
-                    Vector3Int vector3Int3 = new Vector3Int(x, y, z);
-                    if (ignoredPos.HasValue && !(vector3Int3 != ignoredPos.Value))
+                    Vector3Int cell = new Vector3Int(x, y, z);
+                    if (ignoredPos.HasValue && cell == ignoredPos.Value)
                     {
                         continue;
                     }
-                    if (!global::World.TryIsSolid(vector3Int3, out var isSolid))
+                    if (!global::World.TryIsSolid(cell, out var isSolid))
                     {
                         return true;
                     }

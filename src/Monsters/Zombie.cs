@@ -636,10 +636,10 @@ namespace Monsters
             // cannot stack without bound.
             if (nextUpdate >= currentSeconds)
             {
-                double num = nextUpdate + seconds;
-                if (num < currentSeconds + seconds + 1.0)
+                double extended = nextUpdate + seconds;
+                if (extended < currentSeconds + seconds + 1.0)
                 {
-                    this.nextUpdate = num;
+                    this.nextUpdate = extended;
                     return; // Only update if we're not jamming (already jammed too much)
                 }
             }
@@ -745,8 +745,8 @@ namespace Monsters
             else if (squareMag > 0.001f)
             {
                 var newValue = new Vector3(value.x, 0f, value.z);
-                float num = 1f / math.sqrt(squareMag);
-                direction = new Vector3(newValue.x * num, 0f, newValue.z * num);
+                float inverseMagnitude = 1f / math.sqrt(squareMag);
+                direction = new Vector3(newValue.x * inverseMagnitude, 0f, newValue.z * inverseMagnitude);
             }
             else
             {
@@ -1000,12 +1000,12 @@ namespace Monsters
                         this.newIndex = nextIndex;
                         this.blockMovementCost = PathFinder.PathingSettings.DefaultMonster.movementCosts.GetMovementCost(result);
                         var diff = pos - currentPos;
-                        float num = diff.Vector.magnitude;
+                        float distance = diff.Vector.magnitude;
                         this.blockMovementSpeed = PathFinder.PathingSettings.DefaultMonster.movementSpeeds.GetMovementSpeed(result);
                         // Step time is distance over the zombie's speed times the block's speed
                         // factor. For example, a 1.414 diagonal at speed 2 with factor 1 takes
                         // about 0.71 seconds.
-                        this.durationToMove = num / (zombie.MovementSpeed * blockMovementSpeed);
+                        this.durationToMove = distance / (zombie.MovementSpeed * blockMovementSpeed);
                     }
                 }
             }

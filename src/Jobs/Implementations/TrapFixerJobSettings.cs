@@ -338,10 +338,10 @@ namespace Jobs.Implementations
                     }
                     else
                     {
-                        Welremex.Vector3Int vector3Int = (Welremex.Vector3Int)position.ToWorld(chunkPos);
-                        if (World.TryGetChunk(vector3Int.ToChunk(), out var chunk2)
+                        Welremex.Vector3Int worldPosition = (Welremex.Vector3Int)position.ToWorld(chunkPos);
+                        if (World.TryGetChunk(worldPosition.ToChunk(), out var chunk2)
                             && chunk2.TryGetEntities(out var chunkEntities2)
-                            && chunkEntities2.TryGet<TrapEntity>(vector3Int.ToChunkLocal(), out var trapEntity2)
+                            && chunkEntities2.TryGet<TrapEntity>(worldPosition.ToChunkLocal(), out var trapEntity2)
                             && trapEntity2.NeedsReloading
                             && trapEntity2.Owner.ColonyGroup == colony
                             && (trapEntity2.Config.AmmoType == 0
