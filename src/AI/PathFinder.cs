@@ -2453,30 +2453,20 @@ namespace AI
         public virtual ELandmarkPathFindingResult TryFindClosestLandmark(ref PathingManager.PathingContext context, ref PathingSettings pathingSettings, Vector3Int start, LandmarkType landmarkType, out Vector3Int foundLandmark, out Vector3Int foundStandPosition, out Path foundPath, BoundsIntBurst? searchBounds = null)
             => TryFindClosestLandmark(ref context, ref pathingSettings, (int3)start, landmarkType, default(FunctionPointer<InternalLandmarkFilterDelegate>), out foundLandmark, out foundStandPosition, out foundPath, true, searchBounds);
         public virtual ELandmarkPathFindingResult TryFindClosestLandmark(ref PathingManager.PathingContext context, ref PathingSettings pathingSettings, Vector3Int start, LandmarkType landmarkType, ILandmarkFilter filterInterface, object filterContext, out Vector3Int foundLandmark, out Vector3Int foundStandPosition, BoundsIntBurst? searchBounds = null)
-        {
-            this.FilterInstance.Context = filterContext;
-            this.FilterInstance.Filter = filterInterface;
-            try
-            {
-                return TryFindClosestLandmark(ref context, ref pathingSettings, (int3)start, landmarkType, this.FilterInstance.Delegate, out foundLandmark, out foundStandPosition, out var _, false, searchBounds);
-            }
-            finally
-            {
-                this.FilterInstance.Context = null;
-                this.FilterInstance.Filter = null;
-            }
-        }
+            => TryFindClosestLandmark(ref context, ref pathingSettings, start, landmarkType, filterInterface, filterContext, out foundLandmark, out foundStandPosition, out var _, false, searchBounds);
+        public virtual ELandmarkPathFindingResult TryFindClosestLandmark(ref PathingManager.PathingContext context, ref PathingSettings pathingSettings, Vector3Int start, LandmarkType landmarkType, ILandmarkFilter filterInterface, object filterContext, out Vector3Int foundLandmark, out Vector3Int foundStandPosition, out Path foundPath, BoundsIntBurst? searchBounds = null)
+            => TryFindClosestLandmark(ref context, ref pathingSettings, start, landmarkType, filterInterface, filterContext, out foundLandmark, out foundStandPosition, out foundPath, true, searchBounds);
         /// <summary>
         /// The managed filter is reachable only through the shared FilterInstance, which is cleared
         /// in finally even if the search throws.
         /// </summary>
-        public virtual ELandmarkPathFindingResult TryFindClosestLandmark(ref PathingManager.PathingContext context, ref PathingSettings pathingSettings, Vector3Int start, LandmarkType landmarkType, ILandmarkFilter filterInterface, object filterContext, out Vector3Int foundLandmark, out Vector3Int foundStandPosition, out Path foundPath, BoundsIntBurst? searchBounds = null)
+        public virtual ELandmarkPathFindingResult TryFindClosestLandmark(ref PathingManager.PathingContext context, ref PathingSettings pathingSettings, Vector3Int start, LandmarkType landmarkType, ILandmarkFilter filterInterface, object filterContext, out Vector3Int foundLandmark, out Vector3Int foundStandPosition, out Path foundPath, bool findPath, BoundsIntBurst? searchBounds)
         {
             this.FilterInstance.Context = filterContext;
             this.FilterInstance.Filter = filterInterface;
             try
             {
-                return TryFindClosestLandmark(ref context, ref pathingSettings, (int3)start, landmarkType, this.FilterInstance.Delegate, out foundLandmark, out foundStandPosition, out foundPath, true, searchBounds);
+                return TryFindClosestLandmark(ref context, ref pathingSettings, (int3)start, landmarkType, this.FilterInstance.Delegate, out foundLandmark, out foundStandPosition, out foundPath, findPath, searchBounds);
             }
             finally
             {
