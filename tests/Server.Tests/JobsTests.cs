@@ -61,6 +61,11 @@ public static class JobsMod
             ServerManager.TryChangeBlock(Ground(-3, 3), ItemTypes.GetType("toolshop2"), colony);
             colony.ColonyGroup.Stockpile.Add(ItemTypes.GetType("candle").ItemIndex, 1);
             colony.ColonyGroup.Stockpile.Add(ItemTypes.GetType("stonetools").ItemIndex, 2);
+            // growth is taken from a filled bookcase only where its block stands; elsewhere it keeps its growth
+            Vector3Int shelf = Ground(3, 2).Add(0, -1, 0);
+            World.GetChunk(shelf.ToChunk()).GetEntities().TryGet(shelf.ToChunkLocal(), out BlockEntities.Implementations.Bookcases.BookcaseEntity filled);
+            var moved = new BlockEntities.Implementations.Bookcases.BookcaseEntity(colony, filled.Tracker, filled.Stage, 5f);
+            Log.Write($"JOBS bookcase consumed {moved.TryConsumeGrowth(Ground(5, 5), null)} growth {moved.GrowthAccumulated}");
             return;
         }
         if (loaded)
@@ -154,6 +159,7 @@ public class JobsTests
             string first = StartTests.Run(work, play, false, "jobworld", "42");
             Assert.Contains("JOBS taken FarmAreaJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance harvested True floor below farm dirt tool fetched True", first);
             Assert.Contains("JOBS limit 25", first);
+            Assert.Contains("JOBS bookcase consumed False growth 5", first);
             string second = StartTests.Run(work, play, false, "jobworld");
             Assert.Contains("JOBS loaded FarmAreaJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance farm held True", second);
             Assert.Contains("JOBS removed LaborerJob,ResearcherInstance,TrapFixerInstance,WisteriaFarmerInstance floor grass", second);

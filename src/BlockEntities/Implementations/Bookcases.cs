@@ -327,9 +327,8 @@ namespace BlockEntities.Implementations
                         }
                     case EServerChangeBlockResult.CancelledByCallback:
                         {
-                            // Cancelled changes, including the warning cases above, reset growth
-                            // to 0 and report failure.
-                            GrowthAccumulated = 0;
+                            // Cancelled changes, including the warning cases above, keep the
+                            // growth and report failure.
                             return false;
                         }
                 }
