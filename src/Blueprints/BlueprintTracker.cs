@@ -39,6 +39,10 @@ namespace Blueprints
             ColonyID cid = new ColonyID(data.ReadVariableInt());
             var a = data.ReadVariableVector3Int();
             var b = data.ReadVariableVector3Int();
+            if (cid.IsValid && !sender.OwnsColony(cid))
+            {
+                return;
+            }
             var blueprint = new ScanningBlueprint(ClaimNextBlueprintID(), name, sender, cid, new BoundsInt(a, b), TimeCycle.TotalTime);
             StartCreatingBlueprint(blueprint);
         }

@@ -761,17 +761,21 @@ namespace LuaScripting
         }
 
         /// <summary>
-        /// No IsValid check here. An invalid ID runs the empty placeholder in slot 0.
+        /// An invalid ID gives an empty result: the placeholder in slot 0 has no script.
         /// </summary>
         public ArrayResult ExecuteArrayResult(ScriptID id, string? submethod = null)
         {
             var state = this.GetState();
+            if (!id.IsValid)
+                return new ArrayResult(default, this, state);
             var script = scriptsByID[id.ID];
             return new ArrayResult(state.Run(script, submethod), this, state);
         }
         public ArrayResult ExecuteArrayResult(ScriptID id, LuaTable args, string? submethod = null)
         {
             var state = this.GetState();
+            if (!id.IsValid)
+                return new ArrayResult(default, this, state);
             var script = scriptsByID[id.ID];
             return new ArrayResult(state.Run(script, args, submethod), this, state);
         }

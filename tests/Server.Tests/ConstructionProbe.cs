@@ -2,12 +2,14 @@ using Jobs;
 using Jobs.Implementations.Construction;
 using Newtonsoft.Json.Linq;
 using NPC;
+using System.Linq;
 using Welremex;
 
 /// <summary>
 /// Runs in the probe mod's server run: a one-type blueprint is saved and exported, placed as a construction area whose
 /// NPC is saved and loaded with it, and built from the stockpile; a replacer, a digger and a command tool top-down
-/// click then work the same box. Each area's steps are run at once, as its NPC would run them at the job.
+/// click then work the same box. Each area's steps are run at once, as its NPC would run them at the job. A blueprint
+/// request and a crossbow hit then count only from the colony's owner and from a player who holds the crossbow.
 /// </summary>
 [ModLoader.ModManager]
 public static class ConstructionProbe
@@ -22,6 +24,24 @@ public static class ConstructionProbe
         for (int i = 0; i < 100 && area.IsValid; i++)
             ((IJob)area).OnNPCAtJob(ref state);
         return !area.IsValid;
+    }
+
+    // Sends a crossbow hit on the NPC as the client sends it; returns the health it took.
+    static float Shoot(Players.Player player, ushort crossbow, NPCBase npc)
+    {
+        float health = npc.health;
+        using (ByteBuilder hit = ByteBuilder.Get())
+        {
+            hit.WriteVariable(crossbow);
+            hit.WriteVariable((int)BlockEntities.Implementations.PlayerProjectiles.EWeaponHitType.NPC);
+            hit.Write((sbyte)0);
+            hit.Write((sbyte)0);
+            hit.Write((sbyte)127);
+            hit.WriteVariable(npc.ID.id);
+            using (ByteReader reader = ByteReader.Get(hit.ToArray(), 0, hit.Length))
+                BlockEntities.Implementations.PlayerProjectiles.HandleProjectileHit(player, reader);
+        }
+        return health - npc.health;
     }
 
     static string Count(Vector3Int min, Vector3Int max)
@@ -89,6 +109,29 @@ public static class ConstructionProbe
         }
         AreaJobTracker.ExistingAreaAt(min, max, out IAreaJob digger);
         Log.Write($"PROBE digger {digger?.GetMiscSaveData().ToString(Newtonsoft.Json.Formatting.None)} done {digger != null && Work(digger)} {Count(min, max)}");
+
+        var stranger = new Players.Player(91, 0, "stranger", 100f, default, default, new JObject());
+        foreach (var (sender, name) in new[] { (player, "own"), (stranger, "stranger's") })
+        {
+            using (ByteBuilder request = ByteBuilder.Get())
+            {
+                request.Write(name);
+                request.WriteVariable(colony.ColonyID.Value);
+                request.WriteVariable(min);
+                request.WriteVariable(max);
+                using (ByteReader reader = ByteReader.Get(request.ToArray(), 0, request.Length))
+                    ServerManager.BlueprintTracker.ReceiveRequest(sender, reader);
+            }
+        }
+        ServerManager.BlueprintTracker.OnUpdate();
+        var listed = new System.Collections.Generic.List<Blueprints.Blueprint>();
+        ServerManager.BlueprintTracker.OnGatherAvailableBluePrints(player, colony, listed);
+        Log.Write($"PROBE blueprints {listed.Count}: {string.Join(",", listed.Select(b => b.Name).OrderBy(n => n))}");
+
+        ushort crossbow = ItemTypes.GetType("crossbow").ItemIndex;
+        float unheld = Shoot(player, crossbow, npc);
+        player.Inventory.TryAdd(crossbow, 1, -1, false);
+        Log.Write($"PROBE crossbow unheld {unheld} held {Shoot(player, crossbow, npc)}");
         Finished = true;
     }
 }

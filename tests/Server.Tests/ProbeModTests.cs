@@ -94,6 +94,8 @@ public static class ProbeMod
         Vector3Int? from = FindStand(spawn.Add(-12, 0, -12)), to = FindStand(spawn.Add(14, 0, 10));
         Log.Write($"PROBE stand {from.HasValue} {to.HasValue}");
         ServerManager.PathingManager.QueueAction(new PathAction { From = from.Value, To = to.Value });
+        using (var result = ServerManager.LuaManager.ExecuteArrayResult(default))
+            Log.Write($"PROBE lua no script {result.Results.Length}");
     }
 }
 
@@ -122,6 +124,7 @@ public class ProbeModTests
             File.WriteAllText(settingsPath, settings.ToString());
             string log = StartTests.Run(work, null, false, "probeworld", "42");
             Assert.Contains("PROBE lua sum=55 nil false", log);
+            Assert.Contains("PROBE lua no script 0", log);
             Assert.Contains("PROBE stand True True", log);
             Assert.Contains("PROBE path Success valid True", log);
             Assert.Contains("PROBE stone 123 water True", log);
@@ -139,6 +142,8 @@ public class ProbeModTests
             Assert.Contains("PROBE builder done True [planks, 8] planks left 0", log);
             Assert.Contains("PROBE replacer done True [dirt, 8] dirt left 0", log);
             Assert.Contains("PROBE digger {\"constructionType\":\"welremex.digger\",\"shape\":2} done True [air, 8]", log);
+            Assert.Contains("PROBE blueprints 2: cube,own", log);
+            Assert.Contains("PROBE crossbow unheld 0 held 50", log);
         }
         finally
         {

@@ -31,6 +31,9 @@ namespace BlockEntities.Implementations
         public static void HandleProjectileHit(Players.Player player, ByteReader data)
         {
             var heldItemIndex = data.ReadVariableUShort();
+            // Only a weapon in the player's inventory hits.
+            if (player.Inventory.GetAmount(heldItemIndex) <= 0)
+                return;
             if (!WeaponDamages.TryGetValue(heldItemIndex, out WeaponData damage))
             {
                 damage.Damage = 0;
